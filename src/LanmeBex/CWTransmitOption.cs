@@ -1,0 +1,13 @@
+using System.Net.NetworkInformation;
+using System.Windows.Forms;
+
+namespace LanmeBex
+{
+    public class CWTransmitOption
+    {
+        public int antid;
+        public int offon;
+        public int frequency;
+        public int power;
+    }
+}
