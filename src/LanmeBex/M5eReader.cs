@@ -3606,7 +3606,7 @@ namespace LanmeBex
                     LanmeBex.CustomCmd.NXP_EASAlarmPara enear = para as LanmeBex.CustomCmd.NXP_EASAlarmPara;
                     if (enear == null)
                         throw new OpFaidedException(Reader_ErrCode.Invalid_func_param);
-                    UInt16 msg = pvtM5e.NXPEASAlarmEx((UInt16)ParamGet__("OpTimeout"), enear.DR, enear.MC, enear.TrExt);
+                    byte[] msg = pvtM5e.NXPEASAlarmEx((UInt16)ParamGet__("OpTimeout"), enear.DR, enear.MC, enear.TrExt);
                     return new LanmeBex.CustomCmd.NXP_EASAlarmResult(msg);
                 case LanmeBex.CustomCmd.CustomCmdType.NXP_SetReadProtect:
                     LanmeBex.CustomCmd.NXP_SetReadProtectPara tener = para as LanmeBex.CustomCmd.NXP_SetReadProtectPara;
@@ -3692,7 +3692,7 @@ namespace LanmeBex
                     LanmeBex.CustomCmd.NXP_EASAlarmPara enear = para as LanmeBex.CustomCmd.NXP_EASAlarmPara;
                     if (enear == null)
                         throw new OpFaidedException(Reader_ErrCode.Invalid_func_param);
-                    UInt16 msg = pvtM5e.NXPEASAlarm((UInt16)ParamGet__("OpTimeout"), enear.DR, enear.MC, enear.TrExt);
+                    byte[] msg = pvtM5e.NXPEASAlarm((UInt16)ParamGet__("OpTimeout"), enear.DR, enear.MC, enear.TrExt);
                     return new LanmeBex.CustomCmd.NXP_EASAlarmResult(msg);
                 case LanmeBex.CustomCmd.CustomCmdType.NXP_SetReadProtect:
                     LanmeBex.CustomCmd.NXP_SetReadProtectPara tener = para as LanmeBex.CustomCmd.NXP_SetReadProtectPara;

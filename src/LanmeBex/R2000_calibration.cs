@@ -232,7 +232,7 @@ namespace LanmeBex
             private int timeall;
             private int timeselwait;
             private int timereadwait;
-            private Gen2.TagFilter target;
+            private TagFilter target;
             private Gen2.MemBank memBank;
             private int wordAddress;
             private int wordCount;
@@ -442,7 +442,7 @@ namespace LanmeBex
                 byte[] taget = null;
                 if (target != null)
                 {
-                    switch (target.FilterBank)
+                    switch ((MemBank)target.FilterBank)
                     {
                         case MemBank.TID:
                             LockActionTT_TT |= 0x02;
@@ -721,7 +721,7 @@ namespace LanmeBex
                 byte[] taget = null;
                 if (target != null)
                 {
-                    switch (target.FilterBank)
+                    switch ((MemBank)target.FilterBank)
                     {
                         case MemBank.TID:
                             LockActionTT_TT |= 0x02;

@@ -315,7 +315,7 @@ namespace LanmeBex
             ParamAdd("AntPowerConf", new Reader.Setting(typeof(AntPower[]), null, true, 
                 val => {
                     AntPower[] AntP = new AntPower[1];
-                    AntP[0].AntId = BitConverter.ToUInt16(BitConverter.GetBytes(1), 0);
+                    AntP[0].AntId = (byte)BitConverter.ToUInt16(BitConverter.GetBytes(1), 0);
                     AntP[0].ReadPower = (ushort)(int)ParamGet__("ReadTxPower");
                     AntP[0].WritePower = AntP[0].ReadPower;
                     return AntP;

@@ -83,6 +83,35 @@ namespace LanmeBex
             A2 = 162,
             A3 = 163,
             AL = 0,
+            GP_USER0 = A0,
+            GP_USER1 = A1,
+            GP_USER2 = A2,
+            GP_USER3 = A3,
+            EM_Usr_0 = A0,
+            EM_Usr_1 = A1,
+            EM_Usr_2 = A2,
+            EM_Usr_3 = A3,
+            publicNV = 164,
+            OPERATIONALDATA_BANK_0 = A0,
+            OPERATIONALDATA_BANK_1 = A1,
+            OPERATIONALDATA_BANK_2 = A2,
+            OPERATIONALDATA_BANK_3 = A3,
+            RECOVERY_BANK = 165,
+        }
+
+        public class Asy_DataMsg
+        {
+            /// <summary>
+            /// Type byte of a module firmware file, by module family.
+            /// </summary>
+            public enum FirmUpdateAck : byte
+            {
+                UP_FW_SR = 0xF0,
+                UP_FW_OEMR = 0xF1,
+                UP_FW_OEM_IJOE_ZYW = 0xF2,
+                UP_FW_ESP109_A2007 = 0xF3,
+                UP_FW_EC20 = 0xF4,
+            }
         }
 
         public struct HardwareDetails
@@ -563,8 +592,14 @@ namespace LanmeBex
             internal bool Writeable;
             internal SettingFilter GetFilter;
             internal SettingFilter SetFilter;
+            internal Setting(Type type, object value)
+                : this(type, value, true, null, null)
+            { }
             internal Setting(Type type, object value, bool writeable)
                 : this(type, value, writeable, null, null)
+            { }
+            internal Setting(Type type, object value, bool writeable, SettingFilter getfilter)
+                : this(type, value, writeable, getfilter, null)
             { }
             internal Setting(Type type, object value, bool writeable, SettingFilter getfilter, SettingFilter setfilter)
             {
@@ -1364,6 +1399,19 @@ namespace LanmeBex
             {
                 bs.Close();
             }
+        }
+
+        /// <summary>
+        /// Run a board EE command on the open link of this reader.
+        /// </summary>
+        public virtual byte[] BoardEECommand(int cmdid, int timeout, byte[] content)
+        {
+            throw new OpFaidedException(Reader_ErrCode.err_Not_Support_Op);
+        }
+
+        internal virtual void LoadImage(byte[] epcAndUserData)
+        {
+            throw new OpFaidedException(Reader_ErrCode.err_Not_Support_Op);
         }
 
         /// <summary>

@@ -344,7 +344,7 @@ namespace ModuleLibrary
         {
             SubCmdCodeE code = (SubCmdCodeE)data[12];
             int iRe = 14;
-            Region rg;
+            LanmeBex.Region rg;
             switch (code)
             {
                 case SubCmdCodeE.ANTNPOWER:
@@ -548,7 +548,7 @@ namespace ModuleLibrary
                 case SubCmdCodeE.READYUPDATE:                    
                     break;
                 case SubCmdCodeE.REGION:
-                    rg = Region.OPEN;
+                    rg = LanmeBex.Region.OPEN;
                     if (data[iRe] == 0x01)
                         rg = (LanmeBex.Region.NA);
                     else if (data[iRe] == 0x06)
@@ -760,7 +760,7 @@ namespace ModuleLibrary
         }
         
 
-        public bool Set_Region(Region reg, bool isdef)
+        public bool Set_Region(LanmeBex.Region reg, bool isdef)
         {
             List<byte> data = new List<byte>();
             data.Add(0x01);
@@ -770,19 +770,19 @@ namespace ModuleLibrary
             }
             else
             {
-                if (reg == Region.NA)
+                if (reg == LanmeBex.Region.NA)
                     data.Add(0x01 );
-                else if (reg == Region.PRC)
+                else if (reg == LanmeBex.Region.PRC)
                     data.Add(0x06);
-                else if (reg == Region.EU3)
+                else if (reg == LanmeBex.Region.EU3)
                     data.Add(0x08);
-                else if (reg == Region.PRC2)
+                else if (reg == LanmeBex.Region.PRC2)
                     data.Add(0x0a);
-                else if (reg == Region.JP)
+                else if (reg == LanmeBex.Region.JP)
                     data.Add(0x05);
-                else if (reg == Region.KR)
+                else if (reg == LanmeBex.Region.KR)
                     data.Add(0x03);
-                else if (reg == Region.IN)
+                else if (reg == LanmeBex.Region.IN)
                     data.Add(0x04);
                 else
                     data.Add(0xff);

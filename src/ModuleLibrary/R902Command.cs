@@ -81,6 +81,11 @@ namespace ModuleLibrary
             EncryptWrite=0x55
         }
 
+        public class R902Status
+        {
+            public const StatusE OK = StatusE.OK;
+        }
+
         public  enum  StatusE:int
         {
             OK = 0x00,
@@ -2239,7 +2244,7 @@ namespace ModuleLibrary
 
             bstream.readTimeout = curReadTimeout;
 
-            ByteStream.ReadAll(bstream, CmdBuf, offset, LanmeBex.Reader.Module_Type.MODOULE_R902_MT100);
+            ByteStream.ReadAll(bstream, CmdBuf, offset, 1);
             int realdataoffset = 0;
 
             for (int i = 0; i < 3; i++)

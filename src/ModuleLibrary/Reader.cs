@@ -755,6 +755,35 @@ namespace ModuleLibrary
             /// </summary>
             [EnumDetail(Ch = "TCP连接失败，请检查网络", En = "TCP connection failed, please check the network")]
             Tcp_Connent_Failed = 0x902b,
+
+            /// <summary>
+            /// Err(0x902c)指令需重发
+            /// </summary>
+            [EnumDetail(Ch = "指令需重发", En = "command must be sent again")]
+            cmd_retry_error = 0x902c,
+
+            /// <summary>
+            /// Err(0x902d)指令无法转发
+            /// </summary>
+            [EnumDetail(Ch = "指令无法转发", En = "command cannot be relayed")]
+            cmd_cannot_trans = 0x902d,
+
+            /// <summary>
+            /// Err(0x902e)指令不支持或参数超出范围
+            /// </summary>
+            [EnumDetail(Ch = "指令不支持或参数超出范围", En = "command not supported or parameter out of range")]
+            GetCmdBytes_False_OutofParamRange = 0x902e,
+
+            /// <summary>
+            /// Err(0x902f)R902模块过热
+            /// </summary>
+            [EnumDetail(Ch = "R902模块过热", En = "R902 module overheated")]
+            R902_HEAT = 0x902f,
+
+            /// <summary>
+            /// 0x0000 is the success status of a reply.
+            /// </summary>
+            RESPONSE_OK = 0x0000,
             /// <summary>
             /// From here the values drop to one byte (0x09 to 0x67), a block separate from the
             /// codes of 0x0100 and up above, so a number below 0x100 can only match one of these

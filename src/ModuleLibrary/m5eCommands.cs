@@ -13,10 +13,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using LanmeBex;
-using LanmeBex.Region;
-using LanmeBex.Protocol;
 using LanmeBex.Gen2;
-using LanmeBex.Utility;
 using System.Diagnostics;
 using System.IO;
 using System.Collections;
@@ -800,13 +797,13 @@ namespace ModuleLibrary
 
             switch (region)
             {
-                case LanmeBex.Region.Region.NA:
+                case Region.NA:
                     Cstreg = 0x01;
                     break;
-                case LanmeBex.Region.Region.EU:
+                case Region.EU:
                     Cstreg = 0x02;
                     break;
-                case LanmeBex.Region.Region.KR:
+                case Region.KR:
                     // The condition is true when the module is one of the listed SIM types or is
                     // SIM5600. Those modules get 0x09 for KR, and all others get 0x03. ParseRegion
                     // maps both codes back to KR.
@@ -834,12 +831,12 @@ namespace ModuleLibrary
                     else
                         Cstreg = 0x03;
                     break;
-                case LanmeBex.Region.Region.IN:
+                case Region.IN:
                     Cstreg = 0x4;
                     break;
                 // Same module test as KR: listed modules and SIM5600 send 0x0b for JP, and the
                 // rest send 0x05. ParseRegion reads both back as JP.
-                case LanmeBex.Region.Region.JP:
+                case Region.JP:
                     if (!(this.m5eunitype.module != Reader.Module_Type.MODOULE_SIM7100
                         && this.m5eunitype.module != Reader.Module_Type.MODOULE_SIM7200
                         && this.m5eunitype.module != Reader.Module_Type.MODOULE_SIM7300
@@ -862,79 +859,79 @@ namespace ModuleLibrary
                     else
                         Cstreg = 0x05;
                     break;
-                case LanmeBex.Region.Region.JP2:
+                case Region.JP2:
                     Cstreg = 0x1f;
                     break;
-                case LanmeBex.Region.Region.JP3:
+                case Region.JP3:
                     Cstreg = 0x20;
                     break;
-                case LanmeBex.Region.Region.PRC:
+                case Region.PRC:
                     Cstreg = 0x6;
                     break;
-                case LanmeBex.Region.Region.EU2:
+                case Region.EU2:
                     Cstreg = 0x7;
                     break;
-                case LanmeBex.Region.Region.EU3:
+                case Region.EU3:
                     Cstreg = 0x8;
                     break;
-                case LanmeBex.Region.Region.OPEN:
+                case Region.OPEN:
                     Cstreg = 0xFF;
                     break;
-                case LanmeBex.Region.Region.PRC2:
+                case Region.PRC2:
                     Cstreg = 0xa;
                     break;
-                case LanmeBex.Region.Region.CE_HIGH:
+                case Region.CE_HIGH:
                     Cstreg = 0xc;
                     break;
-                case LanmeBex.Region.Region.HK:
+                case Region.HK:
                     Cstreg = 0xd;
                     break;
-                case LanmeBex.Region.Region.TAIWAN:
+                case Region.TAIWAN:
                     Cstreg = 0xe;
                     break;
-                case LanmeBex.Region.Region.MALAYSIA:
+                case Region.MALAYSIA:
                     Cstreg = 0xf;
                     break;
-                case LanmeBex.Region.Region.SOUTH_AFRICA:
+                case Region.SOUTH_AFRICA:
                     Cstreg = 0x10;
                     break;
-                case LanmeBex.Region.Region.BRAZIL:
+                case Region.BRAZIL:
                     Cstreg = 0x11;
                     break;
-                case LanmeBex.Region.Region.THAILAND:
+                case Region.THAILAND:
                     Cstreg = 0x12;
                     break;
-                case LanmeBex.Region.Region.SINGAPORE:
+                case Region.SINGAPORE:
                     Cstreg = 0x13;
                     break;
-                case LanmeBex.Region.Region.AUSTRALIA:
+                case Region.AUSTRALIA:
                     Cstreg = 0x14;
                     break;
-                case LanmeBex.Region.Region.URUGUAY:
+                case Region.URUGUAY:
                     Cstreg = 0x16;
                     break;
-                case LanmeBex.Region.Region.VIETNAM:
+                case Region.VIETNAM:
                     Cstreg = 0x17;
                     break;
-                case LanmeBex.Region.Region.ISRAEL:
+                case Region.ISRAEL:
                     Cstreg = 0x18;
                     break;
-                case LanmeBex.Region.Region.PHILIPPINES:
+                case Region.PHILIPPINES:
                     Cstreg = 0x19;
                     break;
-                case LanmeBex.Region.Region.INDONESIA:
+                case Region.INDONESIA:
                     Cstreg = 0x1a;
                     break;
-                case LanmeBex.Region.Region.NEW_ZEALAND:
+                case Region.NEW_ZEALAND:
                     Cstreg = 0x1b;
                     break;
-                case LanmeBex.Region.Region.PERU:
+                case Region.PERU:
                     Cstreg = 0x1c;
                     break;
-                case LanmeBex.Region.Region.RUSSIA:
+                case Region.RUSSIA:
                     Cstreg = 0x1d;
                     break;
-                case LanmeBex.Region.Region.CE_LOW_HIGH:
+                case Region.CE_LOW_HIGH:
                     Cstreg = 0x1e;
                     break;
             }
@@ -954,13 +951,13 @@ namespace ModuleLibrary
             byte Cstreg = 0;
             switch (region)
             {
-                case LanmeBex.Region.Region.NA:
+                case Region.NA:
                     Cstreg = 0x01;
                     break;
-                case LanmeBex.Region.Region.EU:
+                case Region.EU:
                     Cstreg = 0x02;
                     break;
-                case LanmeBex.Region.Region.KR:
+                case Region.KR:
                     if (!(this.m5eunitype.module != Reader.Module_Type.MODOULE_SIM7100
                         && this.m5eunitype.module != Reader.Module_Type.MODOULE_SIM7200
                         && this.m5eunitype.module != Reader.Module_Type.MODOULE_SIM7300
@@ -985,10 +982,10 @@ namespace ModuleLibrary
                     else
                         Cstreg = 0x03;
                     break;
-                case LanmeBex.Region.Region.IN:
+                case Region.IN:
                     Cstreg = 0x4;
                     break;
-                case LanmeBex.Region.Region.JP:
+                case Region.JP:
                     if (!(this.m5eunitype.module != Reader.Module_Type.MODOULE_SIM7100
                         && this.m5eunitype.module != Reader.Module_Type.MODOULE_SIM7200
                         && this.m5eunitype.module != Reader.Module_Type.MODOULE_SIM7300
@@ -1011,79 +1008,79 @@ namespace ModuleLibrary
                     else
                         Cstreg = 0x05;
                     break;
-                case LanmeBex.Region.Region.JP2:
+                case Region.JP2:
                     Cstreg = 0x1f;
                     break;
-                case LanmeBex.Region.Region.JP3:
+                case Region.JP3:
                     Cstreg = 0x20;
                     break;
-                case LanmeBex.Region.Region.PRC:
+                case Region.PRC:
                     Cstreg = 0x6;
                     break;
-                case LanmeBex.Region.Region.EU2:
+                case Region.EU2:
                     Cstreg = 0x7;
                     break;
-                case LanmeBex.Region.Region.EU3:
+                case Region.EU3:
                     Cstreg = 0x8;
                     break;
-                case LanmeBex.Region.Region.OPEN:
+                case Region.OPEN:
                     Cstreg = 0xFF;
                     break;
-                case LanmeBex.Region.Region.PRC2:
+                case Region.PRC2:
                     Cstreg = 0xa;
                     break;
-                case LanmeBex.Region.Region.CE_HIGH:
+                case Region.CE_HIGH:
                     Cstreg = 0xc;
                     break;
-                case LanmeBex.Region.Region.HK:
+                case Region.HK:
                     Cstreg = 0xd;
                     break;
-                case LanmeBex.Region.Region.TAIWAN:
+                case Region.TAIWAN:
                     Cstreg = 0xe;
                     break;
-                case LanmeBex.Region.Region.MALAYSIA:
+                case Region.MALAYSIA:
                     Cstreg = 0xf;
                     break;
-                case LanmeBex.Region.Region.SOUTH_AFRICA:
+                case Region.SOUTH_AFRICA:
                     Cstreg = 0x10;
                     break;
-                case LanmeBex.Region.Region.BRAZIL:
+                case Region.BRAZIL:
                     Cstreg = 0x11;
                     break;
-                case LanmeBex.Region.Region.THAILAND:
+                case Region.THAILAND:
                     Cstreg = 0x12;
                     break;
-                case LanmeBex.Region.Region.SINGAPORE:
+                case Region.SINGAPORE:
                     Cstreg = 0x13;
                     break;
-                case LanmeBex.Region.Region.AUSTRALIA:
+                case Region.AUSTRALIA:
                     Cstreg = 0x14;
                     break;
-                case LanmeBex.Region.Region.URUGUAY:
+                case Region.URUGUAY:
                     Cstreg = 0x16;
                     break;
-                case LanmeBex.Region.Region.VIETNAM:
+                case Region.VIETNAM:
                     Cstreg = 0x17;
                     break;
-                case LanmeBex.Region.Region.ISRAEL:
+                case Region.ISRAEL:
                     Cstreg = 0x18;
                     break;
-                case LanmeBex.Region.Region.PHILIPPINES:
+                case Region.PHILIPPINES:
                     Cstreg = 0x19;
                     break;
-                case LanmeBex.Region.Region.INDONESIA:
+                case Region.INDONESIA:
                     Cstreg = 0x1a;
                     break;
-                case LanmeBex.Region.Region.NEW_ZEALAND:
+                case Region.NEW_ZEALAND:
                     Cstreg = 0x1b;
                     break;
-                case LanmeBex.Region.Region.PERU:
+                case Region.PERU:
                     Cstreg = 0x1c;
                     break;
-                case LanmeBex.Region.Region.RUSSIA:
+                case Region.RUSSIA:
                     Cstreg = 0x1d;
                     break;
-                case LanmeBex.Region.Region.CE_LOW_HIGH:
+                case Region.CE_LOW_HIGH:
                     Cstreg = 0x1e;
                     break;
             }

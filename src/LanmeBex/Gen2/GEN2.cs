@@ -217,6 +217,7 @@ namespace LanmeBex.Gen2
         /// 保留区
         /// </summary>
         RESERVED = 0,
+        RFU = RESERVED,
         /// <summary>
         /// EPC存储区
         /// </summary>

@@ -1,0 +1,4 @@
+using Xunit;
+
+// The tests share the device stand-in's fixed ports.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
