@@ -1,0 +1,69 @@
+// Part of the device stand-in ReaderSim: it stands in for the RFID reader's A7 (ARM7) main board,
+// which answers short unframed ASCII commands on the same line as the module's frames:
+// "IOGET" → "IOGET" + GPI bits, "IOSET" 01 pin level → "IOSETOK", "VER" → 4 version bytes.
+using System.Text;
+
+namespace ReaderSim
+{
+    internal partial class Board
+    {
+        readonly Session s;
+
+        internal Board(Session session)
+        {
+            s = session;
+        }
+
+        /// <summary>Handles a command whose first byte was already read; unknown bytes are dropped.</summary>
+        internal void Command(int first)
+        {
+            if (first == 'I')
+            {
+                byte[] rest = s.Take(4);
+                if (rest == null)
+                    return;
+                string name = "I" + Encoding.ASCII.GetString(rest);
+                if (name == "IOGET")
+                    IoGet();
+                else if (name == "IOSET")
+                    IoSet();
+            }
+            else if (first == 'V')
+            {
+                byte[] rest = s.Take(2);
+                if (rest != null && rest[0] == 'E' && rest[1] == 'R')
+                {
+                    byte[] v;
+                    lock (s.State)
+                        v = (byte[])s.State.BoardVersion.Clone();
+                    s.Reply(v);
+                }
+            }
+        }
+
+        void IoGet()
+        {
+            byte[] r = Encoding.ASCII.GetBytes("IOGET?");
+            lock (s.State)
+            {
+                int bits = 0;
+                for (int i = 0; i < s.State.Gpi.Length; i++)
+                    if (s.State.Gpi[i])
+                        bits |= 1 << i;
+                r[5] = (byte)bits;
+            }
+            s.Reply(r);
+        }
+
+        void IoSet()
+        {
+            byte[] a = s.Take(3);
+            if (a == null || a[0] != 1)
+                return;
+            lock (s.State)
+                if (a[1] >= 1 && a[1] <= s.State.Gpo.Length)
+                    s.State.Gpo[a[1] - 1] = a[2] != 0;
+            s.Reply(Encoding.ASCII.GetBytes("IOSETOK"));
+        }
+    }
+}
