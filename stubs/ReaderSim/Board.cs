@@ -39,6 +39,8 @@ namespace ReaderSim
                     s.Reply(v);
                 }
             }
+            else if (first == 'G' || first == 'S')
+                StreamIo(first);
         }
 
         void IoGet()

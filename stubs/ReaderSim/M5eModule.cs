@@ -101,6 +101,7 @@ namespace ReaderSim
                 }
             }
             s.Reply(Build((byte)op, status, payload));
+            AfterReply();
         }
 
         /// <summary>A run of 0xFF bytes: 32 or more reset the module, as the board's reset line does.</summary>
@@ -266,6 +267,8 @@ namespace ReaderSim
                     st.BufferRead = 0;
                     break;
                 case 0x28: return ReadData(a);
+                case 0x23: case 0x24: case 0x25: case 0x26:
+                case 0x2D: case 0x2E: return TagOp(op, a);
                 case 0xAA: return Extended(a);
                 default:
                     throw new ModuleError(InvalidOpcode);
@@ -555,6 +558,7 @@ namespace ReaderSim
                 words = Math.Max(0, t.Bank(bank).Length / 2 - (int)addr);
             byte[] d = t.ReadWords(bank, addr, words);
             Check(d != null, MemoryOverrun);
+            CheckRead(t, bank, addr, words, (opt & 0x07) != 0 ? U32(a, 9) : 0);
             List<byte> r = new List<byte>();
             r.Add(opt);
             r.AddRange(d);
@@ -562,8 +566,9 @@ namespace ReaderSim
         }
 
         /// <summary>
-        /// 0xAA "Lanmebex"/"Moduletech" AA sub …: only the stop of module-driven reading (0x49,
-        /// 0x59) so far; while nothing streams it is answered with the stop reply at once.
+        /// 0xAA "Lanmebex"/"Moduletech" AA sub …: Lanmebex 0x48/0x58/0x4C go to AsyncCommand
+        /// (M5eAsync.cs); the stop of module-driven reading (0x49, 0x59) ends the stream and is
+        /// answered with the stop reply, at once while nothing streams.
         /// </summary>
         byte[] Extended(byte[] a)
         {
@@ -571,7 +576,12 @@ namespace ReaderSim
             int p = s.StartsWith("Lanmebex") ? 8 : s.StartsWith("Moduletech") ? 10 : -1;
             Check(p > 0 && a.Length > p + 1 && a[p] == 0xAA, InvalidParam);
             byte sub = a[p + 1];
+            if (p == 10 && (sub == 0x50 || sub == 0x51))
+                return SensorCmd(a);
+            if (p == 8 && (sub == 0x48 || sub == 0x58 || sub == 0x4C))
+                return AsyncCommand(sub, a);
             Check(sub == 0x49 || sub == 0x59, InvalidOpcode);
+            StopStream();
             List<byte> r = new List<byte>(Encoding.ASCII.GetBytes("Moduletech"));
             r.Add(0xAA);
             r.Add(sub);

@@ -132,7 +132,8 @@ namespace ReaderSim
                 return;
             try
             {
-                stream.Write(reply, 0, reply.Length);
+                lock (stream)
+                    stream.Write(reply, 0, reply.Length);
                 stream.Flush();
             }
             catch (Exception)

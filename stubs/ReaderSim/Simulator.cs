@@ -32,6 +32,7 @@ namespace ReaderSim
                     case "--module": o.Module = v.ToUpperInvariant(); break;
                     case "--port": o.Port = int.Parse(v, CultureInfo.InvariantCulture); break;
                     case "--tag": o.Tags.Add(Tag.Parse(v)); break;
+                    case "--user": case "--temp": case "--led": o.TagOption(args[i], v); break;
                     default: throw new ArgumentException("unknown option " + args[i]);
                 }
                 i++;

@@ -134,6 +134,7 @@ namespace ReaderSim
             Protocol = 0;
             TxAntenna = 1;
             SearchAnts.Clear();
+            MultiFilters.Clear();
             Buffer.Clear();
             BufferRead = 0;
         }

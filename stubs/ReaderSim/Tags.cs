@@ -11,7 +11,7 @@ namespace ReaderSim
     /// One Gen2 tag in the field. Banks: 0 reserved (kill and access password), 1 EPC (CRC, PC,
     /// EPC), 2 TID, 3 user.
     /// </summary>
-    public class Tag
+    public partial class Tag
     {
         public byte[] Epc;
         public ushort Pc;
