@@ -1085,7 +1085,7 @@ namespace LanmeBex
                     {
                         TMep2MTep(exp);
                     }
-                    return val;
+                    return baudrate;
                 },
                 //set
                 (val) =>
@@ -1491,7 +1491,8 @@ namespace LanmeBex
             ThingMagic.TagProtocol mypotl = ThingMagic.TagProtocol.GEN2;
 
             TagReadData tagdata;
-            ThingMagic.TagReadData myrdata = sr.CmdReadTagSingle(timeout, SerialReader.TagMetadataFlag.ALL,null, mypotl);
+            ThingMagic.TagReadData myrdata = null;
+            try { myrdata = sr.CmdReadTagSingle(timeout, SerialReader.TagMetadataFlag.ALL,null, mypotl); } catch (ReaderException exp) { TMep2MTep(exp); }
             tagdata = null;
 
             if (myrdata._tagData.Protocol == ThingMagic.TagProtocol.GEN2)

@@ -179,12 +179,12 @@ namespace LanmeBex
             ParamAdd("HardwareVersion", new Reader.Setting(typeof(string), null, false, null, null));
             ParamAdd("EmbededCmdOfInventory", new Reader.Setting(typeof(EmbededCmdData), null, true, null, null));
             ParamAdd("SoftwareTimestamp", new Reader.Setting(typeof(string), null, false, null, null));
-            ParamAdd("CheckAntConnection", new Reader.Setting(typeof(bool), null, true, null, null));
+            ParamAdd("CheckAntConnection", new Reader.Setting(typeof(bool), false, true, null, null));
             ParamAdd("Gen2Mvalue", new Reader.Setting(typeof(int), -1, true, null, null));
             ParamAdd("Gen2Qvalue", new Reader.Setting(typeof(int), -1, true, null, null));
-            ParamAdd("PowerMode", new Reader.Setting(typeof(byte), null, true, null, null));
+            ParamAdd("PowerMode", new Reader.Setting(typeof(byte), (byte)0, true, null, null));
             ParamAdd("Temperature", new Reader.Setting(typeof(byte), null, false, null, null));
-            ParamAdd("MaxEPCLength", new Reader.Setting(typeof(int), null, true, null, null));
+            ParamAdd("MaxEPCLength", new Reader.Setting(typeof(int), 496, true, null, null));
             ParamAdd("AntennaPorts", new Reader.Setting(typeof(int[]), ports, false, null, null));
             ParamAdd("Gen2WriteMode", new Reader.Setting(typeof(LanmeBex.Gen2.WriteMode), LanmeBex.Gen2.WriteMode.WORD_ONLY, true,
                 val => {

@@ -1,109 +1,93 @@
 using System;
-using LanmeBex.CustomCmd;
+using System.Collections.Generic;
 using ModuleLibrary;
 
 namespace LanmeBex
 {
     /// <summary>
-    /// Reader on an ARM9 main board.
+    /// Reader on an ARM9 main board. The board takes the module's commands in its own two-byte
+    /// length frames on port 8090 (SLm5eCommands); everything else is the M5eReader's, with one
+    /// table antenna for each antenna port of the module.
     /// </summary>
-    class SLReader : Reader
+    class SLReader : M5eReader
     {
-        internal override void InitMrdr(string path, ReaderType type)
+        /// <summary>
+        /// The board has no reset line for the module here.
+        /// </summary>
+        internal override void ResetModule()
         {
             throw new OpFaidedException(Reader_ErrCode.err_Not_Support_Op);
+        }
+
+        protected override void SendInitCommands(m5eCommands m5e, Region region)
+        {
+            try
+            {
+                m5e.bootFirmware();
+            }
+            catch (ModuleException)
+            {
+            }
+            m5e.setProtocol(ModuleLibrary.TagProtocol.GEN2);
+        }
+
+        /// <summary>
+        /// The board link, which takes the board's frames as they are (SendandRev, ReadBytes,
+        /// WriteBytes).
+        /// </summary>
+        internal override ByteStream Getbytestream__()
+        {
+            if (pvtM5e != null)
+                return ((SLm5eCommands)pvtM5e).Link;
+            return null;
+        }
+
+        internal override void InitMrdr(string path, ReaderType type)
+        {
+            InitMrdr(path, Region.NA, type);
         }
 
         internal override void InitMrdr(string path, Region region, ReaderType type)
         {
-            throw new OpFaidedException(Reader_ErrCode.err_Not_Support_Op);
+            path_ = path.ToLower();
+            _region = region;
+            Type_ = type;
+
+            pvtM5e = new SLm5eCommands();
+            pvtM5e.m5eunitype = this.hwdtls_;
+            pvtM5e.Init(path_, type);
+            pvtM5e.Open(path_);
+            bs = Getbytestream__();
+            ResetReader();
+
+            Msp = new ModuleSaveParams(this, hwdtls_.module, hwdtls_.logictype);
+            lastSearchAnts.Clear();
+            lastChanid = -1;
+            lastGPO1state = -1;
+            lastGPO2state = -1;
+            lastLogAnt = -1;
+            lastReaderOpType = -1;
+
+            tabAntsByGPO.Clear();
+            List<int> lstants = new List<int>();
+            foreach (AntPower ap in pvtM5e.GetLogAntConf())
+            {
+                tabAntsByGPO.Add(ap.AntId, new AntByGPO(ap.AntId, 0, 0, ap.AntId));
+                lstants.Add(ap.AntId);
+            }
+            ParamAdd("AntennaPorts", new Reader.Setting(typeof(int[]), lstants.ToArray(), false));
         }
 
-        public override void Disconnect()
-        {
-        }
-
-        internal override TagReadData[] Read__(int milliseconds)
-        {
-            throw new OpFaidedException(Reader_ErrCode.err_Not_Support_Op);
-        }
-
-        internal override CustomResult CustomCmd__(CustomCmdType type, CustomPara para)
-        {
-            throw new OpFaidedException(Reader_ErrCode.err_Not_Support_Op);
-        }
-
-        public override void FirmwareLoad(string filename, FirmwareUpdate uiupdate)
-        {
-            throw new OpFaidedException(Reader_ErrCode.err_Not_Support_Op);
-        }
-
-        internal override bool GPIGet__(int pin)
-        {
-            throw new OpFaidedException(Reader_ErrCode.err_Not_Support_Op);
-        }
-
-        internal override void GPOSet__(int pin, bool state)
-        {
-            throw new OpFaidedException(Reader_ErrCode.err_Not_Support_Op);
-        }
-
-        internal override void KillTag__(TagFilter target, uint password)
-        {
-            throw new OpFaidedException(Reader_ErrCode.err_Not_Support_Op);
-        }
-
-        internal override void LockTag__(TagFilter target, TagLockAction action)
-        {
-            throw new OpFaidedException(Reader_ErrCode.err_Not_Support_Op);
-        }
-
-        internal override int ReadTagCount__(int milliseconds)
-        {
-            throw new OpFaidedException(Reader_ErrCode.err_Not_Support_Op);
-        }
-
-        internal override void ResetTagCount__()
-        {
-            throw new OpFaidedException(Reader_ErrCode.err_Not_Support_Op);
-        }
-
-        internal override byte[] ReadTagMemBytes__(TagFilter target, ISO180006b.MemBank bank, int byteAddress, int byteCount)
-        {
-            throw new OpFaidedException(Reader_ErrCode.err_Not_Support_Op);
-        }
-
-        internal override ushort[] ReadTagMemWords__(TagFilter target, Gen2.MemBank bank, int wordAddress, int wordCount)
-        {
-            throw new OpFaidedException(Reader_ErrCode.err_Not_Support_Op);
-        }
-
+        /// <summary>
+        /// The sensor-tag frames are module frames sent through SendandRev, which on this reader
+        /// takes the board's frames.
+        /// </summary>
         internal override R2000_calibration.Tagtemperture_DATA ReadTagTemperture__(TagFilter target, Gen2.MemBank bank, int wordAddress, int wordCount, int alltime, int timeselwait, int timereadwait, ushort metaflag)
         {
             throw new OpFaidedException(Reader_ErrCode.err_Not_Support_Op);
         }
 
         internal override R2000_calibration.TagLED_DATA ReadTagLED__(TagFilter target, int timeout, ushort metaflag)
-        {
-            throw new OpFaidedException(Reader_ErrCode.err_Not_Support_Op);
-        }
-
-        internal override void WriteTag__(TagFilter target, TagData epc)
-        {
-            throw new OpFaidedException(Reader_ErrCode.err_Not_Support_Op);
-        }
-
-        internal override void WriteTagMemBytes__(TagFilter target, ISO180006b.MemBank bank, int address, byte[] data)
-        {
-            throw new OpFaidedException(Reader_ErrCode.err_Not_Support_Op);
-        }
-
-        internal override void WriteTagMemWords__(TagFilter target, Gen2.MemBank bank, int address, ushort[] data)
-        {
-            throw new OpFaidedException(Reader_ErrCode.err_Not_Support_Op);
-        }
-
-        internal override void ResetModule()
         {
             throw new OpFaidedException(Reader_ErrCode.err_Not_Support_Op);
         }

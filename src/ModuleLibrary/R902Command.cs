@@ -1889,6 +1889,7 @@ namespace ModuleLibrary
             {
                 if (type == ReaderType.MT200)
                 {
+                    bstream = new ARM7SerialOverTcpByteStream();
                     bstream.readTimeout = 5000;
                 }
                 else

@@ -27,7 +27,15 @@ namespace ReaderSim
                     IoGet();
                 else if (name == "IOSET")
                     IoSet();
+                else if (name == "IPGET")
+                    IpGet();
+                else if (name == "IPSET")
+                    IpSet();
             }
+            else if (first == 'S' && SwitchBaud())
+                return;
+            else if (first == 'C')
+                ConfigBank();
             else if (first == 'V')
             {
                 byte[] rest = s.Take(2);
@@ -45,6 +53,8 @@ namespace ReaderSim
 
         void IoGet()
         {
+            if (Arm9IoGet())
+                return;
             byte[] r = Encoding.ASCII.GetBytes("IOGET?");
             lock (s.State)
             {

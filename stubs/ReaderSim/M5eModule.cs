@@ -146,6 +146,8 @@ namespace ReaderSim
         byte[] Handle(byte op, byte[] a)
         {
             List<byte> r = new List<byte>();
+            if (M6eCommand(op, a, r))   // M6eModule.cs
+                return r.ToArray();
             switch (op)
             {
                 case 0x03:      // version

@@ -19,6 +19,7 @@ namespace ReaderSim
         internal readonly State State;
         readonly Board board;
         readonly M5eModule module;
+        readonly R902Module r902;
 
         readonly Queue<byte> rx = new Queue<byte>();
         int pushback = -1;
@@ -31,6 +32,7 @@ namespace ReaderSim
             State = state;
             board = new Board(this);
             module = new M5eModule(this);
+            r902 = state.Module.StartsWith("R902") ? new R902Module(this) : null;
         }
 
         /// <summary>Serves the connection until the host closes it or it is dropped.</summary>
@@ -44,7 +46,11 @@ namespace ReaderSim
                 int b = Next(Timeout.Infinite);
                 if (b < 0)
                     return;
-                if (b == 0xFF)
+                if (b == 0xFF && State.Arm9)
+                    module.SlFrame();
+                else if (r902 != null && (b == 0xAA || b == 0xFF))
+                    r902.Frame(b);
+                else if (b == 0xFF)
                     module.Frame();
                 else
                     board.Command(b);

@@ -30,8 +30,10 @@ namespace ReaderSim
                 switch (args[i])
                 {
                     case "--module": o.Module = v.ToUpperInvariant(); break;
+                    case "--board": o.Board = v.ToUpperInvariant(); break;
                     case "--port": o.Port = int.Parse(v, CultureInfo.InvariantCulture); break;
                     case "--tag": o.Tags.Add(Tag.Parse(v)); break;
+                    case "--tag6b": o.Tags6b.Add(Iso6bTag.Parse6b(v)); break;
                     case "--user": case "--temp": case "--led": o.TagOption(args[i], v); break;
                     default: throw new ArgumentException("unknown option " + args[i]);
                 }
@@ -54,6 +56,8 @@ namespace ReaderSim
         {
             State = new State(options.Module);
             State.Tags.AddRange(options.Tags);
+            State.SetBoard(options.Board);
+            State.Tags6b.AddRange(options.Tags6b);
             Port = options.Port;
         }
 
@@ -74,6 +78,7 @@ namespace ReaderSim
             Thread t = new Thread(Accept);
             t.IsBackground = true;
             t.Start(listener);
+            StartArm9();
         }
 
         void Accept(object l)
@@ -130,6 +135,7 @@ namespace ReaderSim
             if (listener != null)
                 listener.Stop();
             listener = null;
+            StopArm9();
             lock (clients)
             {
                 foreach (TcpClient c in clients)

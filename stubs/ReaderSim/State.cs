@@ -88,6 +88,8 @@ namespace ReaderSim
             { "SLR6000", new KeyValuePair<byte, int>(0xAA, 8) },
             { "SLR6100", new KeyValuePair<byte, int>(0xAB, 16) },
             { "SFM2100", new KeyValuePair<byte, int>(0xB1, 1) },
+            { "R902_MT100", new KeyValuePair<byte, int>(0x00, 1) },
+            { "R902_MT200", new KeyValuePair<byte, int>(0x00, 4) },
         };
 
         /// <summary>Regions the module accepts: code → (lowest kHz, channel step kHz, channels).</summary>

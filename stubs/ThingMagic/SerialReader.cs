@@ -9,13 +9,17 @@
  *   6B pp 10 / 9B pp 10 blf(2)              BLF (kHz) of protocol pp (05 Gen2, 03 ISO18000-6B)
  *   6B 05 11 / 9B 05 11 tari(1)             Gen2 Tari (0 25us, 1 12.5us, 2 6.25us)
  *   9A 01 0A 00|01                          reader configuration key 0x0A: transmit power save
- *   9E 01 key...                            protocol license key
+ *   9E 01 key...                            protocol license key (the bytes of LicenseMaxPower)
  *   97 code                                 region codes m5eCommands.setRegion has no case for (KR2, UNSPEC)
- *   24 tm(2) 01 addr(4) bank pwd(4) bits uid data     ISO18000-6B byte write (m5eCommands refuses odd lengths)
- *   25 tm(2) opt pwd(4) mask(2) action(2) [mask]      Gen2 lock from raw mask/action bits
+ *   24 tm(2) 01 addr(4) bank pwd(4) bits uid data     ISO18000-6B byte write: m5eCommands.writeTagData's
+ *                                                     layout with the UID select, odd lengths allowed
+ *   25 tm(2) opt pwd(4) mask(2) action(2) [mask]      Gen2 lock: m5eCommands.LockTag's layout from the
+ *                                                     raw mask/action bits
  *   25 tm(2) 01 addr bits uid                         ISO18000-6B byte lock
- *   2D tm(2) chip opt|40 00 sub [mask] args           chip commands m5eCommands has no form for:
- *        Alien (05) sub 01 LoadImage, NXP chips other than G2X (02), NXP EAS alarm with a filter
+ *   2D tm(2) 05 40 00 01 args                         Alien Higgs3 LoadImage, in the layout of the
+ *                                                     Alien chip commands of m5eCommands
+ * NXP EAS commands go to m5eCommands' NXP (G2X) forms whatever the chip type, and the EAS alarm,
+ * which every EAS tag answers unselected, without the filter, as M5eReader sends them.
  * Module errors (ModuleLibrary.ModuleException) come out as M5eStatusException(code), a reset
  * request as ReaderModuleDown, link errors as ReaderCommException.
  * 替代读写器模块库：串口(模块帧)读写器。
@@ -89,7 +93,6 @@ namespace ThingMagic
         private const byte CONF_POWERSAVE = 0x0A;
         private const byte OP_LICENSE_KEY = 0x9E;
         private const byte CHIP_ALIEN = 0x05;
-        private const byte CHIP_NXP_G2X = 0x02;
 
         private ARM7m5eCommands cmds = new ARM7m5eCommands();
         internal ByteStream _serialPort;
@@ -174,25 +177,6 @@ namespace ThingMagic
             {
                 cmds.TransportTimeout = old;
             }
-        }
-
-        /// <summary>
-        /// 2D tm(2) chip opt|40 00 sub [mask] args, 与 m5eCommands 带过滤器的芯片指令同格式
-        /// </summary>
-        private byte[] ChipCmd(UInt16 timeout, byte chip, byte sub, Gen2.Select select, byte[] args)
-        {
-            m5eCommands.SingulationBytes s = select == null ? null : cmds.MakeSingulationBytes(ToFilter(select));
-            List<byte> cmd = new List<byte>();
-            cmd.Add(0x2D);
-            cmd.AddRange(LanmeBex.ByteConv.EncodeU16(timeout));
-            cmd.Add(chip);
-            cmd.Add((byte)(s == null ? 0x40 : s.Option | 0x40));
-            cmd.Add(0x00);
-            cmd.Add(sub);
-            if (s != null)
-                cmd.AddRange(s.Mask);
-            cmd.AddRange(args);
-            return Send(cmd.ToArray(), timeout);
         }
 
         private static byte[] Concat(params byte[][] parts)
@@ -819,9 +803,10 @@ namespace ThingMagic
         public void CmdHiggs3LoadImage(UInt16 timeout, UInt32 currentAccessPassword, UInt32 accessPassword, UInt32 killPassword,
             UInt16 pcWord, byte[] epcAndUserData)
         {
-            Run(() => ChipCmd(timeout, CHIP_ALIEN, 0x01, null, Concat(LanmeBex.ByteConv.EncodeU32(currentAccessPassword),
+            Run(() => Send(Concat(new byte[] { 0x2D }, LanmeBex.ByteConv.EncodeU16(timeout), new byte[] { CHIP_ALIEN, 0x40, 0x00, 0x01 },
+                LanmeBex.ByteConv.EncodeU32(currentAccessPassword),
                 LanmeBex.ByteConv.EncodeU32(accessPassword), LanmeBex.ByteConv.EncodeU32(killPassword),
-                LanmeBex.ByteConv.EncodeU16(pcWord), epcAndUserData)));
+                LanmeBex.ByteConv.EncodeU16(pcWord), epcAndUserData), timeout));
         }
 
         /// <summary>
@@ -865,32 +850,15 @@ namespace ThingMagic
 
         public void CmdNxpChangeEas(UInt16 timeout, UInt32 accessPassword, bool reset, byte chipType, Gen2.Select select)
         {
-            byte[] pwd = LanmeBex.ByteConv.EncodeU32(accessPassword);
-            Run(() =>
-            {
-                if (chipType == CHIP_NXP_G2X)
-                    cmds.NXPChangeEAS(timeout, !reset, pwd, ToFilter(select));
-                else
-                    ChipCmd(timeout, chipType, 0x03, select, Concat(pwd, new byte[] { (byte)(reset ? 0x02 : 0x01) }));
-            });
+            Run(() => cmds.NXPChangeEAS(timeout, !reset, LanmeBex.ByteConv.EncodeU32(accessPassword), ToFilter(select)));
         }
 
         /// <summary>
-        /// 返回应答的最后 8 字节
+        /// EAS 报警不选标签, 返回报警码 8 字节
         /// </summary>
         public byte[] CmdNxpEasAlarm(UInt16 timeout, Gen2.DivideRatio dr, Gen2.TagEncoding m, Gen2.TrExt trExt, byte chipType, Gen2.Select select)
         {
-            return Run(() =>
-            {
-                if (chipType == CHIP_NXP_G2X && select == null)
-                    return cmds.NXPEASAlarmEx(timeout, (byte)dr, (byte)m, (byte)trExt);
-                byte[] rsp = ChipCmd(timeout, chipType, 0x04, select, new byte[] { (byte)dr, (byte)m, (byte)trExt });
-                if (rsp.Length < 8)
-                    throw new ReaderParseException("EAS alarm reply too short");
-                byte[] ret = new byte[8];
-                Array.Copy(rsp, rsp.Length - 8, ret, 0, 8);
-                return ret;
-            });
+            return Run(() => cmds.NXPEASAlarmEx(timeout, (byte)dr, (byte)m, (byte)trExt));
         }
         #endregion
     }
