@@ -2881,11 +2881,11 @@ namespace LanmeBex
         public static void BootloaderLoad(string rdraddr, string btfile, FirmwareUpdate uiupdate)
         {
             ARM7BootLoaderCommands bc = new ARM7BootLoaderCommands(rdraddr);
-            string[] names = btfile.Split(new[] { '\\' });
+            string[] names = btfile.Split(new[] { '\\', '/' });
             string islandpath = "";
             for (int i = 0; i < names.Length - 1; i++)
             {
-                islandpath += names[i] + "\\";
+                islandpath += names[i] + "/";
             }
             bc.FirmwareLoad(islandpath + "m5e_cbt_1.0.0.0.maf", uiupdate, true,29000);//修改数据包为29000
             Thread.Sleep(2500);

@@ -27,6 +27,8 @@ namespace ReaderSim
                     IoGet();
                 else if (name == "IOSET")
                     IoSet();
+                else if (name == "INITU")
+                    InitUpdate();
                 else if (name == "IPGET")
                     IpGet();
                 else if (name == "IPSET")

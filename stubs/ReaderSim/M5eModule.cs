@@ -146,6 +146,8 @@ namespace ReaderSim
         byte[] Handle(byte op, byte[] a)
         {
             List<byte> r = new List<byte>();
+            if (FlashOp(op, a))         // M5eFlash.cs
+                return r.ToArray();
             if (M6eCommand(op, a, r))   // M6eModule.cs
                 return r.ToArray();
             switch (op)
@@ -156,8 +158,6 @@ namespace ReaderSim
                     r.AddRange(st.FirmwareDate);
                     r.AddRange(st.Firmware);
                     Put32(r, 0x10);     // protocol mask: Gen2 (id 5)
-                    break;
-                case 0x04:      // boot firmware: already running it
                     break;
                 case 0x93:      // set protocol
                     Check(a.Length == 2, WrongLength);

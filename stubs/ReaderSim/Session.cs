@@ -46,6 +46,8 @@ namespace ReaderSim
                 int b = Next(Timeout.Infinite);
                 if (b < 0)
                     return;
+                if (BootByte(b))
+                    continue;
                 if (b == 0xFF && State.Arm9)
                     module.SlFrame();
                 else if (r902 != null && (b == 0xAA || b == 0xFF))
