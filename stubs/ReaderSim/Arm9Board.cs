@@ -24,7 +24,7 @@ namespace ReaderSim
         /// <summary>The main board in front of the module.</summary>
         public string Board = "A7";
 
-        internal bool Arm9 { get { return Board != "A7"; } }
+        internal bool Arm9 { get { return Arm9Letters.ContainsKey(Board); } }
 
         /// <summary>Letter of each ARM9 board in its IOGET reply.</summary>
         static readonly Dictionary<string, char> Arm9Letters = new Dictionary<string, char>
@@ -44,9 +44,9 @@ namespace ReaderSim
         public void SetBoard(string board)
         {
             board = board.ToUpperInvariant();
-            if (board != "A7" && !Arm9Letters.ContainsKey(board))
+            if (board != "A7" && board != "NONE" && !Arm9Letters.ContainsKey(board))
                 throw new ArgumentException("unknown board " + board);
-            if (board != "A7" && !Arm9ModuleCodes.ContainsKey(Module))
+            if (Arm9Letters.ContainsKey(board) && !Arm9ModuleCodes.ContainsKey(Module))
                 throw new ArgumentException("an ARM9 board has no code for module " + Module);
             Board = board;
         }

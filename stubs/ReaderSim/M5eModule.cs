@@ -239,7 +239,7 @@ namespace ReaderSim
                     st.PowerMode = a[0];
                     break;
                 case 0x72:      // temperature
-                    r.Add(30);
+                    r.Add((byte)st.ModuleTemperature);
                     break;
                 case 0x6A:      // reader configuration
                     Check(a.Length == 2 && a[0] == 1, WrongLength);
@@ -271,7 +271,9 @@ namespace ReaderSim
                 case 0x28: return ReadData(a);
                 case 0x23: case 0x24: case 0x25: case 0x26:
                 case 0x2D: case 0x2E: return TagOp(op, a);
-                case 0xAA: return Extended(a);
+                case 0x09:      // start the bootloader: the flash commands reach the user area
+                    break;
+                case 0xAA: return ExtendedConfig(a) ?? Extended(a);
                 default:
                     throw new ModuleError(InvalidOpcode);
             }
@@ -486,7 +488,7 @@ namespace ReaderSim
                     else if (!highest || rssi > rec.Rssi)
                         rec.Rssi = rssi;
                     rec.ReadCount = Math.Min(255, rec.ReadCount + reads);
-                    rec.Frequency = (int)st.HopTable[st.HopIndex++ % st.HopTable.Count];
+                    rec.Frequency = NextFrequency(ant);
                 }
             }
             Check(st.Buffer.Count > 0, NoTags);

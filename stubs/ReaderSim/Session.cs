@@ -54,7 +54,7 @@ namespace ReaderSim
                     r902.Frame(b);
                 else if (b == 0xFF)
                     module.Frame();
-                else
+                else if (State.Board != "NONE")
                     board.Command(b);
             }
         }
@@ -138,6 +138,9 @@ namespace ReaderSim
             }
             if (reply == null)
                 return;
+            lock (State)
+                if (State.TakeCorrupt())
+                    reply[reply.Length - 1] ^= 0xFF;
             try
             {
                 lock (stream)

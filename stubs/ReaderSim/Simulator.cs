@@ -32,6 +32,7 @@ namespace ReaderSim
                     case "--module": o.Module = v.ToUpperInvariant(); break;
                     case "--board": o.Board = v.ToUpperInvariant(); break;
                     case "--port": o.Port = int.Parse(v, CultureInfo.InvariantCulture); break;
+                    case "--serial": o.Serial = v; break;
                     case "--tag": o.Tags.Add(Tag.Parse(v)); break;
                     case "--tag6b": o.Tags6b.Add(Iso6bTag.Parse6b(v)); break;
                     case "--user": case "--temp": case "--led": o.TagOption(args[i], v); break;
@@ -59,6 +60,7 @@ namespace ReaderSim
             State.SetBoard(options.Board);
             State.Tags6b.AddRange(options.Tags6b);
             Port = options.Port;
+            serialPath = options.Serial;
         }
 
         public static Simulator FromArgs(string[] args)
@@ -69,6 +71,8 @@ namespace ReaderSim
         /// <summary>Starts listening on 127.0.0.1:Port.</summary>
         public void Start()
         {
+            if (StartSerial())
+                return;
             listener = new TcpListener(IPAddress.Loopback, Port);
             // SO_REUSEADDR alone (1/2 on Linux): rebinding works over closed connections still in
             // TIME_WAIT, while a second listener on the port is still refused.
@@ -136,6 +140,7 @@ namespace ReaderSim
                 listener.Stop();
             listener = null;
             StopArm9();
+            StopSerial();
             lock (clients)
             {
                 foreach (TcpClient c in clients)
