@@ -124,35 +124,8 @@ namespace ReaderSim
             byte[] a = new byte[n];
             Array.Copy(rest, a, n);
 
-            ushort status = 0;
-            byte[] payload = new byte[0];
-            int fail;
-            lock (st)
-                fail = st.TakeFail(op);
-            if (fail >= 0)
-                status = (ushort)fail;
-            else
-            {
-                try
-                {
-                    if (op == 0x22 && n >= 5)
-                        Thread.Sleep(a[3] << 8 | a[4]);
-                    lock (st)
-                        payload = Handle(op, a);
-                }
-                catch (ModuleError e)
-                {
-                    status = e.Status;
-                }
-                catch (IndexOutOfRangeException)
-                {
-                    status = WrongLength;
-                }
-                catch (ArgumentException)
-                {
-                    status = WrongLength;
-                }
-            }
+            byte[] payload;
+            ushort status = Answer(op, a, out payload);
 
             byte[] f = new byte[payload.Length + 8];
             f[0] = 0xFF;

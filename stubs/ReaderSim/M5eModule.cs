@@ -71,21 +71,30 @@ namespace ReaderSim
             byte[] a = new byte[n];
             Array.Copy(rest, a, n);
 
+            byte[] payload;
+            ushort status = Answer((byte)op, a, out payload);
+            s.Reply(Build((byte)op, status, payload));
+            AfterReply();
+        }
+
+        /// <summary>Runs a checked request: an injected failure, or the handler; returns the status.</summary>
+        internal ushort Answer(byte op, byte[] a, out byte[] payload)
+        {
             int fail;
             lock (st)
-                fail = st.TakeFail((byte)op);
+                fail = st.TakeFail(op);
             ushort status = 0;
-            byte[] payload = new byte[0];
+            payload = new byte[0];
             if (fail >= 0)
                 status = (ushort)fail;
             else
             {
                 try
                 {
-                    if (op == 0x22 && n >= 5)
+                    if (op == 0x22 && a.Length >= 5)
                         Thread.Sleep(a[3] << 8 | a[4]);
                     lock (st)
-                        payload = Handle((byte)op, a);
+                        payload = Handle(op, a);
                 }
                 catch (ModuleError e)
                 {
@@ -100,8 +109,7 @@ namespace ReaderSim
                     status = WrongLength;
                 }
             }
-            s.Reply(Build((byte)op, status, payload));
-            AfterReply();
+            return status;
         }
 
         /// <summary>A run of 0xFF bytes: 32 or more reset the module, as the board's reset line does.</summary>
