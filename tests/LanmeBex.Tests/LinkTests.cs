@@ -32,7 +32,7 @@ public class LinkTests
             socat = Process.Start("socat", $"PTY,link={Path.GetFullPath(name)},raw,echo=0 PTY,link={simEnd},raw,echo=0");
             for (int i = 0; i < 100 && !(File.Exists(name) && File.Exists(simEnd)); i++)
                 Thread.Sleep(20);
-            Sim = global::Sim.Start(simArgs.Concat(new[] { "--board", "NONE", "--serial", simEnd }).ToArray());
+            Sim = global::Sim.Start(new[] { "--board", "NONE" }.Concat(simArgs).Concat(new[] { "--serial", simEnd }).ToArray());
         }
 
         public void Dispose()
@@ -99,6 +99,19 @@ public class LinkTests
         using Line line = TwoTags("com9", "R902_MT100");
         using Reader r = Reader.Create("com9", Region.NA, 1);
         Assert.IsType<R902Reader>(r);
+        r.ParamSet("ReadPlan", new SimpleReadPlan(new[] { 1 }));
+        Assert.Equal(new[] { TagA }, Epcs(r));
+    }
+
+    [Fact]
+    public void AnR902ModuleBehindAnA7BoardCreatesAnA7R902Reader()
+    {
+        using Line line = TwoTags("com9", "R902_MT100");
+        lock (line.Sim.State)
+            line.Sim.State.SetBoard("A7");
+        using Reader r = Reader.Create("com9", Region.NA, 1);
+        Assert.IsType<R902Reader.ARM7R902Reader>(r);
+        Assert.Equal(Reader.MaindBoard_Type.MAINBOARD_ARM7, r.HwDetails.board);
         r.ParamSet("ReadPlan", new SimpleReadPlan(new[] { 1 }));
         Assert.Equal(new[] { TagA }, Epcs(r));
     }
