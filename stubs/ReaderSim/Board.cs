@@ -51,11 +51,13 @@ namespace ReaderSim
             }
             else if (first == 'G' || first == 'S')
                 StreamIo(first);
+            else if (first == 0xEE)
+                EeCommand();
         }
 
         void IoGet()
         {
-            if (Arm9IoGet())
+            if (Arm9IoGet() || CustomIoGet())
                 return;
             byte[] r = Encoding.ASCII.GetBytes("IOGET?");
             lock (s.State)

@@ -1,10 +1,12 @@
 using System.Text;
 using LanmeBex;
+using LanmeBex.Gen2;
 using Reader_ErrCode = ModuleLibrary.Reader_ErrCode;
 using Xunit;
 
 // Firmware and bootloader update and the version query: the A7 board's bootloader (and its relay to
-// the module), the M5e module's bootloader and the SLR module's flash-write commands, against ReaderSim.
+// the module), the M5e module's bootloader and the SLR module's flash-write commands, against ReaderSim;
+// and the board's own commands: HC32 "EE" commands and the A7 custom board's parameter block.
 // The library itself waits for the board to restart (about 7.5 s per board image).
 public class FirmwareTests
 {
@@ -23,12 +25,12 @@ public class FirmwareTests
         return reg;
     }
 
-    static byte[] U32(uint v) => new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v };
+    internal static byte[] U32(uint v) => new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v };
 
-    static byte[] Code(int length, int seed) => Enumerable.Range(0, length).Select(i => (byte)(i * 7 + seed)).ToArray();
+    internal static byte[] Code(int length, int seed) => Enumerable.Range(0, length).Select(i => (byte)(i * 7 + seed)).ToArray();
 
     /// <summary>A module application: version(4) date(4) model(1) code CRC(2), length bytes in all.</summary>
-    static byte[] ModuleImage(byte model, uint version, int length)
+    internal static byte[] ModuleImage(byte model, uint version, int length)
     {
         List<byte> img = new List<byte>(U32(version));
         img.AddRange(new byte[] { 0x20, 0x25, 0x06, 0x01, model });
@@ -40,25 +42,25 @@ public class FirmwareTests
     }
 
     /// <summary>An M5e module image file: "TM-S" "Paik", major version 2, size, the image.</summary>
-    static byte[] M5eFile(byte[] image, string magic = "TM-S") =>
+    internal static byte[] M5eFile(byte[] image, string magic = "TM-S") =>
         Encoding.ASCII.GetBytes(magic + "Paik").Concat(U32(2)).Concat(U32((uint)image.Length)).Concat(image).ToArray();
 
     /// <summary>The board's part of an image file: length, version (entry word), flash address, code, CRC.</summary>
-    static byte[] BoardPart(byte[] code, uint version, uint address) =>
+    internal static byte[] BoardPart(byte[] code, uint version, uint address) =>
         U32((uint)code.Length).Concat(U32(version)).Concat(U32(address)).Concat(code).Concat(U32(Crc(code))).ToArray();
 
     /// <summary>An A7 board file: FE/FD 19 78 01 26, run mode, the board's part, then the module's part if any.</summary>
-    static byte[] A7File(byte format, byte runmode, byte[] board, params byte[] module) =>
+    internal static byte[] A7File(byte format, byte runmode, byte[] board, params byte[] module) =>
         new byte[] { format, 0x19, 0x78, 0x01, 0x26, runmode }.Concat(board).Concat(module).ToArray();
 
-    static string Write(string dir, string name, byte[] content)
+    internal static string Write(string dir, string name, byte[] content)
     {
         string path = Path.Combine(dir, name);
         File.WriteAllBytes(path, content);
         return path;
     }
 
-    static string NewDir() => Directory.CreateTempSubdirectory("fw").FullName;
+    internal static string NewDir() => Directory.CreateTempSubdirectory("fw").FullName;
 
     [Fact]
     public void GetSoftVersionReadsTheBoardAndCreateWithASerialTypeTheModule()
@@ -194,5 +196,81 @@ public class FirmwareTests
         Write(dir, "m5e_cbt_1.0.0.0.maf", cbt);
         string bt = Write(dir, "bt.bin", BtImage(512, 0x01020000, 0x008000, 2));
         Assert.Equal((int)Reader_ErrCode.Firmware_file_format_err, Sim.Err(() => Reader.BootloaderLoad(Sim.Address, bt, null)));
+    }
+
+    [Fact]
+    public void BoardEECommandByAddressKeepsAValuePerCommandId()
+    {
+        using var sim = Sim.Start();
+        Assert.Empty(Reader.BoardEECommand(Sim.Address, 0x30, 1000, new byte[] { 0x12, 0x34, 0x56 }));
+        Assert.Equal(new byte[] { 0x12, 0x34, 0x56 }, Reader.BoardEECommand(Sim.Address, 0x30, 1000, new byte[0]));
+    }
+
+    [Fact]
+    public void BoardEECommandOfAnA7ReaderGoesOverItsOwnLink()
+    {
+        using var sim = Sim.Start();
+        Reader r = Reader.Create(Sim.Address, Region.NA, 2);
+        r.BoardEECommand(0x31, 1000, new byte[] { 0xA5 });
+        Assert.Equal(new byte[] { 0xA5 }, r.BoardEECommand(0x31, 1000, new byte[0]));
+        r.Disconnect();
+    }
+
+    [Fact]
+    public void BoardEECommandReportsTheBoardsErrorCode()
+    {
+        using var sim = Sim.Start();
+        // Nothing was set under 0x32: the board does not know the command.
+        Assert.Equal((int)Reader_ErrCode.FAULT_INVALID_OPCODE, Sim.Err(() => Reader.BoardEECommand(Sim.Address, 0x32, 1000, new byte[0])));
+    }
+
+    static Reader.A7CustomParams CustomParams()
+    {
+        ReaderIPInfo ip = ReaderIPInfo.Create("192.168.7.20", "255.255.255.0", "192.168.7.1");
+        ip.MACADDR = new byte[] { 0xFC, 0xFF, 0, 0, 7, 20 };
+        return new Reader.A7CustomParams
+        {
+            IPInfo = ip,
+            Pwrs = new[] { new AntPower(1, 2700, 2600), new AntPower(2, 2500, 2400), new AntPower(3, 0, 0), new AntPower(4, 0, 0) },
+            Rg = Region.EU3,
+            HopTab = new uint[] { 865700, 866300 },
+            Gen2Session = Session.Session1,
+            IsChkAnt = true,
+            ReadDur = 500,
+            ReadInterval = 1000,
+            InitGpoState = 0x05,
+            GpiTrigger = 2,
+            InvAnts = new[] { 1, 2 },
+            UDParams = new[] { new Reader.UserDefinedParam { PType = Reader.UserDefinedParam.ParamType.ParamType_String, Name = "site", ValString = "dock 4" } },
+        };
+    }
+
+    [Fact]
+    public void A7CustomParamsReadBackWhatWasSetAndCreateReturnsTheCustomReader()
+    {
+        using var sim = Sim.Start("--board", "A7_CUSTOM");
+        Reader.SetA7CustomParams(Sim.Address, CustomParams());
+        Reader.A7CustomParams p = Reader.GetA7CustomParams(Sim.Address);
+        Assert.Equal("192.168.7.20", p.IPInfo.IP);
+        Assert.Equal(new byte[] { 0xFC, 0xFF, 0, 0, 7, 20 }, p.IPInfo.MACADDR);
+        Assert.Equal(new ushort[] { 2700, 2500, 0, 0 }, p.Pwrs.Select(a => a.ReadPower).ToArray());
+        Assert.Equal((Region.EU3, Session.Session1, true, (ushort)500, 1000u, (byte)5, (byte)2), (p.Rg, p.Gen2Session, p.IsChkAnt, p.ReadDur, p.ReadInterval, p.InitGpoState, p.GpiTrigger));
+        Assert.Equal(new uint[] { 865700, 866300 }, p.HopTab);
+        Assert.Equal(new[] { 1, 2 }, p.InvAnts);
+        Assert.Equal(("site", "dock 4"), (p.UDParams.Single().Name, p.UDParams.Single().ValString));
+
+        Reader r = Reader.Create(Sim.Address, Region.NA, 4);
+        Assert.Equal(Reader.MaindBoard_Type.MAINBOARD_ARM7, r.HwDetails.board);
+        Assert.Equal(ReaderType.A7_CUSTOM, r.HwDetails.logictype);
+    }
+
+    [Fact]
+    public void A7CustomParamsNeedACustomBoardAndARegionTheBlockHas()
+    {
+        using var sim = Sim.Start();
+        Assert.Equal((int)Reader_ErrCode.MSG_FORMAT_ERROR, Sim.Err(() => Reader.GetA7CustomParams(Sim.Address)));
+        Reader.A7CustomParams p = CustomParams();
+        p.Rg = Region.JP;
+        Assert.Equal((int)Reader_ErrCode.Invalid_parameter, Sim.Err(() => Reader.SetA7CustomParams(Sim.Address, p)));
     }
 }

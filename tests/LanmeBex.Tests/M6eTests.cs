@@ -440,4 +440,24 @@ public class M6eTests
         Assert.Equal(("10.1.2.3", "255.255.0.0", "10.1.0.1", "FCFF01020304"), (got.IP, got.SUBNET, got.GATEWAY, got.MACString));
         r.Disconnect();
     }
+
+    [Fact]
+    public void FirmwareLoadUpdatesTheModuleThroughTheBoardsBootloader()
+    {
+        using var sim = Sim.Start("--module", "M6E");
+        // The board's image, then an M6e module image (its section typed UP_FW_OEMR), which the board relays.
+        byte[] module = FirmwareTests.M5eFile(FirmwareTests.ModuleImage(24, 0x010D0002, 480));
+        byte[] section = new byte[] { (byte)Reader.Asy_DataMsg.FirmUpdateAck.UP_FW_OEMR }.Concat(FirmwareTests.U32((uint)module.Length)).Concat(module).ToArray();
+        byte[] board = FirmwareTests.BoardPart(FirmwareTests.Code(512, 3), 0x03010000, 0x102000);
+        string file = FirmwareTests.Write(FirmwareTests.NewDir(), "m6e.bin", FirmwareTests.A7File(0xFE, 3, board, section));
+        Reader r = Reader.Create(Sim.Address, 2);
+        var progress = new List<float>();
+        r.FirmwareLoad(file, p => progress.Add(p));
+        Assert.Equal(1f, progress.Last());
+        r.ParamSet("BootFirmware", true);
+        r.Disconnect();
+        r = Open();
+        Assert.Equal("01.0D.00.02", r.ParamGet("SoftwareVersion"));
+        r.Disconnect();
+    }
 }
