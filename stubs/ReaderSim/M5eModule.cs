@@ -146,10 +146,10 @@ namespace ReaderSim
                 throw new ModuleError(status);
         }
 
-        static int U16(byte[] a, int p) { return a[p] << 8 | a[p + 1]; }
-        static uint U32(byte[] a, int p) { return (uint)(a[p] << 24 | a[p + 1] << 16 | a[p + 2] << 8 | a[p + 3]); }
-        static void Put16(List<byte> l, int v) { l.Add((byte)(v >> 8)); l.Add((byte)v); }
-        static void Put32(List<byte> l, long v) { l.Add((byte)(v >> 24)); l.Add((byte)(v >> 16)); l.Add((byte)(v >> 8)); l.Add((byte)v); }
+        internal static int U16(byte[] a, int p) { return a[p] << 8 | a[p + 1]; }
+        internal static uint U32(byte[] a, int p) { return (uint)(a[p] << 24 | a[p + 1] << 16 | a[p + 2] << 8 | a[p + 3]); }
+        internal static void Put16(List<byte> l, int v) { l.Add((byte)(v >> 8)); l.Add((byte)v); }
+        internal static void Put32(List<byte> l, long v) { l.Add((byte)(v >> 24)); l.Add((byte)(v >> 16)); l.Add((byte)(v >> 8)); l.Add((byte)v); }
 
         byte[] Handle(byte op, byte[] a)
         {

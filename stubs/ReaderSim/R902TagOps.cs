@@ -6,6 +6,7 @@
 // (the memory rules of Tag).
 using System;
 using System.Collections.Generic;
+using static ReaderSim.M5eModule;
 
 namespace ReaderSim
 {
