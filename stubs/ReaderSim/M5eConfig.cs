@@ -72,7 +72,7 @@ namespace ReaderSim
         /// <summary>
         /// AA 40 code 00 item… (get) or code 01 value… (set; 5A restores the default). The answer
         /// carries code, the get/set byte and, for a get, the saved value (5A when none is saved):
-        /// 04 run-app flag(4), 06 baud(4), 97 region code, 91 len 91 04 (ant rp wp dwell)…,
+        /// 04 run-app flag(4), 06 baud(4), 97 region code, 91 (ant rp wp dwell) per port (AntPowers),
         /// 95 kHz(4)… or 01 dwell(4), 9A 01 key value, 9B 05 item value…; AA forgets all, AB
         /// prepares an update.
         /// </summary>
@@ -140,8 +140,29 @@ namespace ReaderSim
             {
                 byte[] val = st.Saved.ContainsKey(key) ? st.Saved[key] : new byte[] { 0x5A };
                 // The frequency list and dwell time come back without their "len 95" lead.
-                r.AddRange(code == 0x95 && val.Length > 1 ? val[2..] : val);
+                r.AddRange(code == 0x95 && val.Length > 1 ? val[2..] : code == 0x91 && val.Length > 1 ? AntPowers(val) : val);
             }
+        }
+
+        /// <summary>
+        /// The kept len 91 04 (ant rp wp dwell)… as the get answers it: one entry per port in port
+        /// order (zeros for a port the set left out), led by len 91 04 on a one-port module, by 04
+        /// on a four-port one and by 00 len 91 04 on an eight- or sixteen-port one.
+        /// </summary>
+        byte[] AntPowers(byte[] v)
+        {
+            int n = st.Antennas.Length;
+            List<byte> r = new List<byte> { 0, (byte)(1 + 7 * n), 0x91, 4 };
+            r.RemoveRange(0, n == 1 ? 1 : n == 4 ? 3 : 0);
+            for (int p = 1; p <= n; p++)
+            {
+                int i = 3;
+                while (i < v.Length && v[i] != p)
+                    i += 7;
+                r.Add((byte)p);
+                r.AddRange(i < v.Length ? v[(i + 1)..(i + 7)] : new byte[6]);
+            }
+            return r.ToArray();
         }
 
         static readonly uint[] Bauds = { 9600, 19200, 38400, 57600, 115200, 230400, 460800, 921600 };

@@ -107,6 +107,17 @@ public class ConfigTests
     }
 
     [Fact]
+    public void ModuleSavedPowersOfAllFourPortsOfAnSlr1100ReadBackInPortOrder()
+    {
+        using var sim = Sim.Start("--module", "SLR1100");
+        Reader r = Open(4);
+        r.ParamSet("ModuleSave_Ant_Power_Time", new ushort[] { 3000, 2900, 100, 2800, 2700, 200, 2600, 2500, 300, 2400, 2300, 400 });
+        Assert.Equal(new ushort[] { 4, 1, 3000, 2900, 100, 2, 2800, 2700, 200, 3, 2600, 2500, 300, 4, 2400, 2300, 400 },
+            (ushort[])r.ParamGet("ModuleSave_Ant_Power_Time"));
+        r.Disconnect();
+    }
+
+    [Fact]
     public void ModuleSavedDefaultsFailOnAnM5eModuleAndForAPartialTriple()
     {
         using (var sim = Sim.Start())
