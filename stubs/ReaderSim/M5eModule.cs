@@ -243,7 +243,7 @@ namespace ReaderSim
                     break;
                 case 0x98:
                     Check(a.Length == 1, WrongLength);
-                    Check(a[0] <= 3, InvalidParam);
+                    Check(a[0] <= (st.IsM6e ? 4 : 3), InvalidParam);    // the M6e also sleeps (4)
                     st.PowerMode = a[0];
                     break;
                 case 0x72:      // temperature
