@@ -303,7 +303,7 @@ public class M6eTests
         r.ParamSet("gen2BLF", 400);
         r.ParamSet("Gen2Tari", Tari.Tari_6_25US);
         r.ParamSet("Iso180006bBLF", 40);
-        r.ParamSet("PowerMode", (byte)3);
+        r.ParamSet("PowerMode", (byte)4);
         r.ParamSet("CheckAntConnection", true);
         r.ParamSet("IsTagdataRecordHighestRssi", true);
         r.ParamSet("TagopAntenna", 3);
@@ -322,7 +322,7 @@ public class M6eTests
         Assert.Equal(400, r.ParamGet("gen2BLF"));
         Assert.Equal(Tari.Tari_6_25US, r.ParamGet("Gen2Tari"));
         Assert.Equal(40, r.ParamGet("Iso180006bBLF"));
-        Assert.Equal((byte)3, r.ParamGet("PowerMode"));
+        Assert.Equal((byte)4, r.ParamGet("PowerMode"));
         Assert.Equal(true, r.ParamGet("CheckAntConnection"));
         Assert.Equal(true, r.ParamGet("IsTagdataRecordHighestRssi"));
         Assert.Equal(3, r.ParamGet("TagopAntenna"));
