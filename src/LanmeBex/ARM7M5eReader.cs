@@ -226,6 +226,7 @@ namespace LanmeBex
             }
 
             m5e.setProtocol(ModuleLibrary.TagProtocol.GEN2);
+            m5e.setRegion(RegionToM5e(region));
 
             if (!path_.Contains("com"))
             {
@@ -472,6 +473,7 @@ namespace LanmeBex
 
             }
             m5e.setProtocol(ModuleLibrary.TagProtocol.GEN2);
+            m5e.setRegion(RegionToM5e(region));
         }
 
         internal override void InitMrdr(string path, ReaderType type)

@@ -45,6 +45,18 @@ public class InventoryTests
     }
 
     [Fact]
+    public void CreateSetsItsRegionOnTheModuleAndPrcModulesKeepPrc()
+    {
+        foreach (var (board, module, want) in new[] { ("A7", "M5E", Region.EU3), ("NONE", "M5E", Region.EU3), ("A7", "M5E_PRC", Region.PRC) })
+        {
+            using var sim = Sim.Start("--board", board, "--module", module);
+            Reader r = Reader.Create(Sim.Address, Region.EU3, 2);
+            Assert.Equal(want, r.ParamGet("Region"));
+            r.Disconnect();
+        }
+    }
+
+    [Fact]
     public void AnSlr1100ModuleReadsItsFourAntennasThroughTheBoardsGpoTable()
     {
         using var sim = Sim.Start("--module", "SLR1100", "--tag", TagA + "@4", "--tag", TagB + "@1");
