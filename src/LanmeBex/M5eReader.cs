@@ -850,7 +850,7 @@ namespace LanmeBex
             // The getter reindexes the module's per-logical-antenna list by table id. Each table
             // entry takes the record at LogAntid-1, has its AntId overwritten with the table id,
             // and is added in key order. The setter does the reverse, rewriting AntId from table
-            // id to logical id inside the caller's own array before sending it.
+            // id to logical id inside a copy of the caller's array before sending it.
             ParamAdd("AntPowerConf", new Setting(typeof(AntPower[]), null, true,
                 (val) =>
                 {
@@ -875,7 +875,7 @@ namespace LanmeBex
                 },
                 (val) =>
                 {
-                    AntPower[] setval = (AntPower[])val;
+                    AntPower[] setval = (AntPower[])((AntPower[])val).Clone();
                     for(int i = 0; i< setval.Length; i++)
                     {
                         setval[i].AntId = (byte)tabAntsByGPO[setval[i].AntId].LogAntid;

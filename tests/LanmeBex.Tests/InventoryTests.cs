@@ -292,4 +292,18 @@ public class InventoryTests
         Assert.Equal(3, r.Read(100).Length);
         r.Disconnect();
     }
+
+    [Fact]
+    public void AntennaPowersKeepTheirAntennasWhenReplayedAfterAReopen()
+    {
+        using var sim = Sim.Start("--module", "SLR1100");
+        Reader r = Open(4);
+        AntPower[] powers = Enumerable.Range(1, 4).Select(a => new AntPower((byte)a, (ushort)(2000 + 100 * a), 2000)).ToArray();
+        r.ParamSet("AntPowerConf", powers);
+        Assert.Equal(new[] { 1, 2, 3, 4 }, powers.Select(p => (int)p.AntId));
+        sim.DropNext(2);
+        Assert.Equal((int)ModuleLibrary.Reader_ErrCode.need_reset_module_err, Sim.Err(() => r.ParamGet("Region")));
+        Assert.Equal(new[] { 2100, 2200, 2300, 2400 }, ((AntPower[])r.ParamGet("AntPowerConf")).Select(p => (int)p.ReadPower));
+        r.Disconnect();
+    }
 }
