@@ -3963,6 +3963,7 @@ namespace LanmeBex
             UInt16 time = 1000;
             if (wmode == LanmeBex.Gen2.WriteMode.BLOCK_ONLY)
             {
+                PrepForTagop();
                 pwd = (UInt32)ParamGet__("AccessPassword");
                 time = (UInt16)ParamGet__("OpTimeout");
             }

@@ -90,6 +90,21 @@ public class TagMemoryTests
     }
 
     [Fact]
+    public void BlockOnlyWritesGoToTheTagopAntennaAndNeedOne()
+    {
+        using var sim = Sim.Start("--tag", TagA + "@1", "--tag", TagB + "@2");
+        using Reader r = Reader.Create(Sim.Address, Region.NA, 2);
+        r.ParamSet("Gen2WriteMode", WriteMode.BLOCK_ONLY);
+        Assert.Equal((int)E.NO_ANTENNAS, Sim.Err(() => r.WriteTagMemWords(null, MemBank.USER, 0, new ushort[] { 0xBEEF })));
+        r.ParamSet("TagopAntenna", 1);
+        Assert.Equal(new ushort[1], r.ReadTagMemWords(null, MemBank.USER, 0, 1));
+        r.ParamSet("TagopAntenna", 2);
+        r.WriteTagMemWords(null, MemBank.USER, 0, new ushort[] { 0xBEEF });
+        lock (sim.State)
+            Assert.Equal(new byte[] { 0, 0, 0xBE, 0xEF }, sim.State.Tags.SelectMany(t => t.User.Take(2)));
+    }
+
+    [Fact]
     public void WritesPastTheBankAndTheFallbackWriteModeAreRefused()
     {
         using var sim = TwoTags();
