@@ -3406,7 +3406,8 @@ namespace LanmeBex
 
                         // Progress is the share of the file written so far: 256 of 300 bytes gives
                         // about 0.85.
-                        uiupdate((float)(sectoraddr - logicaddr) / fi.Length);
+                        if (uiupdate != null)
+                            uiupdate((float)(sectoraddr - logicaddr) / fi.Length);
                     }
                 }
                 catch (Exception fse)

@@ -733,7 +733,8 @@ namespace LanmeBex
                     reData.GetData(r902cmd.Build_ToOp_Cmds(R902CommandLib.R902CmdCodeE.WriteFlash, writeFlashSendData.To_CmdData()));
                     len -= buflen;
                     Address += buflen;
-                    uiupdate((float)(Address - nAdress) / olen);
+                    if (uiupdate != null)
+                        uiupdate((float)(Address - nAdress) / olen);
                 }
             }
             catch (Exception ex)

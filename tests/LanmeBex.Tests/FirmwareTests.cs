@@ -114,6 +114,27 @@ public class FirmwareTests
     }
 
     [Fact]
+    public void SlrAndR902ModuleImagesAreWrittenWithoutAProgressDelegate()
+    {
+        using (var sim = Sim.Start("--module", "SLR1100"))
+        {
+            Reader.FirmwareLoadEx(Sim.Address, Write(NewDir(), "slr.bin", ModuleImage(0xA0, 0x02000007, 300)), null);
+            Reader r = Reader.Create(Sim.Address, 20);
+            Assert.Equal("02.00.00.07", r.ParamGet("SoftwareVersion"));
+            r.Disconnect();
+        }
+        using (var sim = Sim.Start("--module", "R902_MT100"))
+        {
+            Reader r = Reader.Create(Sim.Address, Region.NA, ReaderType.MT100);
+            byte[] image = Code(1000, 13);
+            r.FirmwareLoad(Write(NewDir(), "r902.bin", image), null);
+            lock (sim.State)
+                Assert.Equal(image, sim.State.R902Flash.Skip(0x10A000 - ReaderSim.State.R902FlashBase).Take(image.Length));
+            r.Disconnect();
+        }
+    }
+
+    [Fact]
     public void FirmwareLoadExRefusesAModuleImageWithAWrongHeader()
     {
         string dir = NewDir();
