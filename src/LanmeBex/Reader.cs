@@ -1823,7 +1823,7 @@ namespace LanmeBex
             /// </summary>
             public AntPower[] Pwrs { get { return Pwrs_; } 
                 set { AntPower[] ant = value; 
-                    if (ant.Length == 0 && ant.Length > 4) 
+                    if (ant.Length == 0 || ant.Length > 4) 
                         throw new OpFaidedException(Reader_ErrCode.Invalid_parameter);
                     Pwrs_ = ant;
                 } }

@@ -286,11 +286,13 @@ public class FirmwareTests
     }
 
     [Fact]
-    public void A7CustomParamsNeedACustomBoardAndARegionTheBlockHas()
+    public void A7CustomParamsNeedACustomBoardARegionTheBlockHasAndOneToFourPowers()
     {
         using var sim = Sim.Start();
         Assert.Equal((int)Reader_ErrCode.MSG_FORMAT_ERROR, Sim.Err(() => Reader.GetA7CustomParams(Sim.Address)));
         Reader.A7CustomParams p = CustomParams();
+        Assert.Equal((int)Reader_ErrCode.Invalid_parameter, Sim.Err(() => p.Pwrs = new AntPower[0]));
+        Assert.Equal((int)Reader_ErrCode.Invalid_parameter, Sim.Err(() => p.Pwrs = new AntPower[5]));
         p.Rg = Region.JP;
         Assert.Equal((int)Reader_ErrCode.Invalid_parameter, Sim.Err(() => Reader.SetA7CustomParams(Sim.Address, p)));
     }
