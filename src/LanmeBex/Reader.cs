@@ -2427,6 +2427,7 @@ namespace LanmeBex
             {
 
                 rdr.InitMrdr(uriString, region, useTye);
+                try { rdr.bs = rdr.Getbytestream__(); } catch (Exception) { }
 
                 rdr.path_init = uriString;
                 rdr.rg_init = region;

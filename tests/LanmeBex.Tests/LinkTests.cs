@@ -145,6 +145,17 @@ public class LinkTests
     }
 
     [Fact]
+    public void AReaderCreatedByTypeCarriesRawFramesAndReadsSensorTags()
+    {
+        using var sim = Sim.Start("--board", "NONE", "--tag", TagA + "@1", "--temp", "2650", "--tag", TagB + "@1", "--led", "0A0B");
+        using Reader r = Reader.Create(Sim.Address, Region.NA, ReaderType.MT_TWOANTS);
+        Assert.Equal(new byte[] { 0xFF, 0x14, 0x03, 0, 0 }, r.SendandRev(new byte[] { 0xFF, 0x00, 0x03, 0x1D, 0x0C }, 0).Take(5));
+        r.ParamSet("TagopAntenna", 1);
+        Assert.Equal(new byte[] { 0x0A, 0x5A, 0, 0 }, r.ReadTagTemperture(Epc(TagA), MemBank.USER, 8, 2, 500, 10, 10, 0).Data);
+        Assert.Equal(new byte[] { 0x0A, 0x0B }, r.ReadTagLED(Epc(TagB), 500, 0x0080).Data);
+    }
+
+    [Fact]
     public void TheServerRefusesAGatewayOffItsNetwork()
     {
         using var sim = Server();
