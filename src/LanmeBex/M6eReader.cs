@@ -1491,8 +1491,7 @@ namespace LanmeBex
             ThingMagic.TagProtocol mypotl = ThingMagic.TagProtocol.GEN2;
 
             TagReadData tagdata;
-            ThingMagic.TagReadData myrdata = null;
-            try { myrdata = sr.CmdReadTagSingle(timeout, SerialReader.TagMetadataFlag.ALL,null, mypotl); } catch (ReaderException exp) { TMep2MTep(exp); }
+            ThingMagic.TagReadData myrdata = sr.CmdReadTagSingle(timeout, SerialReader.TagMetadataFlag.ALL,null, mypotl);
             tagdata = null;
 
             if (myrdata._tagData.Protocol == ThingMagic.TagProtocol.GEN2)

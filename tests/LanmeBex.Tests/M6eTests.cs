@@ -126,7 +126,7 @@ public class M6eTests
         using var sim = Field();
         Reader r = Open();
         r.ParamSet("TagopAntenna", 4);
-        Assert.Equal(Code(ErrCode.FAULT_NO_TAGS_FOUND), Sim.Err(() => r.ReadSingle(50)));
+        Assert.Equal(Code(ErrCode.FAULT_NO_TAGS_FOUND), Assert.Throws<ThingMagic.M5eStatusException>(() => r.ReadSingle(50)).Code);
         r.ParamSet("ReadPlan", new MultiReadPlan(new SimpleReadPlan[] { new SimpleReadPlan(new[] { 1 }), new SimpleReadPlan(new[] { 2 }) }));
         Assert.Equal(Code(ErrCode.INVALID_READER_PARAMETER), Sim.Err(() => r.ReadTagCount(50)));
         r.Disconnect();
