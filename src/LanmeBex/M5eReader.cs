@@ -850,7 +850,7 @@ namespace LanmeBex
             // The getter reindexes the module's per-logical-antenna list by table id. Each table
             // entry takes the record at LogAntid-1, has its AntId overwritten with the table id,
             // and is added in key order. The setter does the reverse, rewriting AntId from table
-            // id to logical id inside the caller's own array before sending it.
+            // id to logical id inside a copy of the caller's array before sending it.
             ParamAdd("AntPowerConf", new Setting(typeof(AntPower[]), null, true,
                 (val) =>
                 {
@@ -875,7 +875,7 @@ namespace LanmeBex
                 },
                 (val) =>
                 {
-                    AntPower[] setval = (AntPower[])val;
+                    AntPower[] setval = (AntPower[])((AntPower[])val).Clone();
                     for(int i = 0; i< setval.Length; i++)
                     {
                         setval[i].AntId = (byte)tabAntsByGPO[setval[i].AntId].LogAntid;
@@ -3406,7 +3406,8 @@ namespace LanmeBex
 
                         // Progress is the share of the file written so far: 256 of 300 bytes gives
                         // about 0.85.
-                        uiupdate((float)(sectoraddr - logicaddr) / fi.Length);
+                        if (uiupdate != null)
+                            uiupdate((float)(sectoraddr - logicaddr) / fi.Length);
                     }
                 }
                 catch (Exception fse)
@@ -3963,6 +3964,7 @@ namespace LanmeBex
             UInt16 time = 1000;
             if (wmode == LanmeBex.Gen2.WriteMode.BLOCK_ONLY)
             {
+                PrepForTagop();
                 pwd = (UInt32)ParamGet__("AccessPassword");
                 time = (UInt16)ParamGet__("OpTimeout");
             }

@@ -1823,7 +1823,7 @@ namespace LanmeBex
             /// </summary>
             public AntPower[] Pwrs { get { return Pwrs_; } 
                 set { AntPower[] ant = value; 
-                    if (ant.Length == 0 && ant.Length > 4) 
+                    if (ant.Length == 0 || ant.Length > 4) 
                         throw new OpFaidedException(Reader_ErrCode.Invalid_parameter);
                     Pwrs_ = ant;
                 } }
@@ -2427,6 +2427,7 @@ namespace LanmeBex
             {
 
                 rdr.InitMrdr(uriString, region, useTye);
+                try { rdr.bs = rdr.Getbytestream__(); } catch (Exception) { }
 
                 rdr.path_init = uriString;
                 rdr.rg_init = region;

@@ -45,6 +45,18 @@ public class InventoryTests
     }
 
     [Fact]
+    public void CreateSetsItsRegionOnTheModuleAndPrcModulesKeepPrc()
+    {
+        foreach (var (board, module, want) in new[] { ("A7", "M5E", Region.EU3), ("NONE", "M5E", Region.EU3), ("A7", "M5E_PRC", Region.PRC) })
+        {
+            using var sim = Sim.Start("--board", board, "--module", module);
+            Reader r = Reader.Create(Sim.Address, Region.EU3, 2);
+            Assert.Equal(want, r.ParamGet("Region"));
+            r.Disconnect();
+        }
+    }
+
+    [Fact]
     public void AnSlr1100ModuleReadsItsFourAntennasThroughTheBoardsGpoTable()
     {
         using var sim = Sim.Start("--module", "SLR1100", "--tag", TagA + "@4", "--tag", TagB + "@1");
@@ -278,6 +290,20 @@ public class InventoryTests
         lock (sim.State)
             Assert.Equal(3, sim.State.Session);
         Assert.Equal(3, r.Read(100).Length);
+        r.Disconnect();
+    }
+
+    [Fact]
+    public void AntennaPowersKeepTheirAntennasWhenReplayedAfterAReopen()
+    {
+        using var sim = Sim.Start("--module", "SLR1100");
+        Reader r = Open(4);
+        AntPower[] powers = Enumerable.Range(1, 4).Select(a => new AntPower((byte)a, (ushort)(2000 + 100 * a), 2000)).ToArray();
+        r.ParamSet("AntPowerConf", powers);
+        Assert.Equal(new[] { 1, 2, 3, 4 }, powers.Select(p => (int)p.AntId));
+        sim.DropNext(2);
+        Assert.Equal((int)ModuleLibrary.Reader_ErrCode.need_reset_module_err, Sim.Err(() => r.ParamGet("Region")));
+        Assert.Equal(new[] { 2100, 2200, 2300, 2400 }, ((AntPower[])r.ParamGet("AntPowerConf")).Select(p => (int)p.ReadPower));
         r.Disconnect();
     }
 }
