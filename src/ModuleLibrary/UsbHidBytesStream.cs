@@ -5,8 +5,9 @@ using System.Threading.Tasks;
 namespace ModuleLibrary
 {
 	/// <summary>
-	/// Link to a reader on a USB HID device node, named by the address after "usb"
-	/// (for example "usb:/dev/hidraw0"); the node reads and writes reports as a file.
+	/// Link to a reader on a USB HID device node: the address is "usb" followed by the node, with
+	/// no ':' (for example "usb/dev/hidraw0"), so the address parsers, which read the text after ':'
+	/// as a baud rate, pass it whole; the node reads and writes reports as a file.
 	/// </summary>
 	internal class UsbHidBytesStream : ByteStream
 	{
@@ -16,6 +17,7 @@ namespace ModuleLibrary
 		int m_wtimeout = 2500 ;
 		Task<int> pending = null ;
 		byte[] pendbuf = null ;
+		int pendoff = 0 ;
 
 		internal override void ClearRecvBuffer()
 		{
@@ -29,13 +31,17 @@ namespace ModuleLibrary
 			if (pending == null)
 			{
 				pendbuf = new byte[count] ;
+				pendoff = 0 ;
 				pending = hid.ReadAsync (pendbuf , 0 , count) ;
 			}
 			if (!pending.Wait (m_rtimeout))
 				throw new TimeoutException () ;
-			int n = Math.Min (pending.Result , count) ;
-			Array.Copy (pendbuf , 0 , buffer , offset , n) ;
-			pending = null ;
+			// bytes past count stay for the next read
+			int n = Math.Min (pending.Result - pendoff , count) ;
+			Array.Copy (pendbuf , pendoff , buffer , offset , n) ;
+			pendoff += n ;
+			if (pendoff >= pending.Result)
+				pending = null ;
 			return n ;
 		}
 
@@ -123,7 +129,7 @@ namespace ModuleLibrary
 
 		internal override string SourUrl
 		{
-			set { path = value.Substring (value.IndexOf ("usb") + 3).TrimStart (':') ; }
+			set { path = value.Substring (value.IndexOf ("usb") + 3) ; }
 		}
 
 		internal override bool IsOpen

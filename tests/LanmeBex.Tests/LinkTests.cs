@@ -154,10 +154,11 @@ public class LinkTests
     }
 
     [Fact]
-    public void AReaderOnAUsbNodeReads()
+    public void AReaderOnAUsbNodeReportsItsVersionAndReads()
     {
         using Line line = TwoTags("hidraw9");
-        using Reader r = Reader.Create("usb:hidraw9", Region.NA, ReaderType.MT_TWOANTS);
+        Assert.Equal("01.0B.03.00", Reader.GetSoftVersion("usbhidraw9"));
+        using Reader r = Reader.Create("usbhidraw9", Region.NA, 2);
         r.ParamSet("ReadPlan", new SimpleReadPlan(new[] { 1, 2 }));
         Assert.Equal(new[] { TagA, TagB }, Epcs(r));
     }
@@ -166,6 +167,6 @@ public class LinkTests
     public void AUsbNodeThatDoesNotExistFails()
     {
         File.Delete("hidraw8");
-        Assert.Equal((int)E.err_IO_com, Sim.Err(() => Reader.Create("usb:hidraw8", Region.NA, ReaderType.MT_TWOANTS)));
+        Assert.Equal((int)E.err_IO_com, Sim.Err(() => Reader.Create("usbhidraw8", Region.NA, ReaderType.MT_TWOANTS)));
     }
 }
