@@ -44,7 +44,7 @@ namespace ReaderSim
         public void SetBoard(string board)
         {
             board = board.ToUpperInvariant();
-            if (board != "A7" && board != "NONE" && board != "A7_CUSTOM" && !Arm9Letters.ContainsKey(board))
+            if (board != "A7" && board != "NONE" && board != "A7_CUSTOM" && board != "INTEGRATED" && !Arm9Letters.ContainsKey(board))
                 throw new ArgumentException("unknown board " + board);
             if (Arm9Letters.ContainsKey(board) && !Arm9ModuleCodes.ContainsKey(Module))
                 throw new ArgumentException("an ARM9 board has no code for module " + Module);

@@ -57,7 +57,7 @@ namespace ReaderSim
 
         void IoGet()
         {
-            if (Arm9IoGet() || CustomIoGet())
+            if (Arm9IoGet() || CustomIoGet() || IntegratedIoGet())
                 return;
             byte[] r = Encoding.ASCII.GetBytes("IOGET?");
             lock (s.State)

@@ -281,7 +281,7 @@ namespace ReaderSim
                 case 0x2D: case 0x2E: return TagOp(op, a);
                 case 0x09:      // start the bootloader: the flash commands reach the user area
                     break;
-                case 0xAA: return ExtendedConfig(a) ?? Extended(a);
+                case 0xAA: return Integrated(a) ?? ExtendedConfig(a) ?? Extended(a);
                 default:
                     throw new ModuleError(InvalidOpcode);
             }

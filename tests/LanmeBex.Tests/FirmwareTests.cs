@@ -167,6 +167,21 @@ public class FirmwareTests
         r.Disconnect();
     }
 
+    [Fact]
+    public void FirmwareLoadExWritesAnIntegratedReaderImageAndRefusesALengthNotAMultipleOf4()
+    {
+        using var sim = Sim.Start("--board", "INTEGRATED");
+        string dir = NewDir();
+        byte[] image = Code(300, 5);
+        List<float> progress = new List<float>();
+        Reader.FirmwareLoadEx(Sim.Address, Write(dir, "int.bin", image), p => progress.Add(p));
+        Assert.Equal(1f, progress.Last());
+        Assert.Equal(image, Enumerable.Range(0, 300).Select(i => sim.State.IntegratedFlash[0x0010A000u + (uint)i]));
+        Assert.False(sim.State.IntegratedInBootloader);
+        string bad = Write(dir, "int3.bin", Code(301, 5));
+        Assert.Equal("firmware file length error", Assert.Throws<Exception>(() => Reader.FirmwareLoadEx(Sim.Address, bad, null)).Message);
+    }
+
     /// <summary>A bootloader-load image: FF, length, version, flash address, code, CRC.</summary>
     static byte[] BtImage(int length, uint version, uint address, int seed) =>
         new byte[] { 0xFF }.Concat(BoardPart(Code(length, seed), version, address)).ToArray();
