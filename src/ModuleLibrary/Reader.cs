@@ -199,6 +199,12 @@ namespace ModuleLibrary
         internal enum Reader_ErrCode
         {
             /// <summary>
+            /// err(0x0000)指令执行成功
+            /// </summary>
+            [EnumDetail(Ch = "指令执行成功", En = "Command succeeded")]
+            RESPONSE_OK = 0x0000,
+
+            /// <summary>
             /// err(0x0100)发送指令长度不正确
             /// </summary>
             [EnumDetail(Ch = "发送指令长度不正确", En = "Send instruction length is incorrect")]
@@ -780,10 +786,6 @@ namespace ModuleLibrary
             [EnumDetail(Ch = "R902模块过热", En = "R902 module overheated")]
             R902_HEAT = 0x902f,
 
-            /// <summary>
-            /// 0x0000 is the success status of a reply.
-            /// </summary>
-            RESPONSE_OK = 0x0000,
             /// <summary>
             /// From here the values drop to one byte (0x09 to 0x67), a block separate from the
             /// codes of 0x0100 and up above, so a number below 0x100 can only match one of these

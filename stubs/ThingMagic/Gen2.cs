@@ -142,22 +142,9 @@ namespace ThingMagic
             }
 
             /// <summary>
-            /// 只能比较 EPC 区(EPC 从第 32 位开始,前面是 CRC 和 PC)
+            /// TagFilter 要求的成员; 本库从不调用
             /// </summary>
-            public bool Matches(TagData t)
-            {
-                bool match = Bank == Bank.EPC && BitPointer >= 32;
-                byte[] epc = t._epc;
-                for (int i = 0; match && i < BitLength; i++)
-                {
-                    int bit = (int)BitPointer - 32 + i;
-                    if (bit / 8 >= epc.Length || i / 8 >= Mask.Length)
-                        match = false;
-                    else
-                        match = ((epc[bit / 8] >> (7 - bit % 8)) & 1) == ((Mask[i / 8] >> (7 - i % 8)) & 1);
-                }
-                return match != Invert;
-            }
+            public bool Matches(TagData t) { throw new NotSupportedException(); }
         }
 
         /// <summary>
@@ -233,15 +220,10 @@ namespace ThingMagic
             {
             }
 
-            public bool Matches(ThingMagic.TagData t)
-            {
-                if (t._epc.Length != _epc.Length)
-                    return false;
-                for (int i = 0; i < _epc.Length; i++)
-                    if (t._epc[i] != _epc[i])
-                        return false;
-                return true;
-            }
+            /// <summary>
+            /// TagFilter 要求的成员; 本库从不调用
+            /// </summary>
+            public bool Matches(ThingMagic.TagData t) { throw new NotSupportedException(); }
         }
 
         /// <summary>

@@ -111,8 +111,6 @@ namespace ThingMagic
         public MultiReadPlan(ICollection<ReadPlan> plans)
         {
             _plans = new List<ReadPlan>(plans).ToArray();
-            foreach (ReadPlan p in _plans)
-                _weight += p.Weight;
         }
 
         public ReadPlan[] Plans { get { return _plans; } }

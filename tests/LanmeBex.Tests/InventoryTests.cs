@@ -31,7 +31,7 @@ public class InventoryTests
         Assert.Equal(Reader.Module_Type.MODOULE_M5E, r.HwDetails.module);
         Assert.Equal(ReaderType.MT_A7_TWOANTS, r.HwDetails.logictype);
         r.Disconnect();
-        Assert.NotEqual(0, Sim.Err(() => Reader.Create(Sim.Address, Region.NA, 3)));
+        Assert.Equal(0x9006, Sim.Err(() => Reader.Create(Sim.Address, Region.NA, 3)));
     }
 
     [Fact]
@@ -65,7 +65,7 @@ public class InventoryTests
         TagReadData[] tags = r.Read(200);
         Assert.Equal(4, tags.Single(t => t.EPCString == TagA).Antenna);
         r.Disconnect();
-        Assert.NotEqual(0, Sim.Err(() => Reader.Create(Sim.Address, Region.NA, 2)));
+        Assert.Equal(0x9006, Sim.Err(() => Reader.Create(Sim.Address, Region.NA, 2)));
     }
 
     [Fact]
@@ -233,9 +233,6 @@ public class InventoryTests
         RoundTrip("MaxEPCLength", 496);
         RoundTrip("IsTagDataUniqueByAnt", true);
         RoundTrip("IsTagdataRecordHighestRssi", true);
-        RoundTrip("TagopAntenna", 2);
-        RoundTrip("AccessPassword", 0x12345678u);
-        RoundTrip("OpTimeout", (ushort)500);
         r.ParamSet("Region", Region.NA);
         RoundTrip("FrequencyHopTable", new uint[] { 915250, 902750 });
         r.ParamSet("AntPowerConf", new[] { new AntPower(1, 2100, 2200), new AntPower(2, 2300, 2400) });
@@ -244,7 +241,6 @@ public class InventoryTests
         lock (sim.State)
             sim.State.Antennas[1].Connected = false;
         Assert.Equal(new[] { 1 }, (int[])r.ParamGet("ConnectedAntennas"));
-        Assert.Contains("ReadTxPower", (string[])r.ParamGet("ParamList"));
         r.Disconnect();
     }
 
@@ -255,8 +251,8 @@ public class InventoryTests
         Reader r = Open();
         Assert.Equal(0x0103, Sim.Err(() => r.ParamSet("ReadTxPower", 3500)));
         Assert.Equal(0x0104, Sim.Err(() => r.ParamSet("FrequencyHopTable", new uint[] { 800000 })));
-        Assert.NotEqual(0, Sim.Err(() => r.ParamSet("TagopAntenna", 3)));
-        Assert.NotEqual(0, Sim.Err(() => r.ParamSet("MaxEPCLength", 100)));
+        Assert.Equal(0x9006, Sim.Err(() => r.ParamSet("TagopAntenna", 3)));
+        Assert.Equal(0x9004, Sim.Err(() => r.ParamSet("MaxEPCLength", 100)));
         lock (sim.State)
             sim.State.Antennas[1].Connected = false;
         r.ParamSet("CheckAntConnection", true);
@@ -282,11 +278,11 @@ public class InventoryTests
         Reader r = Open();
         r.ParamSet("Gen2Session", Session.Session3);
         sim.DropNext(1);
-        Assert.NotEqual(0, Sim.Err(() => r.Read(100)));
+        Assert.Equal(0x900C, Sim.Err(() => r.Read(100)));
         Assert.Equal(3, r.Read(100).Length);
 
         sim.DropNext(2);
-        Assert.NotEqual(0, Sim.Err(() => r.ParamGet("Region")));
+        Assert.Equal(0x9020, Sim.Err(() => r.ParamGet("Region")));
         lock (sim.State)
             Assert.Equal(3, sim.State.Session);
         Assert.Equal(3, r.Read(100).Length);

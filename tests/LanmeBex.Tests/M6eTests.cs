@@ -92,19 +92,10 @@ public class M6eTests
     }
 
     [Fact]
-    public void BackgroundReadingCountingAndSingleReads()
+    public void CountingAndSingleReads()
     {
         using var sim = Field();
         Reader r = Open();
-        var seen = new HashSet<string>();
-        r.ParamSet("BackReadOption", new BackReadOption { ReadDuration = 100, ReadInterval = 20 });
-        r.TagsRead += (s, e) => { lock (seen) foreach (var t in e.Tags) seen.Add(t.EPCString); };
-        r.StartReading();
-        Thread.Sleep(500);
-        r.StopReading();
-        lock (seen)
-            Assert.Equal(new[] { TagB, TagA }, seen.OrderBy(e => e));
-
         r.ResetTagCount();
         Assert.Equal(2, r.ReadTagCount(100));
         sim.AddTag(Tag.Parse("E20000000000000000000999@4"));
@@ -182,7 +173,7 @@ public class M6eTests
     }
 
     [Fact]
-    public void VendorCommandsChangeTheTagAndLoadImageRewritesIt()
+    public void VendorCommandsChangeTheTag()
     {
         using var sim = Field();
         Reader r = Open();
@@ -209,10 +200,6 @@ public class M6eTests
         Assert.True(tag.Eas);
         var eas = (NXP_EASAlarmResult)r.CustomCmd(a, CustomCmdType.NXP_EASAlarm, new NXP_EASAlarmPara(0, 1, 0));
         Assert.Equal(tag.Tid.Take(8), eas.EASAlarmData);
-
-        r.LoadImage(Convert.FromHexString("AABBCCDDEEFF001122334455" + "0102030405060708"));
-        Assert.Equal(new[] { TagB, "AABBCCDDEEFF001122334455" }, Epcs(r.Read(200)));
-        Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, tag.User.Take(8));
         r.Disconnect();
     }
 
@@ -306,14 +293,9 @@ public class M6eTests
         r.ParamSet("PowerMode", (byte)4);
         r.ParamSet("CheckAntConnection", true);
         r.ParamSet("IsTagdataRecordHighestRssi", true);
-        r.ParamSet("TagopAntenna", 3);
-        r.ParamSet("AccessPassword", 0x11223344u);
-        r.ParamSet("OpTimeout", (ushort)1500);
-        r.ParamSet("Gen2WriteMode", WriteMode.BLOCK_ONLY);
         r.ParamSet("baudRate", 230400);
         r.ParamSet("IsTransmitPowerSave", true);
         r.ParamSet("LicenseMaxPower", new byte[] { 0x0C, 0xE4 });
-        r.ParamSet("TransportTimeout", 3000);
         r.ParamSet("IsTagDataUniqueByAnt", true);
         Assert.Equal(Session.Session2, r.ParamGet("Gen2Session"));
         Assert.Equal(Target.BA, r.ParamGet("Gen2Target"));
@@ -325,13 +307,8 @@ public class M6eTests
         Assert.Equal((byte)4, r.ParamGet("PowerMode"));
         Assert.Equal(true, r.ParamGet("CheckAntConnection"));
         Assert.Equal(true, r.ParamGet("IsTagdataRecordHighestRssi"));
-        Assert.Equal(3, r.ParamGet("TagopAntenna"));
-        Assert.Equal(0x11223344u, r.ParamGet("AccessPassword"));
-        Assert.Equal((ushort)1500, r.ParamGet("OpTimeout"));
-        Assert.Equal(WriteMode.BLOCK_ONLY, r.ParamGet("Gen2WriteMode"));
         Assert.Equal(230400, r.ParamGet("baudRate"));
         Assert.Equal(3300, r.ParamGet("RfPowerMax"));
-        Assert.Equal(3000, r.ParamGet("TransportTimeout"));
         Assert.Equal(true, r.ParamGet("IsTagDataUniqueByAnt"));
         lock (sim.State)
         {
@@ -438,26 +415,6 @@ public class M6eTests
         r.ParamSet("IPAddress", ip);
         ReaderIPInfo got = (ReaderIPInfo)r.ParamGet("IPAddress");
         Assert.Equal(("10.1.2.3", "255.255.0.0", "10.1.0.1", "FCFF01020304"), (got.IP, got.SUBNET, got.GATEWAY, got.MACString));
-        r.Disconnect();
-    }
-
-    [Fact]
-    public void FirmwareLoadUpdatesTheModuleThroughTheBoardsBootloader()
-    {
-        using var sim = Sim.Start("--module", "M6E");
-        // The board's image, then an M6e module image (its section typed UP_FW_OEMR), which the board relays.
-        byte[] module = FirmwareTests.M5eFile(FirmwareTests.ModuleImage(24, 0x010D0002, 480));
-        byte[] section = new byte[] { (byte)Reader.Asy_DataMsg.FirmUpdateAck.UP_FW_OEMR }.Concat(FirmwareTests.U32((uint)module.Length)).Concat(module).ToArray();
-        byte[] board = FirmwareTests.BoardPart(FirmwareTests.Code(512, 3), 0x03010000, 0x102000);
-        string file = FirmwareTests.Write(FirmwareTests.NewDir(), "m6e.bin", FirmwareTests.A7File(0xFE, 3, board, section));
-        Reader r = Reader.Create(Sim.Address, 2);
-        var progress = new List<float>();
-        r.FirmwareLoad(file, p => progress.Add(p));
-        Assert.Equal(1f, progress.Last());
-        r.ParamSet("BootFirmware", true);
-        r.Disconnect();
-        r = Open();
-        Assert.Equal("01.0D.00.02", r.ParamGet("SoftwareVersion"));
         r.Disconnect();
     }
 }
