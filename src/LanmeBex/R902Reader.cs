@@ -30,6 +30,7 @@ namespace LanmeBex
             type_ = type;
             r902cmd.Init(path,type);
             r902cmd.Open(path);
+            InitParams();
         }
 
         private ModuleLibrary.r902Command.RegionE rre;
@@ -281,7 +282,7 @@ namespace LanmeBex
                 val => {
                     R902CommandLib.R902DataCmdReturn reData = new R902CommandLib.R902DataCmdReturn();
                     reData.GetData(r902cmd.Build_ToOp_Cmds(R902CommandLib.R902CmdCodeE.GetCurrentFrequency));
-                    R902CommandLib.R902Region reg = new R902CommandLib.R902Region(reData.SData);
+                    R902CommandLib.R902Region reg = new R902CommandLib.R902Region(reData.Data[0]);
                     if (reg.Region != R902CommandLib.RegionE.Custom)
                         return reg.To_LanmeBex_Type();
                     else
@@ -472,7 +473,7 @@ namespace LanmeBex
                                 if (embeded == null)
                                 {
                                     reData.GetData(r902cmd.Build_ToOp_Cmds(R902CommandLib.R902CmdCodeE.FetchTag, SendDatas.To_CmdData()));
-                                    tagInven = new R902CommandLib.R902TagsInvenInfo(reData.Data, false, UseAnts[j], false);
+                                    tagInven = new R902CommandLib.R902TagsInvenInfo(reData.Data, true, UseAnts[j], false);
                                 }
                                 else
                                 {
@@ -490,7 +491,7 @@ namespace LanmeBex
                                 else
                                 {
                                     reData.GetData(r902cmd.Build_ToOp_Cmds(R902CommandLib.R902CmdCodeE.FetchEmdTag, SendDatas.To_CmdData()));
-                                    tagInven = new R902CommandLib.R902TagsInvenInfo(reData.Data, true, 0, true);
+                                    tagInven = new R902CommandLib.R902TagsInvenInfo(reData.Data, false, 0, true);
                                 }
                             }
                             trd = tagInven.ToTagReadData();

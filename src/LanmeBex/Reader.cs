@@ -2436,7 +2436,7 @@ namespace LanmeBex
                 {
                     List<AntPower> antspwr = new List<AntPower>();
                     ushort maxpwr = (ushort)(Int32)rdr.ParamGet__("RfPowerMax");
-                    int anum = ((int[])rdr.ParamGet__("AntennaPorts")).Length;
+                    int anum = rdr is R902Reader ? 1 : ((int[])rdr.ParamGet__("AntennaPorts")).Length;
                     for (int i = 0; i < anum; i++)
                     {
                         antspwr.Add(new AntPower((Byte)(i + 1), (ushort)(maxpwr / 3 * 2), (ushort)(maxpwr / 3 * 2)));
