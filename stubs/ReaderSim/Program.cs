@@ -21,7 +21,7 @@ namespace ReaderSim
             catch (Exception e)
             {
                 Console.Error.WriteLine(e.Message);
-                Console.Error.WriteLine("usage: ReaderSim [--board A7|A7_CUSTOM|ARM9|ARM9_WIFI|ARM9_V2|ARM9_WIFI_V2|NONE] [--serial <pty>] [--module M5E|SLR1100|SLR5100|...] [--port 8080] [--tag <EPC hex>[@antenna[,antenna]]]...");
+                Console.Error.WriteLine("usage: ReaderSim [--board A7|A7_CUSTOM|ARM9|ARM9_WIFI|ARM9_V2|ARM9_WIFI_V2|NONE] [--serial <pty>] [--module M5E|SLR1100|SLR5100|...] [--switch 2|4] [--port 8080] [--tag <EPC hex>[@antenna[,antenna]]]...");
                 return 2;
             }
             Console.WriteLine("ReaderSim: " + sim.State.Board + " board with " + sim.State.Module + " module on " + sim.Link

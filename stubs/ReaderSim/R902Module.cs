@@ -3,7 +3,8 @@
 // It parses host frames  AA len cmd data CRC  and answers  AA len cmd status data CRC, computing
 // every answer from the shared State and the request. Frames of the M5e command set (0xFF-led) get
 // no answer, as this module does not speak it; a run of 32 or more 0xFF bytes resets the module.
-// Bad-CRC frames are dropped silently.
+// Bad-CRC frames are dropped silently. With --switch 2|4 the A7 board's antenna switch, set by output
+// pins, picks the antenna a port reaches.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -11,6 +12,12 @@ using static ReaderSim.M5eModule;
 
 namespace ReaderSim
 {
+    public partial class Options
+    {
+        /// <summary>--switch 2|4: the A7 board's antenna switch in front of the R902 module's port.</summary>
+        public int Switch;
+    }
+
     public partial class State
     {
         // R902 module settings (back to defaults on a module reset)
@@ -22,6 +29,8 @@ namespace ReaderSim
         public int R902Session;
         /// <summary>Enabled antenna ports, bit 0 = port 1.</summary>
         public int R902Ants = 1;
+        /// <summary>Antennas the A7 board switches the module's port among: 2 by the module's pin 2, 4 by the board's GPO 1 and 2; 0 none.</summary>
+        public int R902Switch;
         internal int R902Hop;
         internal List<TagRecord> R902Buffer = new List<TagRecord>();
         internal int R902Read;
@@ -369,8 +378,13 @@ namespace ReaderSim
             return new byte[] { opt, (byte)(flags >> 8), (byte)flags, (byte)Math.Min(255, st.R902Buffer.Count) };
         }
 
+        /// <summary>The tags on a port, or on the antenna the A7 board's switch selects (as R902Reader.SwitchAnt sets it).</summary>
         IEnumerable<Tag> Visible(int ant, Filter f)
         {
+            if (st.R902Switch == 2)
+                ant = st.Gpo[1] ? 2 : 1;
+            else if (st.R902Switch == 4)
+                ant = (st.Gpo[0] ? 1 : 3) + (st.Gpo[1] ? 0 : 1);
             foreach (Tag t in st.Tags)
                 if (!t.Killed && Array.IndexOf(t.Antennas, ant) >= 0 && (f == null || f.Matches(t)))
                     yield return t;

@@ -33,6 +33,7 @@ namespace ReaderSim
                     case "--board": o.Board = v.ToUpperInvariant(); break;
                     case "--port": o.Port = int.Parse(v, CultureInfo.InvariantCulture); break;
                     case "--serial": o.Serial = v; break;
+                    case "--switch": o.Switch = int.Parse(v, CultureInfo.InvariantCulture); break;
                     case "--tag": o.Tags.Add(Tag.Parse(v)); break;
                     case "--tag6b": o.Tags6b.Add(Iso6bTag.Parse6b(v)); break;
                     case "--user": case "--temp": case "--led": o.TagOption(args[i], v); break;
@@ -61,6 +62,7 @@ namespace ReaderSim
             State.Tags6b.AddRange(options.Tags6b);
             Port = options.Port;
             serialPath = options.Serial;
+            State.R902Switch = options.Switch;
         }
 
         public static Simulator FromArgs(string[] args)

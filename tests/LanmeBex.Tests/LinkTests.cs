@@ -97,6 +97,7 @@ public class LinkTests
     public void AnR902ModuleOnASerialPortCreatesAnR902Reader()
     {
         using Line line = TwoTags("com9", "R902_MT100");
+        Assert.Equal("1.11.3.0", Reader.GetSoftVersion("com9"));
         using Reader r = Reader.Create("com9", Region.NA, 1);
         Assert.IsType<R902Reader>(r);
         r.ParamSet("ReadPlan", new SimpleReadPlan(new[] { 1 }));

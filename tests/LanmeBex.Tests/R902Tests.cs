@@ -7,7 +7,8 @@ using ReaderSim;
 using Xunit;
 
 // R902 readers over TCP against ReaderSim's R902 module: R902Reader (MT100, MT200) and
-// ARM7R902Reader (MT100_A7, on the A7 board), through Reader.Create with the reader type.
+// ARM7R902Reader (MT100_A7, and MT100_A7_TWOANTS / _FOURANTS behind the board's antenna switch),
+// through Reader.Create with the reader type.
 public class R902Tests
 {
     const string TagA = "E20000000000000000000112", TagB = "E20000000000000000000113", TagC = "300833B2DDD9014000000001";
@@ -66,6 +67,26 @@ public class R902Tests
             sim.State.Antennas[2].Connected = false;
         Assert.Equal(new[] { 1, 2, 4 }, (int[])r.ParamGet("ConnectedAntennas"));
         r.Disconnect();
+    }
+
+    [Fact]
+    public void EachTagIsLabelledWithTheAntennaItWasReadOn()
+    {
+        static string Labels(TagReadData[] tags) => string.Join(" ", tags.Select(t => t.EPCString[^2..] + "@" + t.Antenna).Distinct().Order());
+        foreach (var (type, n) in new[] { (ReaderType.MT100_A7_TWOANTS, 2), (ReaderType.MT100_A7_FOURANTS, 4) })
+        {
+            using var sim = Start("R902_MT100", "--switch", n.ToString(), "--tag", "E20000000000000000000114@" + n);
+            Reader r = Open(type, new[] { 1, 2, n }.Distinct().ToArray());
+            Assert.Equal($"01@1 01@2 12@1 13@2 14@{n}", Labels(r.Read(200)));
+            r.Disconnect();
+        }
+        using (Start("R902_MT200"))
+        {
+            Reader r = Open(ReaderType.MT200, 1, 2);
+            r.ParamSet("EmbededCmdOfInventory", new EmbededCmdData(MemBank.TID, 0, 12));
+            Assert.Equal("01@1 01@2 12@1 13@2", Labels(r.Read(200)));
+            r.Disconnect();
+        }
     }
 
     [Fact]
@@ -244,6 +265,7 @@ public class R902Tests
         Assert.Equal(2100, ((AntPower[])r.ParamGet("AntPowerConf"))[0].ReadPower);
         RoundTrip("Region", Region.KR);
         RoundTrip("FrequencyHopTable", new uint[] { 915250, 902750 });
+        Assert.Equal(Region.KR, r.ParamGet("Region"));
         RoundTrip("Gen2Session", Session.Session2);
         byte[] secret = Enumerable.Range(0, 600).Select(i => (byte)(i * 7)).ToArray();
         RoundTrip("EncryptData", secret);
