@@ -60,26 +60,37 @@ namespace ReaderSim
             if (Arm9IoGet() || CustomIoGet() || IntegratedIoGet())
                 return;
             byte[] r = Encoding.ASCII.GetBytes("IOGET?");
-            lock (s.State)
-            {
-                int bits = 0;
-                for (int i = 0; i < s.State.Gpi.Length; i++)
-                    if (s.State.Gpi[i])
-                        bits |= 1 << i;
-                r[5] = (byte)bits;
-            }
+            r[5] = GpiBits();
             s.Reply(r);
         }
 
         void IoSet()
         {
+            if (SetPin() != null)
+                s.Reply(Encoding.ASCII.GetBytes("IOSETOK"));
+        }
+
+        /// <summary>The input pins as bits, pin 1 in bit 0.</summary>
+        byte GpiBits()
+        {
+            int bits = 0;
+            lock (s.State)
+                for (int i = 0; i < s.State.Gpi.Length; i++)
+                    if (s.State.Gpi[i])
+                        bits |= 1 << i;
+            return (byte)bits;
+        }
+
+        /// <summary>Takes 01 pin level and sets the output pin; returns those 3 bytes, or null when they are not that.</summary>
+        byte[] SetPin()
+        {
             byte[] a = s.Take(3);
             if (a == null || a[0] != 1)
-                return;
+                return null;
             lock (s.State)
                 if (a[1] >= 1 && a[1] <= s.State.Gpo.Length)
                     s.State.Gpo[a[1] - 1] = a[2] != 0;
-            s.Reply(Encoding.ASCII.GetBytes("IOSETOK"));
+            return a;
         }
     }
 }

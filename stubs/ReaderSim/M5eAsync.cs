@@ -47,22 +47,12 @@ namespace ReaderSim
                 return;
             List<byte> r = new List<byte>(Encoding.ASCII.GetBytes(first == 'G' ? "GIO" : "SIO"));
             if (first == 'G')
-            {
-                int bits = 0;
-                lock (s.State)
-                    for (int i = 0; i < s.State.Gpi.Length; i++)
-                        if (s.State.Gpi[i])
-                            bits |= 1 << i;
-                r.Add((byte)bits);
-            }
+                r.Add(GpiBits());
             else
             {
-                byte[] a = s.Take(3);
-                if (a == null || a[0] != 1)
+                byte[] a = SetPin();
+                if (a == null)
                     return;
-                lock (s.State)
-                    if (a[1] >= 1 && a[1] <= s.State.Gpo.Length)
-                        s.State.Gpo[a[1] - 1] = a[2] != 0;
                 r.AddRange(a);
             }
             s.Reply(M5eModule.StreamFrame(r.ToArray()));
@@ -176,10 +166,7 @@ namespace ReaderSim
                     q.Embedded.Add(new int[] { a[p], (int)U32(a, p + 1), a[p + 5] });
             }
             Check(p == end, WrongLength);
-            if ((sflags & 0x03) != 0 && st.SearchAnts.Count > 0)
-                q.Ants.AddRange(st.SearchAnts);
-            else
-                q.Ants.Add(st.TxAntenna);
+            q.Ants.AddRange(SearchAntennas(sflags));
             if (st.Config[0x04] == 1)
                 foreach (int ant in q.Ants)
                     Check(st.Antennas[ant - 1].Connected, AntennaNotConnected);
@@ -264,8 +251,8 @@ namespace ReaderSim
                 m.Add((byte)ant);
                 m.Add((byte)(freq >> 16)); m.Add((byte)(freq >> 8)); m.Add((byte)freq);
                 if ((q.ModuleStatus & 1) != 0) m.Add((byte)(port.Connected ? 1 : 0));
-                if ((q.ModuleStatus & 2) != 0) m.Add((byte)(port.Connected ? 20 : 0));   // return loss, dB
-                if ((q.ModuleStatus & 4) != 0) m.Add(30);                                // temperature, as 0x72 reports
+                if ((q.ModuleStatus & 2) != 0) m.Add((byte)ReturnLoss(ant, freq));
+                if ((q.ModuleStatus & 4) != 0) m.Add((byte)st.ModuleTemperature);
                 frames.Add(StreamFrame(m.ToArray()));
             }
             if (!port.Connected)
@@ -287,7 +274,7 @@ namespace ReaderSim
                 if ((q.Meta & 0x08) != 0) { x.Add((byte)(freq >> 16)); x.Add((byte)(freq >> 8)); x.Add((byte)freq); }
                 if ((q.Meta & 0x10) != 0) Put32(x, ms);
                 if ((q.Meta & 0x20) != 0) Put16(x, (t.Crc + ant * 37 + ch) & 0xFF);
-                if ((q.Meta & 0x40) != 0) x.Add(0);
+                if ((q.Meta & 0x40) != 0) x.Add(5);
                 if ((q.Meta & 0x80) != 0)
                 {
                     List<byte> d = new List<byte>();
@@ -308,22 +295,9 @@ namespace ReaderSim
                     field.AddRange(t.Tid);
                 x.Add((byte)(field.Count + 2));
                 x.AddRange(field);
-                Put16(x, Gen2Crc(field));
+                Put16(x, Tag.Gen2Crc(field));
                 frames.Add(StreamFrame(x.ToArray()));
             }
-        }
-
-        /// <summary>Gen2 CRC-16 (CCITT, preset FFFF, inverted) as a tag backscatters it.</summary>
-        static ushort Gen2Crc(List<byte> d)
-        {
-            ushort crc = 0xFFFF;
-            foreach (byte b in d)
-            {
-                crc ^= (ushort)(b << 8);
-                for (int i = 0; i < 8; i++)
-                    crc = (crc & 0x8000) != 0 ? (ushort)((crc << 1) ^ 0x1021) : (ushort)(crc << 1);
-            }
-            return (ushort)~crc;
         }
     }
 }

@@ -176,31 +176,11 @@ namespace ReaderSim
             ushort crc = Crc(f, 1, f.Length - 3);
             if (f[f.Length - 2] != (byte)(crc >> 8) || f[f.Length - 1] != (byte)crc)
                 return null;
-            byte op = f[2];
             byte[] a = new byte[f[1]];
             Array.Copy(f, 3, a, 0, a.Length);
-            ushort status = 0;
-            byte[] payload = new byte[0];
-            lock (st)
-            {
-                int fail = st.TakeFail(op);
-                try
-                {
-                    if (fail >= 0)
-                        status = (ushort)fail;
-                    else
-                        payload = Handle(op, a);
-                }
-                catch (ModuleError e)
-                {
-                    status = e.Status;
-                }
-                catch (IndexOutOfRangeException)
-                {
-                    status = WrongLength;
-                }
-            }
-            return Build(op, status, payload);
+            byte[] payload;
+            ushort status = Answer(f[2], a, out payload);
+            return Build(f[2], status, payload);
         }
     }
 }

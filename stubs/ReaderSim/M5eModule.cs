@@ -55,7 +55,9 @@ namespace ReaderSim
                 return;
             if (n == 0xFF && op == 0xFF)
             {
-                ResetRun();
+                if (s.ResetRun())
+                    lock (st)
+                        st.ResetModule();
                 return;
             }
             byte[] rest = s.Take(n + 2);
@@ -110,19 +112,6 @@ namespace ReaderSim
                 }
             }
             return status;
-        }
-
-        /// <summary>A run of 0xFF bytes: 32 or more reset the module, as the board's reset line does.</summary>
-        void ResetRun()
-        {
-            int run = 3, b;
-            while ((b = s.Next(Session.InterByteMs)) == 0xFF)
-                run++;
-            if (b >= 0)
-                s.Unread(b);
-            if (run >= 32)
-                lock (st)
-                    st.ResetModule();
         }
 
         static byte[] Build(byte op, ushort status, byte[] payload)
@@ -457,11 +446,7 @@ namespace ReaderSim
             }
             Check(p == a.Length, WrongLength);
 
-            List<int> ants = new List<int>();
-            if ((sflags & 0x03) != 0 && st.SearchAnts.Count > 0)
-                ants.AddRange(st.SearchAnts);
-            else
-                ants.Add(st.TxAntenna);
+            List<int> ants = SearchAntennas(sflags);
             if (st.Config[0x04] == 1)
                 foreach (int ant in ants)
                     Check(st.Antennas[ant - 1].Connected, AntennaNotConnected);

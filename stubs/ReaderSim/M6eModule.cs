@@ -202,6 +202,7 @@ namespace ReaderSim
             return false;
         }
 
+        /// <summary>The antennas an inventory searches: the multi-antenna list when its flags ask for it, else the transmit antenna.</summary>
         List<int> SearchAntennas(int sflags)
         {
             List<int> ants = new List<int>();

@@ -152,12 +152,7 @@ namespace ReaderSim
                 s.Take(n + 2);
                 return;
             }
-            int run = 3, b;
-            while ((b = s.Next(Session.InterByteMs)) == 0xFF)
-                run++;
-            if (b >= 0)
-                s.Unread(b);
-            if (run >= 32)
+            if (s.ResetRun())
                 lock (st)
                     st.R902Reset();
         }

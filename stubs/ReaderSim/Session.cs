@@ -108,6 +108,17 @@ namespace ReaderSim
             pushback = b;
         }
 
+        /// <summary>Reads the rest of a run of 0xFF bytes whose first three were read; true when the run is 32 or more long, as the board's reset line sends.</summary>
+        internal bool ResetRun()
+        {
+            int run = 3, b;
+            while ((b = Next(InterByteMs)) == 0xFF)
+                run++;
+            if (b >= 0)
+                Unread(b);
+            return run >= 32;
+        }
+
         /// <summary>Reads count bytes with the inter-byte timeout; null when they do not all come.</summary>
         internal byte[] Take(int count)
         {

@@ -68,18 +68,24 @@ namespace ReaderSim
         {
             get
             {
-                ushort crc = 0xFFFF;
                 byte[] d = new byte[2 + Epc.Length];
                 d[0] = (byte)(Pc >> 8); d[1] = (byte)Pc;
                 Array.Copy(Epc, 0, d, 2, Epc.Length);
-                foreach (byte b in d)
-                {
-                    crc ^= (ushort)(b << 8);
-                    for (int i = 0; i < 8; i++)
-                        crc = (crc & 0x8000) != 0 ? (ushort)((crc << 1) ^ 0x1021) : (ushort)(crc << 1);
-                }
-                return (ushort)~crc;
+                return Gen2Crc(d);
             }
+        }
+
+        /// <summary>Gen2 CRC-16 (CCITT, preset FFFF, inverted) as a tag backscatters it.</summary>
+        internal static ushort Gen2Crc(IEnumerable<byte> d)
+        {
+            ushort crc = 0xFFFF;
+            foreach (byte b in d)
+            {
+                crc ^= (ushort)(b << 8);
+                for (int i = 0; i < 8; i++)
+                    crc = (crc & 0x8000) != 0 ? (ushort)((crc << 1) ^ 0x1021) : (ushort)(crc << 1);
+            }
+            return (ushort)~crc;
         }
 
         /// <summary>Contents of a memory bank; null for an unknown bank.</summary>
