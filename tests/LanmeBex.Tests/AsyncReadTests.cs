@@ -125,7 +125,7 @@ public class AsyncReadTests
         r.AsyncStopReading();
         // A start the module refuses leaves no read running.
         sim.FailNext(0x0105, 0xAA);
-        Assert.Equal(0x0105, Sim.Err(() => r.AsyncStartReading(MetaAntenna)));
+        Assert.Equal((int)ModuleLibrary.Reader_ErrCode.FAULT_MSG_INVALID_PARAMETER_VALUE, Sim.Err(() => r.AsyncStartReading(MetaAntenna)));
         Assert.Equal(3, ReadFor(r, 200).Length);
         r.Disconnect();
     }

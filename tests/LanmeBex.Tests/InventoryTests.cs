@@ -31,7 +31,7 @@ public class InventoryTests
         Assert.Equal(Reader.Module_Type.MODOULE_M5E, r.HwDetails.module);
         Assert.Equal(ReaderType.MT_A7_TWOANTS, r.HwDetails.logictype);
         r.Disconnect();
-        Assert.Equal(0x9006, Sim.Err(() => Reader.Create(Sim.Address, Region.NA, 3)));
+        Assert.Equal((int)ModuleLibrary.Reader_ErrCode.Invalid_func_param, Sim.Err(() => Reader.Create(Sim.Address, Region.NA, 3)));
     }
 
     [Fact]
@@ -65,7 +65,7 @@ public class InventoryTests
         TagReadData[] tags = r.Read(200);
         Assert.Equal(4, tags.Single(t => t.EPCString == TagA).Antenna);
         r.Disconnect();
-        Assert.Equal(0x9006, Sim.Err(() => Reader.Create(Sim.Address, Region.NA, 2)));
+        Assert.Equal((int)ModuleLibrary.Reader_ErrCode.Invalid_func_param, Sim.Err(() => Reader.Create(Sim.Address, Region.NA, 2)));
     }
 
     [Fact]
@@ -121,6 +121,7 @@ public class InventoryTests
     {
         using var sim = ThreeTags();
         Reader r = Open();
+        Assert.Equal((int)ModuleLibrary.Reader_ErrCode.Missing_Parameter, Sim.Err(() => r.StartReading()));
         r.ParamSet("BackReadOption", new BackReadOption { ReadDuration = 100, ReadInterval = 20 });
         var seen = new HashSet<string>();
         Exception failure = null;
@@ -251,8 +252,8 @@ public class InventoryTests
         Reader r = Open();
         Assert.Equal(0x0103, Sim.Err(() => r.ParamSet("ReadTxPower", 3500)));
         Assert.Equal(0x0104, Sim.Err(() => r.ParamSet("FrequencyHopTable", new uint[] { 800000 })));
-        Assert.Equal(0x9006, Sim.Err(() => r.ParamSet("TagopAntenna", 3)));
-        Assert.Equal(0x9004, Sim.Err(() => r.ParamSet("MaxEPCLength", 100)));
+        Assert.Equal((int)ModuleLibrary.Reader_ErrCode.Invalid_func_param, Sim.Err(() => r.ParamSet("TagopAntenna", 3)));
+        Assert.Equal((int)ModuleLibrary.Reader_ErrCode.INVALID_READER_PARAMETER, Sim.Err(() => r.ParamSet("MaxEPCLength", 100)));
         lock (sim.State)
             sim.State.Antennas[1].Connected = false;
         r.ParamSet("CheckAntConnection", true);
@@ -278,11 +279,11 @@ public class InventoryTests
         Reader r = Open();
         r.ParamSet("Gen2Session", Session.Session3);
         sim.DropNext(1);
-        Assert.Equal(0x900C, Sim.Err(() => r.Read(100)));
+        Assert.Equal((int)ModuleLibrary.Reader_ErrCode.err_IO_By_Accident, Sim.Err(() => r.Read(100)));
         Assert.Equal(3, r.Read(100).Length);
 
         sim.DropNext(2);
-        Assert.Equal(0x9020, Sim.Err(() => r.ParamGet("Region")));
+        Assert.Equal((int)ModuleLibrary.Reader_ErrCode.need_reset_module_err, Sim.Err(() => r.ParamGet("Region")));
         lock (sim.State)
             Assert.Equal(3, sim.State.Session);
         Assert.Equal(3, r.Read(100).Length);

@@ -127,23 +127,6 @@ public class R902Tests
     }
 
     [Fact]
-    public void BackgroundReadingRaisesTagsRead()
-    {
-        using var sim = Start("R902_MT100");
-        Reader r = Open(ReaderType.MT100);
-        Assert.Equal(Code(Reader_ErrCode.Missing_Parameter), Sim.Err(() => r.StartReading()));
-        r.ParamSet("BackReadOption", new BackReadOption { ReadDuration = 100, ReadInterval = 20 });
-        var seen = new HashSet<string>();
-        r.TagsRead += (s, e) => { lock (seen) foreach (var t in e.Tags) seen.Add(t.EPCString); };
-        r.StartReading();
-        Thread.Sleep(600);
-        r.StopReading();
-        lock (seen)
-            Assert.Equal(new[] { TagC, TagA }, seen.OrderBy(e => e));
-        r.Disconnect();
-    }
-
-    [Fact]
     public void TagMemoryIsReadAndWrittenIn32WordChunks()
     {
         using var sim = Start("R902_MT100");
@@ -329,7 +312,7 @@ public class R902Tests
         Assert.Equal("1.11.3.0", r.ParamGet("SoftwareVersion"));
 
         File.WriteAllBytes(file, image.Take(602).ToArray());
-        Assert.ThrowsAny<Exception>(() => r.FirmwareLoad(file, p => { }));
+        Assert.Equal("升级文件长度错误", Assert.Throws<Exception>(() => r.FirmwareLoad(file, p => { })).Message);
         File.Delete(file);
         r.Disconnect();
     }
