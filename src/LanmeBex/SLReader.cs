@@ -61,6 +61,9 @@ namespace LanmeBex
             ResetReader();
 
             Msp = new ModuleSaveParams(this, hwdtls_.module, hwdtls_.logictype);
+            // ModuleSaveParams writes module frames, which go through the board's frames as the
+            // reader's own commands do.
+            Msp.bs = pvtM5e.m5e;
             lastSearchAnts.Clear();
             lastChanid = -1;
             lastGPO1state = -1;
@@ -76,6 +79,12 @@ namespace LanmeBex
                 lstants.Add(ap.AntId);
             }
             ParamAdd("AntennaPorts", new Reader.Setting(typeof(int[]), lstants.ToArray(), false));
+            // Starts the module's application, as after a firmware update (Reader.FirmwareLoadEx).
+            ParamAdd("BootFirmware", new Reader.Setting(typeof(Boolean), null, true, null, val =>
+            {
+                pvtM5e.bootFirmware();
+                return null;
+            }));
         }
 
         /// <summary>

@@ -8,10 +8,12 @@ namespace ModuleLibrary
 		internal override void GetUrlAddr(ref string ip, ref string subnet, 
 			ref string gateway, ref byte[] mac)
 		{
+			base.GetUrlAddr(ref ip, ref subnet, ref gateway, ref mac);
 		}
 
 		internal override void SetUrlAddr(string ip, string subnet, string gateway, byte[] mac)
 		{			
+			base.SetUrlAddr(ip, subnet, gateway, mac);
 		}
 
 		internal override void Open()

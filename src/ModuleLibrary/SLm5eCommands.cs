@@ -89,14 +89,19 @@ namespace ModuleLibrary
         }
 
         /// <summary>
-        /// Reads one reply of the board; a reply that does not start with FF is handed on as it is.
+        /// Reads one reply of the board; a reply that does not start with FF is handed on as it
+        /// arrives, up to the count the caller wants.
         /// </summary>
-        byte[] NextReply()
+        byte[] NextReply(int count)
         {
-            byte[] head = new byte[3];
-            ReadAll(link, head, 0, 3);
+            byte[] head = new byte[Math.Max(count, 3)];
+            ReadAll(link, head, 0, 1);
             if (head[0] != 0xFF)
+            {
+                Array.Resize(ref head, count > 1 ? link.Read(head, 1, count - 1) + 1 : 1);
                 return head;
+            }
+            ReadAll(link, head, 1, 2);
             int len = head[1] << 8 | head[2];
             byte[] sl = new byte[len + 8];
             Array.Copy(head, sl, 3);
@@ -116,7 +121,7 @@ namespace ModuleLibrary
         {
             if (replypos == reply.Length)
             {
-                reply = NextReply();
+                reply = NextReply(count);
                 replypos = 0;
             }
             int n = Math.Min(count, reply.Length - replypos);
