@@ -2,9 +2,9 @@
 // ARM9_WIFI, ARM9_V2 or ARM9_WIFI_V2) in front of the reader module. The board answers IOGET with
 // "SLPO", its letter and the module's code, and passes the module's opcodes in its own frames
 //   FF lenH lenL opcode args CRC  →  FF lenH lenL opcode status payload CRC
-// (the length counts args or payload only; the CRC covers every byte after FF). It listens on
-// port 8090 as well as on the main port, where detection asks IOGET, and answers both from the
-// same module state and tag field.
+// (the length counts args or payload only; the CRC covers every byte after FF), and streams the
+// module's async frames in the same form. It listens on port 8090 as well as on the main port,
+// where detection asks IOGET, and answers both from the same module state and tag field.
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -126,7 +126,13 @@ namespace ReaderSim
 
             byte[] payload;
             ushort status = Answer(op, a, out payload);
+            s.Reply(SlBuild(op, status, payload));
+            AfterReply();
+        }
 
+        /// <summary>A frame in the board's form: FF lenH lenL opcode status payload CRC.</summary>
+        internal static byte[] SlBuild(byte op, ushort status, byte[] payload)
+        {
             byte[] f = new byte[payload.Length + 8];
             f[0] = 0xFF;
             f[1] = (byte)(payload.Length >> 8);
@@ -135,10 +141,10 @@ namespace ReaderSim
             f[4] = (byte)(status >> 8);
             f[5] = (byte)status;
             Array.Copy(payload, 0, f, 6, payload.Length);
-            crc = Crc(f, 1, payload.Length + 5);
+            ushort crc = Crc(f, 1, payload.Length + 5);
             f[payload.Length + 6] = (byte)(crc >> 8);
             f[payload.Length + 7] = (byte)crc;
-            s.Reply(f);
+            return f;
         }
     }
 }

@@ -220,7 +220,7 @@ namespace ReaderSim
                 if (gen != generation)
                     return false;
                 foreach (byte[] f in frames)
-                    if (!s.Push(f))
+                    if (!s.Push(st.Arm9 ? SlBuild(f[2], 0, f[5..^2]) : f))
                     {
                         generation++;
                         return false;
