@@ -156,4 +156,62 @@ public class SLReaderTests
         Assert.Equal("error:0101", Assert.Throws<Exception>(() => r.SendandRev(SlFrame(0xEE), 0)).Message);
         Assert.Equal((int)E.err_Not_Support_Op, Sim.Err(() => r.ReadTagLED(null, 100, 0)));
     }
+
+    [Fact]
+    public void BoardVersionIsReadAndTheConfigurationIsSavedOnTheBoard()
+    {
+        using var sim = Arm9();
+        using Reader r = Open();
+        Assert.Equal("2.1.0.5", r.ParamGet("MainboardSoftwareVersion"));
+        r.ParamSet("SaveConfiguration", new ReaderConfiguration(ReaderConfiguration.SaveConfCode.SaveConf_Save));
+        byte[] saved = ParamsSave.ParamsTobytes(r, PARAMLS.ALL);
+        lock (sim.State)
+            Assert.Equal(saved, sim.State.ConfigBanks.SelectMany(b => b).Take(saved.Length));
+    }
+
+    [Fact]
+    public void NetworkSettingsReadBackAsSet()
+    {
+        using var sim = Arm9();
+        using Reader r = Open();
+        ReaderIPInfo next = ReaderIPInfo.Create("10.1.2.3", "255.255.0.0", "10.1.0.1");
+        next.MACADDR = new byte[] { 0xFC, 0xFF, 1, 2, 3, 4 };
+        r.ParamSet("IPAddress", next);
+        ReaderIPInfo ip = (ReaderIPInfo)r.ParamGet("IPAddress");
+        Assert.Equal(new[] { "10.1.2.3", "255.255.0.0", "10.1.0.1" }, new[] { ip.IP, ip.SUBNET, ip.GATEWAY });
+        Assert.Equal(next.MACADDR, ip.MACADDR);
+    }
+
+    [Fact]
+    public void FirmwareLoadExUpdatesTheModuleAndBootsIt()
+    {
+        using var sim = Arm9();
+        string file = FirmwareTests.Write(FirmwareTests.NewDir(), "m5e.bin", FirmwareTests.M5eFile(FirmwareTests.ModuleImage(0x00, 0x010C0000, 480)));
+        Reader.FirmwareLoadEx(Sim.Address, file, p => { });
+        lock (sim.State)
+            Assert.False(sim.State.ModuleInBootloader);
+        using Reader r = Open();
+        Assert.Equal("01.0C.00.00", r.ParamGet("SoftwareVersion"));
+    }
+
+    [Fact]
+    public void ModuleSavedValueReadsBack()
+    {
+        using var sim = Sim.Start("--board", "ARM9", "--module", "SLR5100", "--tag", TagA + "@1");
+        using Reader r = Reader.Create(Sim.Address, Region.NA, 1);
+        r.ParamSet("ModuleSave_Region", Region.EU3);
+        Assert.Equal(Region.EU3, r.ParamGet("ModuleSave_Region"));
+    }
+
+    [Fact]
+    public void AsyncReadingBringsTheTags()
+    {
+        using var sim = Arm9();
+        using Reader r = Open();
+        r.AsyncStartReading(0x04 << 8);
+        Thread.Sleep(300);
+        TagReadData[] tags = r.AsyncGetTags();
+        r.AsyncStopReading();
+        Assert.Equal(new[] { TagA + "@1", TagB + "@2" }, tags.Select(t => t.EPCString + "@" + t.Antenna).OrderBy(e => e));
+    }
 }
