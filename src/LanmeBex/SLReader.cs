@@ -29,6 +29,7 @@ namespace LanmeBex
             {
             }
             m5e.setProtocol(ModuleLibrary.TagProtocol.GEN2);
+            m5e.setRegion(RegionToM5e(region));
         }
 
         /// <summary>

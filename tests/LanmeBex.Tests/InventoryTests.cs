@@ -47,10 +47,10 @@ public class InventoryTests
     [Fact]
     public void CreateSetsItsRegionOnTheModuleAndPrcModulesKeepPrc()
     {
-        foreach (var (board, module, want) in new[] { ("A7", "M5E", Region.EU3), ("NONE", "M5E", Region.EU3), ("A7", "M5E_PRC", Region.PRC) })
+        foreach (var (board, module, ants, want) in new[] { ("A7", "M5E", 2, Region.EU3), ("NONE", "M5E", 2, Region.EU3), ("ARM9", "M5E", 4, Region.EU3), ("A7", "M5E_PRC", 2, Region.PRC) })
         {
             using var sim = Sim.Start("--board", board, "--module", module);
-            Reader r = Reader.Create(Sim.Address, Region.EU3, 2);
+            Reader r = Reader.Create(Sim.Address, Region.EU3, ants);
             Assert.Equal(want, r.ParamGet("Region"));
             r.Disconnect();
         }
