@@ -191,11 +191,6 @@ namespace ModuleLibrary
             get { return link.IsOpen; }
         }
 
-        internal override bool IsConnect
-        {
-            get { return link.IsConnect; }
-        }
-
         internal override StreamType SourType
         {
             get { return link.SourType; }

@@ -90,6 +90,35 @@ namespace ReaderSim
         }
     }
 
+    internal partial class Session
+    {
+        /// <summary>
+        /// Reads the rest of a frame  FF lenH lenL code data CRC  (ARM9 board and A7 bootloader)
+        /// whose 0xFF was read: its data and code, or null when it is not whole or its CRC fails.
+        /// </summary>
+        internal byte[] TakeSlFrame(out byte code)
+        {
+            code = 0;
+            byte[] head = Take(3);
+            if (head == null)
+                return null;
+            int n = head[0] << 8 | head[1];
+            byte[] rest = Take(n + 2);
+            if (rest == null)
+                return null;
+            byte[] body = new byte[n + 3];
+            Array.Copy(head, body, 3);
+            Array.Copy(rest, 0, body, 3, n);
+            ushort crc = M5eModule.Crc(body, 0, body.Length);
+            if (rest[n] != (byte)(crc >> 8) || rest[n + 1] != (byte)crc)
+                return null;
+            code = head[2];
+            byte[] a = new byte[n];
+            Array.Copy(rest, a, n);
+            return a;
+        }
+    }
+
     internal partial class Board
     {
         /// <summary>Answers IOGET as an ARM9 board does; false on an A7 board.</summary>
@@ -107,23 +136,10 @@ namespace ReaderSim
         /// <summary>Reads the rest of an ARM9 board frame whose 0xFF header was read, and answers it.</summary>
         internal void SlFrame()
         {
-            byte[] head = s.Take(3);
-            if (head == null)
+            byte op;
+            byte[] a = s.TakeSlFrame(out op);
+            if (a == null)
                 return;
-            int n = head[0] << 8 | head[1];
-            byte op = head[2];
-            byte[] rest = s.Take(n + 2);
-            if (rest == null)
-                return;
-            byte[] body = new byte[n + 3];
-            Array.Copy(head, body, 3);
-            Array.Copy(rest, 0, body, 3, n);
-            ushort crc = Crc(body, 0, body.Length);
-            if (rest[n] != (byte)(crc >> 8) || rest[n + 1] != (byte)crc)
-                return;
-            byte[] a = new byte[n];
-            Array.Copy(rest, a, n);
-
             byte[] payload;
             ushort status = Answer(op, a, out payload);
             s.Reply(SlBuild(op, status, payload));

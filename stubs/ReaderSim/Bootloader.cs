@@ -73,27 +73,16 @@ namespace ReaderSim
         /// <summary>Reads the rest of a bootloader frame whose 0xFF was read, and answers it.</summary>
         internal void BootFrame()
         {
-            byte[] head = s.Take(3);
-            if (head == null)
+            byte code;
+            byte[] d = s.TakeSlFrame(out code);
+            if (d == null)
                 return;
-            int len = head[0] << 8 | head[1];
-            byte[] rest = s.Take(len + 2);
-            if (rest == null)
-                return;
-            byte[] body = new byte[len + 3];
-            Array.Copy(head, body, 3);
-            Array.Copy(rest, 0, body, 3, len);
-            ushort crc = M5eModule.Crc(body, 0, body.Length);
-            if (rest[len] != (byte)(crc >> 8) || rest[len + 1] != (byte)crc)
-                return;
-            byte[] d = new byte[len];
-            Array.Copy(rest, d, len);
             ushort status = 0;
             byte[] data = new byte[0];
             try
             {
                 lock (s.State)
-                    data = BootCommand(head[2], d);
+                    data = BootCommand(code, d);
             }
             catch (BootError e)
             {
@@ -103,18 +92,7 @@ namespace ReaderSim
             {
                 status = OutOfRange;
             }
-            byte[] f = new byte[data.Length + 8];
-            f[0] = 0xFF;
-            f[1] = (byte)(data.Length >> 8);
-            f[2] = (byte)data.Length;
-            f[3] = head[2];
-            f[4] = (byte)(status >> 8);
-            f[5] = (byte)status;
-            Array.Copy(data, 0, f, 6, data.Length);
-            crc = M5eModule.Crc(f, 1, data.Length + 5);
-            f[data.Length + 6] = (byte)(crc >> 8);
-            f[data.Length + 7] = (byte)crc;
-            s.Reply(f);
+            s.Reply(M5eModule.SlBuild(code, status, data));
         }
 
         static void Check(bool ok, ushort status)

@@ -96,18 +96,9 @@ namespace ReaderSim
                 IgnoreM5e(n, cmd);
                 return;
             }
-            byte[] rest = s.Take(n + 2);
-            if (rest == null)
+            byte[] a = s.TakeArgs(n, cmd);
+            if (a == null)
                 return;
-            byte[] body = new byte[n + 2];
-            body[0] = (byte)n;
-            body[1] = (byte)cmd;
-            Array.Copy(rest, 0, body, 2, n);
-            ushort crc = M5eModule.Crc(body, 0, body.Length);
-            if (rest[n] != (byte)(crc >> 8) || rest[n + 1] != (byte)crc)
-                return;
-            byte[] a = new byte[n];
-            Array.Copy(rest, a, n);
 
             int fail;
             lock (st)

@@ -108,6 +108,24 @@ namespace ReaderSim
             pushback = b;
         }
 
+        /// <summary>Reads the n args and the CRC (over len, opcode and args) of a frame whose length and opcode were read; the args, or null when they do not all come or the CRC fails.</summary>
+        internal byte[] TakeArgs(int n, int op)
+        {
+            byte[] rest = Take(n + 2);
+            if (rest == null)
+                return null;
+            byte[] body = new byte[n + 2];
+            body[0] = (byte)n;
+            body[1] = (byte)op;
+            Array.Copy(rest, 0, body, 2, n);
+            ushort crc = M5eModule.Crc(body, 0, body.Length);
+            if (rest[n] != (byte)(crc >> 8) || rest[n + 1] != (byte)crc)
+                return null;
+            byte[] a = new byte[n];
+            Array.Copy(rest, a, n);
+            return a;
+        }
+
         /// <summary>Reads the rest of a run of 0xFF bytes whose first three were read; true when the run is 32 or more long, as the board's reset line sends.</summary>
         internal bool ResetRun()
         {

@@ -10,21 +10,6 @@ using Xunit;
 // The library itself waits for the board to restart (about 7.5 s per board image).
 public class FirmwareTests
 {
-    /// <summary>The frame CRC that the board and module check images with.</summary>
-    static ushort Crc(byte[] d)
-    {
-        ushort reg = 0xFFFF;
-        foreach (byte b in d)
-            for (int i = 0; i < 8; i++)
-            {
-                bool carry = (reg & 0x8000) != 0;
-                reg = (ushort)((reg << 1) | ((b >> (7 - i)) & 1));
-                if (carry)
-                    reg ^= 0x1021;
-            }
-        return reg;
-    }
-
     internal static byte[] U32(uint v) => new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v };
 
     internal static byte[] Code(int length, int seed) => Enumerable.Range(0, length).Select(i => (byte)(i * 7 + seed)).ToArray();
@@ -35,7 +20,7 @@ public class FirmwareTests
         List<byte> img = new List<byte>(U32(version));
         img.AddRange(new byte[] { 0x20, 0x25, 0x06, 0x01, model });
         img.AddRange(Code(length - 11, model));
-        ushort crc = Crc(img.ToArray());
+        ushort crc = Sim.Crc(img.ToArray());
         img.Add((byte)(crc >> 8));
         img.Add((byte)crc);
         return img.ToArray();
@@ -47,7 +32,7 @@ public class FirmwareTests
 
     /// <summary>The board's part of an image file: length, version (entry word), flash address, code, CRC.</summary>
     internal static byte[] BoardPart(byte[] code, uint version, uint address) =>
-        U32((uint)code.Length).Concat(U32(version)).Concat(U32(address)).Concat(code).Concat(U32(Crc(code))).ToArray();
+        U32((uint)code.Length).Concat(U32(version)).Concat(U32(address)).Concat(code).Concat(U32(Sim.Crc(code))).ToArray();
 
     /// <summary>An A7 board file: FE/FD 19 78 01 26, run mode, the board's part, then the module's part if any.</summary>
     internal static byte[] A7File(byte format, byte runmode, byte[] board, params byte[] module) =>

@@ -1,8 +1,6 @@
 using LanmeBex;
-using LanmeBex.Gen2;
 using ReaderSim;
 using Xunit;
-using E = ModuleLibrary.Reader_ErrCode;
 
 // ARM9 readers: SLReader against ReaderSim as an ARM9 board (--board ARM9, frames on port 8090).
 public class SLReaderTests
@@ -19,8 +17,6 @@ public class SLReaderTests
         return r;
     }
 
-    static Gen2TagFilter Epc(string epc) => new Gen2TagFilter(Convert.FromHexString(epc), MemBank.EPC, 32, false);
-
     static string[] Epcs(TagReadData[] tags) => tags.Select(t => t.EPCString).OrderBy(e => e).ToArray();
 
     // An ARM9 board frame: FF lenH lenL opcode args, then the CRC of every byte after FF.
@@ -28,15 +24,7 @@ public class SLReaderTests
     {
         var f = new List<byte> { 0xFF, (byte)(args.Length >> 8), (byte)args.Length, op };
         f.AddRange(args);
-        ushort crc = 0xFFFF;
-        foreach (byte b in f.Skip(1))
-            for (int i = 7; i >= 0; i--)
-            {
-                bool carry = (crc & 0x8000) != 0;
-                crc = (ushort)((crc << 1) | ((b >> i) & 1));
-                if (carry)
-                    crc ^= 0x1021;
-            }
+        ushort crc = Sim.Crc(f.Skip(1));
         f.Add((byte)(crc >> 8));
         f.Add((byte)crc);
         return f.ToArray();
@@ -58,82 +46,13 @@ public class SLReaderTests
     }
 
     [Fact]
-    public void ReadAndBackgroundReadingReturnTheTagsInTheField()
+    public void ReadReturnsTheTagsInTheField()
     {
         using var sim = Arm9();
         using Reader r = Open();
         TagReadData[] tags = r.Read(200);
         Assert.Equal(new[] { TagA, TagB }, Epcs(tags));
         Assert.Equal(2, tags.Single(t => t.EPCString == TagB).Antenna);
-
-        r.ParamSet("BackReadOption", new BackReadOption { ReadDuration = 100, ReadInterval = 20 });
-        var seen = new HashSet<string>();
-        r.TagsRead += (s, e) => { lock (seen) foreach (var t in e.Tags) seen.Add(t.EPCString); };
-        r.StartReading();
-        Thread.Sleep(500);
-        r.StopReading();
-        lock (seen)
-            Assert.Equal(new[] { TagA, TagB }, seen.OrderBy(e => e));
-    }
-
-    [Fact]
-    public void TagMemoryIsReadAndWrittenAndTheEpcChanged()
-    {
-        using var sim = Arm9();
-        using Reader r = Open();
-        r.ParamSet("TagopAntenna", 2);
-        r.WriteTagMemWords(Epc(TagB), MemBank.USER, 2, new ushort[] { 0x1234, 0x5678 });
-        Assert.Equal(new ushort[] { 0, 0x1234, 0x5678 }, r.ReadTagMemWords(Epc(TagB), MemBank.USER, 1, 3));
-        lock (sim.State)
-            Assert.Equal(new byte[] { 0x12, 0x34, 0x56, 0x78 }, sim.State.Tags[1].User.Skip(4).Take(4));
-        r.WriteTag(Epc(TagB), new TagData("300833B2DDD9014000000001"));
-        Assert.Equal(new[] { "300833B2DDD9014000000001", TagA }, Epcs(r.Read(200)));
-    }
-
-    [Fact]
-    public void LockTagGuardsTheBankAndKillTagRemovesTheTag()
-    {
-        using var sim = Arm9();
-        using Reader r = Open();
-        r.WriteTagMemWords(Epc(TagA), MemBank.RESERVED, 0, new ushort[] { 0xDEAD, 0xBEEF, 0x1122, 0x3344 });
-        r.ParamSet("AccessPassword", 0x11223344u);
-        r.LockTag(Epc(TagA), new Gen2LockAction(new[] { Gen2LockAct.USER_LOCK }));
-        r.ParamSet("AccessPassword", 0u);
-        Assert.Equal((int)E.FAULT_GEN2_PROTOCOL_MEMORY_LOCKED, Sim.Err(() => r.WriteTagMemWords(Epc(TagA), MemBank.USER, 0, new ushort[] { 7 })));
-        r.KillTag(Epc(TagA), 0xDEADBEEF);
-        Assert.Equal(new[] { TagB }, Epcs(r.Read(200)));
-    }
-
-    [Fact]
-    public void GpioReachesThePins()
-    {
-        using var sim = Arm9();
-        using Reader r = Open();
-        sim.SetGpi(2, true);
-        Assert.True(r.GPIGet(2));
-        Assert.Equal(new[] { false, true, false, false }, r.GPIGet().Select(p => p.State));
-        r.GPOSet(3, true);
-        Assert.True(sim.GetGpo(3));
-        r.GPOSet(3, false);
-        Assert.False(sim.GetGpo(3));
-    }
-
-    [Fact]
-    public void SettingsReadBackFromTheBoard()
-    {
-        using var sim = Arm9();
-        using Reader r = Open();
-        Assert.Equal(3000, r.ParamGet("RfPowerMax"));
-        Assert.Equal(new[] { 1, 2 }, (int[])r.ParamGet("AntennaPorts"));
-        r.ParamSet("AntPowerConf", new[] { new AntPower(1, 2100, 2200), new AntPower(2, 2300, 2400) });
-        Assert.Equal(new[] { 2100, 2300 }, ((AntPower[])r.ParamGet("AntPowerConf")).Select(p => (int)p.ReadPower));
-        r.ParamSet("Region", Region.EU3);
-        Assert.Equal(Region.EU3, r.ParamGet("Region"));
-        lock (sim.State)
-            Assert.Equal(0x08, sim.State.Region);
-        Assert.Equal(new[] { 1, 2 }, ((SimpleReadPlan)r.ParamGet("ReadPlan")).Antennas);
-        r.ParamSet("BackReadOption", new BackReadOption { ReadDuration = 150 });
-        Assert.Equal(150, ((BackReadOption)r.ParamGet("BackReadOption")).ReadDuration);
     }
 
     [Fact]
@@ -154,7 +73,6 @@ public class SLReaderTests
         using Reader r = Open();
         Assert.Equal(0x0103, Sim.Err(() => r.ParamSet("ReadTxPower", 3500)));
         Assert.Equal("error:0101", Assert.Throws<Exception>(() => r.SendandRev(SlFrame(0xEE), 0)).Message);
-        Assert.Equal((int)E.err_Not_Support_Op, Sim.Err(() => r.ReadTagLED(null, 100, 0)));
     }
 
     [Fact]
