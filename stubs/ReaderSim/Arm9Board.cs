@@ -102,20 +102,8 @@ namespace ReaderSim
             byte[] head = Take(3);
             if (head == null)
                 return null;
-            int n = head[0] << 8 | head[1];
-            byte[] rest = Take(n + 2);
-            if (rest == null)
-                return null;
-            byte[] body = new byte[n + 3];
-            Array.Copy(head, body, 3);
-            Array.Copy(rest, 0, body, 3, n);
-            ushort crc = M5eModule.Crc(body, 0, body.Length);
-            if (rest[n] != (byte)(crc >> 8) || rest[n + 1] != (byte)crc)
-                return null;
             code = head[2];
-            byte[] a = new byte[n];
-            Array.Copy(rest, a, n);
-            return a;
+            return TakeChecked(head, head[0] << 8 | head[1]);
         }
     }
 

@@ -111,13 +111,18 @@ namespace ReaderSim
         /// <summary>Reads the n args and the CRC (over len, opcode and args) of a frame whose length and opcode were read; the args, or null when they do not all come or the CRC fails.</summary>
         internal byte[] TakeArgs(int n, int op)
         {
+            return TakeChecked(new byte[] { (byte)n, (byte)op }, n);
+        }
+
+        /// <summary>Reads n args and a CRC over head and args; the args, or null when they do not all come or the CRC fails.</summary>
+        internal byte[] TakeChecked(byte[] head, int n)
+        {
             byte[] rest = Take(n + 2);
             if (rest == null)
                 return null;
-            byte[] body = new byte[n + 2];
-            body[0] = (byte)n;
-            body[1] = (byte)op;
-            Array.Copy(rest, 0, body, 2, n);
+            byte[] body = new byte[head.Length + n];
+            Array.Copy(head, body, head.Length);
+            Array.Copy(rest, 0, body, head.Length, n);
             ushort crc = M5eModule.Crc(body, 0, body.Length);
             if (rest[n] != (byte)(crc >> 8) || rest[n + 1] != (byte)crc)
                 return null;
