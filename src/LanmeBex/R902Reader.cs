@@ -433,9 +433,9 @@ namespace LanmeBex
             {
                 List<TagReadData> reads = new List<TagReadData>();//存放读取到的标签数据
                 int tmOut = r902cmd.GetReadTimeout();
-                try
+                for (int j = 0;j<UseAnts.Count;j++)
                 {
-                    for (int j = 0;j<UseAnts.Count;j++)
+                    try
                     {
                         
                         SwitchAnt(UseAnts[j], type_);
@@ -501,16 +501,13 @@ namespace LanmeBex
                             System.Threading.Thread.Sleep(30);
                         }
                     }
-                }
-                catch (OpFaidedException ex)
-                {
-                    if (ex.errcode == Reader_ErrCode.FAULT_NO_TAGS_FOUND)
+                    catch (OpFaidedException ex)
                     {
-                        r902cmd.SetReadTimeout(tmOut);
-                        return new TagReadData[] {};
-                    }
+                        if (ex.errcode == Reader_ErrCode.FAULT_NO_TAGS_FOUND)
+                            continue;
 
-                    throw ex;//else 抛出异常
+                        throw ex;//else 抛出异常
+                    }
                 }
                 r902cmd.SetReadTimeout(tmOut);
                 //读取完毕，传递参数
@@ -536,11 +533,11 @@ namespace LanmeBex
 
             List<TagReadData> reads = new List<TagReadData>();//存放读取到的标签数据
 
-            try
+            for (int i = 0; i < UseAnts.Count; i++)
             {
-                for (int i = 0; i < UseAnts.Count; i++)
+                try
                 {
-
+                    SwitchAnt(UseAnts[i], type_);
                     R902CommandLib.R902InventorySendData inventorySendData = new R902CommandLib.R902InventorySendData(milliseconds, r902filter, flag_, 0, R902CommandLib.InventoryWay.Single);
                     reData.GetData(r902cmd.Build_ToOp_Cmds(R902CommandLib.R902CmdCodeE.SingleTagInventry, inventorySendData.To_CmdData()));
                     R902CommandLib.R902SingleTagInvenInfo p;
@@ -551,16 +548,12 @@ namespace LanmeBex
                     //添加标签
                     reads.Add(p.ToTagReadData());
                 }
-
-            }
-            catch (OpFaidedException ex)
-            {
-                if (ex.errcode == Reader_ErrCode.FAULT_NO_TAGS_FOUND)
+                catch (OpFaidedException ex)
                 {
-                    r902cmd.SetReadTimeout(tmOut);
-                    return new TagReadData[] { };
+                    if (ex.errcode == Reader_ErrCode.FAULT_NO_TAGS_FOUND)
+                        continue;
+                    throw ex;
                 }
-                throw ex;
             }
             r902cmd.SetReadTimeout(tmOut);
             //读取完毕，传递参数

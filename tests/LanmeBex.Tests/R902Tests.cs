@@ -90,6 +90,18 @@ public class R902Tests
     }
 
     [Fact]
+    public void AnAntennaWithNoTagAddsNothingAndTheOthersAreStillRead()
+    {
+        using var sim = Sim.Start("--module", "R902_MT100", "--switch", "4", "--tag", TagA + "@1", "--tag", TagB + "@3");
+        Reader r = Open(ReaderType.MT100_A7_FOURANTS, 1, 2, 3, 4);
+        Assert.Equal(new[] { (TagA, 1), (TagB, 3) }, r.Read(300).Select(t => (t.EPCString, t.Antenna)).Distinct().Order());
+        r.ParamSet("InventoryMode", 1);
+        r.ParamSet("Singulation", EpcIs(TagA));
+        Assert.Equal(new[] { (TagA, 1) }, r.Read(300).Select(t => (t.EPCString, t.Antenna)));
+        r.Disconnect();
+    }
+
+    [Fact]
     public void ReadPlanAndSingulationMistakesFail()
     {
         using var sim = Start("R902_MT200");
