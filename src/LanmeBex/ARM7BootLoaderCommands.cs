@@ -858,7 +858,7 @@ namespace LanmeBex
                     ModuleLibrary.ByteStream.ReadAll(bstream, version_fw, 0, 4);
                     if (version_fw[0] < 0x1e) throw new OpFaidedException(Reader_ErrCode.err_Not_Support_Op);
                 }
-                catch { }
+                catch (Exception e) when (!(e is OpFaidedException o && o.errcode == Reader_ErrCode.err_Not_Support_Op)) { }
             } 
 
             byte[] tosend = new byte[8];
@@ -986,7 +986,7 @@ namespace LanmeBex
             FileInfo info = new FileInfo(filename);
             int filelength = (int)info.Length;
 
-            StreamReader file = new StreamReader(filename);
+            using StreamReader file = new StreamReader(filename);
             BinaryReader binFile = new BinaryReader(file.BaseStream);
 
             byte runmode = 0;
@@ -1455,13 +1455,14 @@ namespace LanmeBex
 
 
                 int crepcnt = 0;
+                int reval = 0;
                 while (crepcnt < 5)
                 {
                     crepcnt += 1;
 
                     try
                     {
-                        int reval = ReplayData(dataret, M5eReader.R2000Command.R2000CmdCode.CarrytoProgram, null);
+                        reval = ReplayData(dataret, M5eReader.R2000Command.R2000CmdCode.CarrytoProgram, null);
                         if (reval > 0) { break; }
                     }
                     catch (ModuleLibrary.OpFaidedException) 
@@ -1476,7 +1477,7 @@ namespace LanmeBex
                     }
                 }
 
-                if (crepcnt >= 5)
+                if (reval <= 0)
                 {
                     throw new ModuleLibrary.OpFaidedException(Reader_ErrCode.bt_write_flash_err);
                 }
@@ -1557,7 +1558,7 @@ namespace LanmeBex
             if (HasBootloaderVer()) readcurpage = BTPARAMSPAGESTART_V2;
             else readcurpage = BTPARAMSPAGESTART;
 
-            StreamReader file = new StreamReader(filename);
+            using StreamReader file = new StreamReader(filename);
             BinaryReader binFile = new BinaryReader(file.BaseStream);
 
             byte upfwfileformat = binFile.ReadByte();

@@ -106,6 +106,8 @@ namespace LanmeBex
         {
             if (pin < 1 || pin > 4)
                 throw new ModuleLibrary.OpFaidedException(ModuleLibrary.Reader_ErrCode.INVALID_READER_PARAMETER);
+            if (m_IsAsyncReading == true)
+                return GPIGet__()[pin - 1].State;
 
             byte[] cmdget = { (byte)'I', (byte)'O', (byte)'G', (byte)'E', (byte)'T' };
 

@@ -136,7 +136,15 @@ namespace LanmeBex
             bs.writeTimeout = 400;
             bs.readTimeout = 400;
             bs.PhySpeed = 115200;
-            bs.Write(cmd_getostype, 0, cmd_getostype.Length);
+            try
+            {
+                bs.Write(cmd_getostype, 0, cmd_getostype.Length);
+            }
+            catch (Exception ex)
+            {
+                bs.Close();
+                throw ex;
+            }
             try 
             {
                 ByteStream.ReadAll( bs, response, 0, 6 );
@@ -296,7 +304,15 @@ namespace LanmeBex
                     bs.Close();
                     return r_d;
                 }
-                ByteStream.ReadAll(bs, response, 5, fram_len + 2);
+                try
+                {
+                    ByteStream.ReadAll(bs, response, 5, fram_len + 2);
+                }
+                catch (Exception ex)
+                {
+                    bs.Close();
+                    throw ex;
+                }
                 byte[] response_junge_crc = m5eCommands.calcReturnCRC(response);
                 if (response_junge_crc[0] == response[5 + fram_len] && response_junge_crc[1] == response[6 + fram_len]
                 && response[0] == 0xff && response[1] != 0x00 && response[2] == 0x03 && response[3] == 0x00
@@ -784,7 +800,10 @@ namespace LanmeBex
                 if (ReaderConfig.Is_No_DetectArm7)
                 {
                     if (IsIPAddress(url ))
+                    {
+                       bs.Close();
                        throw new OpFaidedException (Reader_ErrCode.err_unknown_rdr_type );
+                    }
                 }
 
                 r_d.board = Reader.MaindBoard_Type.MAINBOARD_SERIAL;
@@ -1080,6 +1099,7 @@ namespace LanmeBex
                 bs.Write(cmd, 0, 32);
                 Thread.Sleep(5000);
                 bs.Close();
+                bs.Open();
             }
      
   

@@ -8,11 +8,11 @@ namespace LanmeBex
         {
             if (str.ToLower().StartsWith("0x"))
             {
-                return int.Parse(str.Substring(2), System.Globalization.NumberStyles.AllowHexSpecifier);
+                return long.Parse(str.Substring(2), System.Globalization.NumberStyles.AllowHexSpecifier);
             }
             else
             {
-                return int.Parse(str);
+                return long.Parse(str);
 
             }
         }

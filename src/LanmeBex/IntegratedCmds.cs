@@ -522,7 +522,8 @@ namespace LanmeBex
                                 int address = 32;
                                 int lens = data[offset++];
                                 byte[] Fdata = new byte[(lens / 8) + (lens % 8 == 0 ? 0 : 1)];
-                                Array.Copy(data, offset++, Fdata, 0, Fdata.Length);
+                                Array.Copy(data, offset, Fdata, 0, Fdata.Length);
+                                offset += Fdata.Length;
                                 MemBank Fmb = MemBank.EPC;
                                 bool RFL = ((pwdmode & 0x08) == 0x08) ? true : false;
                                 var mdata = new Gen2TagFilter(lens, Fdata, Fmb, address, RFL);
@@ -533,7 +534,8 @@ namespace LanmeBex
                                 int address = (data[offset++] << 24) | (data[offset++] << 16) | (data[offset++] << 8) | (data[offset++]);
                                 int lens = data[offset++];
                                 byte[] Fdata = new byte[(lens / 8) + (lens % 8 == 0 ? 0 : 1)];
-                                Array.Copy(data, offset++, Fdata, 0, Fdata.Length);
+                                Array.Copy(data, offset, Fdata, 0, Fdata.Length);
+                                offset += Fdata.Length;
                                 MemBank Fmb = (MemBank)(pwdmode & 0x7);
                                 if (Fmb == MemBank.RFU)
                                     Fmb = MemBank.EPC;
@@ -1160,16 +1162,16 @@ namespace LanmeBex
         {
             List<byte[]> retlists = new List<byte[]>();
             byte[] read = lb.ToArray();
-            int readcount = read.Length / MAXBYRES;
+            int readcount = read.Length / count;
             for (int index = 0; index < readcount; index++)
             {
-                byte[] list = new byte[MAXBYRES];
-                Array.Copy(read, index * MAXBYRES, list, 0, MAXBYRES);
+                byte[] list = new byte[count];
+                Array.Copy(read, index * count, list, 0, count);
                 retlists.Add(list);
             }
-            if (read.Length % MAXBYRES != 0)
+            if (read.Length % count != 0)
             {
-                int leng = read.Length % MAXBYRES;
+                int leng = read.Length % count;
                 byte[] list = new byte[leng];
                 Array.Copy(read, read.Length - leng, list, 0, leng);
                 retlists.Add(list);

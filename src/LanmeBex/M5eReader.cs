@@ -391,7 +391,7 @@ namespace LanmeBex
             {
                     if (val == null)
                     {
-                        val = 0;
+                        val = (UInt32)0;
                     }
                     return val;
 
@@ -1641,7 +1641,7 @@ namespace LanmeBex
                 LanmeBex.Gen2.MemBank.EPC, 516, false);
                             ParamSet("Singulation",une);
                             EmbededCmdData pard = new EmbededCmdData(LanmeBex.Gen2.MemBank.TID, 0x00, 12);
-                            ParamSet("EmbededCmdOfInventory", pard);
+                            ParamSet("EmbededCmdOfInventory", new EmbededCmdData[] { pard });
                             pvtM5e.m_NxpU8 = 1;
                             break;
                         case 2:
@@ -3135,6 +3135,7 @@ namespace LanmeBex
                         }
 
                     }
+                    pvtM5e.m5e.readTimeout = orgTimeout;
                 }
                 throw e;
             }
@@ -3212,6 +3213,7 @@ namespace LanmeBex
                         }
 
                     }
+                    pvtM5e.m5e.readTimeout = orgTimeout;
                 }
                 throw e;
             }
@@ -3412,19 +3414,22 @@ namespace LanmeBex
                 }
                 catch (Exception fse)
                 {
+                    br3.Close();
                     throw new Exception(fse.Message);
                 }
                 // The file is reopened and read whole, because the check command needs a checksum
                 // over the entire image.
+                br3.Close();
                 br3 = new BinaryReader(new StreamReader(filename).BaseStream);
                 byte[] senddt = new byte[f];
                 int retl = br3.Read(senddt, 0, f);
                 if (retl != f)
                 {
-                    retl = br3.Read(senddt, 0, f);
+                    retl += br3.Read(senddt, retl, f - retl);
                     if(retl != f)
                         throw new Exception("��ȡ�����ļ�ʧ��");
                 }
+                br3.Close();
 
                 M5eReader.R2000Command.R2000CheckFlashSendData checkflash = new M5eReader.R2000Command.R2000CheckFlashSendData(logicaddr, senddt);
                 retdata.GetData(Build_ToOp_Cmds(M5eReader.R2000Command.R2000CmdCode.CheckFlash, checkflash.To_CmdData()));
@@ -3452,7 +3457,7 @@ namespace LanmeBex
                         pvtM5e.m5e.ClearRecvBuffer();
                         continue;
                     }
-                    break;
+                    return;
                 }
                 if (i >= 5)
                 {
@@ -3464,7 +3469,7 @@ namespace LanmeBex
                 // Bootloader path. The image header holds two fixed 32-bit words that must match,
                 // a major version that must be 2, and the payload size; ByteIO.ReadU32 decides the
                 // byte order.
-                System.IO.BinaryReader br3 = new System.IO.BinaryReader(new System.IO.StreamReader(filename).BaseStream);
+                using System.IO.BinaryReader br3 = new System.IO.BinaryReader(new System.IO.StreamReader(filename).BaseStream);
 
                 uint hwVersion = ByteIO.ReadU32(br3);
                 uint magic = ByteIO.ReadU32(br3);
@@ -4263,6 +4268,7 @@ namespace LanmeBex
                     flashbank.Add((byte)address);
                 }
                 int retcnt = 0;
+                int orgTimeout = pvtM5e.m5e.readTimeout;
                 while (readlen1 > 0)
                 {
                     List<byte> readcmd = new List<byte>();
@@ -4272,7 +4278,7 @@ namespace LanmeBex
                     flashbank.RemoveAt(0);
                     byte[] returnbytes = new byte[211];
                     // Each reply is 211 bytes, with data starting at byte 11. The read timeout is
-                    // set to 400 for these reads.
+                    // set to 400 for these reads and put back when they end.
                     pvtM5e.m5e.readTimeout = 400;
                     ByteStream.ReadAll(pvtM5e.m5e, returnbytes, 0, 211);
                     if (returnbytes[8] + returnbytes[9] != 0)
@@ -4284,6 +4290,7 @@ namespace LanmeBex
                         readlen1 = ByteConv.ToU16(returnbytes, 11);
                         if (readlen1 > 2048 || returnbytes[13] != 0x01)
                         {
+                            pvtM5e.m5e.readTimeout = orgTimeout;
                             return new byte[0];
                         }
                         retbytes = new byte[readlen1];
@@ -4305,6 +4312,7 @@ namespace LanmeBex
                         }
                     }
                 }
+                pvtM5e.m5e.readTimeout = orgTimeout;
                 return retbytes;
             }
         }

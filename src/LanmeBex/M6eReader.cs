@@ -443,9 +443,15 @@ namespace LanmeBex
 
                     int timeout = (int)m6e.ParamGet("/reader/commandTimeout");//get op perframetimeout
                     m6e.ParamSet("/reader/commandTimeout", (int)(UInt16)val);//set op perframetimeout
-                    sr.CmdTestSendPrbs((UInt16)val);
-                    //set op perframetimeout to old
-                    m6e.ParamSet("/reader/commandTimeout", timeout);
+                    try
+                    {
+                        sr.CmdTestSendPrbs((UInt16)val);
+                    }
+                    finally
+                    {
+                        //set op perframetimeout to old
+                        m6e.ParamSet("/reader/commandTimeout", timeout);
+                    }
                     return val;
                 }));
             ParamAdd("RfPowerMin", new Setting(typeof(Int32), null, false,

@@ -417,6 +417,7 @@ namespace LanmeBex
                 tagepc = new byte[taglen - 4];
                 for (int i = p; i < tagepc.Length + p; i++)
                     tagepc[i - p] = revddata[i];
+                p += tagepc.Length;
                 tagcrc = new byte[2];
                 tagcrc[0] = revddata[p++];
                 tagcrc[1] = revddata[p++];
@@ -1057,7 +1058,7 @@ namespace LanmeBex
                 int temploation = 0;
                 while (temploation < data.Length)
                 {
-                    int result = BitConverter.ToInt32(data, ++temploation);
+                    int result = (int)ByteConv.ToU32(data, ++temploation);
                     Lad.Add(result);
                     temploation += 4;
                 }

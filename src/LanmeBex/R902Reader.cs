@@ -161,7 +161,7 @@ namespace LanmeBex
             {
                 if (val == null)
                 {
-                    val = 0;
+                    val = (uint)0;
                 }
                 return val;
             }));
@@ -286,7 +286,7 @@ namespace LanmeBex
                     if (reg.Region != R902CommandLib.RegionE.Custom)
                         return reg.To_LanmeBex_Type();
                     else
-                        return lastrreg.To_LanmeBex_Type();
+                        return (lastrreg ?? reg).To_LanmeBex_Type();
                 }, val => {
                     R902CommandLib.R902Region reg = new R902CommandLib.R902Region((Region)val);
                     R902CommandLib.R902DataCmdReturn reData = new R902CommandLib.R902DataCmdReturn();
@@ -303,7 +303,7 @@ namespace LanmeBex
 
             ParamAdd("RfPowerMax", new Reader.Setting(typeof(int), Maxpow, false, null, null));
             ParamAdd("RfPowerMin", new Reader.Setting(typeof(int), Minpow, false, null, null));
-            ParamAdd("SupportedProtocols", new Reader.Setting(typeof(TagProtocol[]), TagProtocol.GEN2, false, null, null));
+            ParamAdd("SupportedProtocols", new Reader.Setting(typeof(TagProtocol[]), new TagProtocol[] { TagProtocol.GEN2 }, false, null, null));
             ParamAdd("SupportedRegions", new Reader.Setting(typeof(Region[]), new Region[] { Region.NA, Region.EU3, Region.KR, Region.PRC }, false, null, null));
             ParamAdd("TagopAntenna", new Reader.Setting(typeof(int), 1, true, 
                 val => {
@@ -667,7 +667,7 @@ namespace LanmeBex
                 nAdress = Address;
             }
 
-            BinaryReader br = new BinaryReader(new StreamReader(filename).BaseStream);
+            using BinaryReader br = new BinaryReader(new StreamReader(filename).BaseStream);
             R902CommandLib.R902DataCmdReturn reData = new R902CommandLib.R902DataCmdReturn();
             try
             {
@@ -736,12 +736,12 @@ namespace LanmeBex
                 throw new Exception(ex.Message);
             }
 
-            br = new BinaryReader(new StreamReader(filename).BaseStream);
+            using BinaryReader br2 = new BinaryReader(new StreamReader(filename).BaseStream);
             byte[] filedata = new byte[olen];
-            int rdLen = br.Read(filedata, 0, olen);
+            int rdLen = br2.Read(filedata, 0, olen);
             if (rdLen != olen)
             {
-                rdLen = br.Read(filedata, 0, olen);
+                rdLen += br2.Read(filedata, rdLen, olen - rdLen);
                 if (rdLen != olen)
                     throw new Exception("读升级文件失败");
             }
@@ -768,7 +768,7 @@ namespace LanmeBex
                     r902cmd.CleaerBuffer();
                     continue;
                 }
-                break;
+                return;
             }
 
             if (tryCnt >= 5)

@@ -2062,7 +2062,7 @@ namespace LanmeBex
             try
             {
                 Byte[] x = new byte[6];
-                TcpClient client = new TcpClient(uriString, 8080);
+                using TcpClient client = new TcpClient(uriString, 8080);
                 NetworkStream n = client.GetStream();
                 n.ReadTimeout = 2000;
                 n.Write(cmd.ToArray(),0,cmd.Count);
@@ -2139,6 +2139,8 @@ namespace LanmeBex
                         rdrType = ReaderType.MT100_A7_TWOANTS;
                     else if (antsnum == 4)
                         rdrType = ReaderType.MT100_A7_FOURANTS;
+                    else
+                        throw new OpFaidedException(Reader_ErrCode.Invalid_func_param);
                 }
                 else if (hd.module == Module_Type.MODOULE_SLR1100)
                 {
@@ -2423,6 +2425,8 @@ namespace LanmeBex
             {
                 rdr = new R902Reader.ARM7R902Reader();
             }
+            if (rdr == null)
+                throw new OpFaidedException(Reader_ErrCode.err_unknown_rdr_type);
             try
             {
 
@@ -2498,6 +2502,8 @@ namespace LanmeBex
             {
                 rdr = new R902Reader.ARM7R902Reader();
             }
+            if (rdr == null)
+                throw new OpFaidedException(Reader_ErrCode.err_unknown_rdr_type);
             try
             {
                 rdr.hwdtls_ = cp.hd;
@@ -2693,6 +2699,8 @@ namespace LanmeBex
                     }
                     rdr.InitMrdr(uriString, rtype);
                 }
+                else
+                    throw new OpFaidedException(Reader_ErrCode.err_unknown_rdr_type);
                 try
                 {
                     rdr.bs = rdr.Getbytestream__();
@@ -2704,7 +2712,8 @@ namespace LanmeBex
             }
             catch (Exception exp)
             {
-                rdr.Disconnect();
+                if (rdr != null)
+                    rdr.Disconnect();
                 throw exp;
             }
         }

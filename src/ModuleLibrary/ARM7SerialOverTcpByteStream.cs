@@ -146,7 +146,7 @@ namespace ModuleLibrary
 		{
 			get
 			{
-                return tcpClient.Connected;
+                return tcpClient != null && tcpClient.Connected;
 			}
 		}
 

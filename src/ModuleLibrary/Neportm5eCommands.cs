@@ -64,6 +64,7 @@ namespace ModuleLibrary
                     System.Diagnostics.Debug.WriteLine("999999999:" + Environment.TickCount.ToString());
                     if (i >= speedlist.Length - 1)
                     {
+                        m5e.Close();
                         throw fex;
                     }
 

@@ -219,10 +219,10 @@ namespace ModuleLibrary
                 byte[] data=new byte[2];
                 for (int i = 0; i < ants.Length; i++)
                 {
-                    if (i < 8)
+                    if (ants[i] <= 8)
                         data[1] = (byte)((int)data[1] | (1 << (ants[i] - 1)));
-                    else if (i >=8 && i < 16)
-                        data[0] = (byte)((int)data[0] | (1 << (ants[i] - 1)));
+                    else if (ants[i] > 8 && ants[i] <= 16)
+                        data[0] = (byte)((int)data[0] | (1 << (ants[i] - 9)));
                     else
                         break; 
                 }
@@ -596,8 +596,8 @@ namespace ModuleLibrary
                 timeS[1] = (byte)(timeout & 0x00FF);
                 template.AddRange(timeS);
                 template.Add((byte)option);
-                template.Add(0);
-                template.Add(0);
+                template.Add((byte)(antflag >> 8));
+                template.Add((byte)antflag);
                 if (r902metaflag != null)
                 {
                     template.AddRange(r902metaflag.To_CmdData());
@@ -1031,7 +1031,7 @@ namespace ModuleLibrary
             public R902GPIO(int values)
             {
                 gpos =(ushort) values;
-                psetflg &= 0xFFFF;
+                psetflg = 0xFFFF;
             }
 
             public R902GPIO(byte[] data)
@@ -1043,9 +1043,9 @@ namespace ModuleLibrary
             public byte[] To_CmdData()
             {
                 byte[] data=new byte[4];
-                data[0] = (byte)(psetflg & 0xFF00);
+                data[0] = (byte)((psetflg & 0xFF00) >> 8);
                 data[1] = (byte)(psetflg & 0x00FF);
-                data[2] = (byte)(gpos & 0xFF00);
+                data[2] = (byte)((gpos & 0xFF00) >> 8);
                 data[3] = (byte)(gpos & 0x00FF);
 
                 return data;
@@ -1275,7 +1275,7 @@ namespace ModuleLibrary
         public class R902SingleTagInvenInfo
         {
             R902Taginfo stag;
-            R902MetadataFlag r902mf;
+            R902MetadataFlag r902mf = new R902MetadataFlag(0);
             byte option;
             ushort antflag;
             public R902SingleTagInvenInfo(byte[] data,bool bl,int lant)
@@ -1377,7 +1377,7 @@ namespace ModuleLibrary
                             Array.Copy(data, onepackageindex, tagbyte, 0, tagbyte.Length);
                             onepackageindex = onepackageindex + tagbyte.Length;
                             byte[] emdbbyte = null;
-                            if (emdb && data[onepackageindex] > 0)
+                            if (emdb)
                             {
                                 emdbbyte = new byte[data[onepackageindex]];
                                 Array.Copy(data, onepackageindex+1, emdbbyte, 0, emdbbyte.Length);
@@ -1469,7 +1469,7 @@ namespace ModuleLibrary
                     Array.Reverse(antflag);
                     this.antflag = (ushort)(BitConverter.ToInt16(antflag, 0));
                     offset = 5;
-                    if ((option & 0x10) == 1)
+                    if ((option & 0x10) > 0)
                     {
                         byte[] metaflgbyte = new byte[2];
                         Array.Copy(data, offset, metaflgbyte, 0, 2);
@@ -1506,7 +1506,7 @@ namespace ModuleLibrary
                             this.frequency = BitConverter.ToInt32(r902tm.frequencybyte, 0);
                             offset += 4;
                         }
-                        offset += 2;
+                        offset = 5 + 2;
                     }
                     if (metadata != null)
                         offset += metadata.Length;
@@ -1561,6 +1561,7 @@ namespace ModuleLibrary
                 List<byte> template = new List<byte>();
                 byte[] addrES = new byte[4];
                 addrES = BitConverter.GetBytes(paddress);
+                Array.Reverse(addrES);
                 template.AddRange(addrES);
                 template.Add(plength);
                 return template.ToArray();

@@ -214,6 +214,8 @@ namespace ModuleLibrary
                 IPEndPoint resiep = new IPEndPoint(resip, tcpport);
                 tcpClient = TimeOutSocket.Connect(resiep, 10000 );//connect devices again
                 tcpstream = tcpClient.GetStream() ;   
+                tcpstream.WriteTimeout = 4500 ;
+                tcpstream.ReadTimeout = 4500 ;
                 isGetStream = true ;
                 lastCommtime = System.Environment.TickCount ;
 				isjustconn = true ;

@@ -403,7 +403,7 @@ namespace ModuleLibrary
 
             Debug.WriteLine(nmessage);
 
-             byte[] Bufferhard = new byte[256];
+             byte[] Bufferhard = new byte[262];
             int pp = 0;
             try
             {
@@ -1315,6 +1315,7 @@ namespace ModuleLibrary
             {
                 OptFlag |= 0x10;
             }
+            int optIndex = data.Count;
             data.Add(OptFlag);
             // Embedded reads and the U8 mode are set as search-flag bits before the flags are
             // encoded.
@@ -1357,16 +1358,15 @@ namespace ModuleLibrary
                 }
             }
 
-            // These index from the end of what has been built so far. With no extra block, Count−3
-            // is the option byte and Count−1 is the low search-flag byte. With the extra block
-            // they fall inside that block instead.
+            // FastID goes into the option byte and TagFocus into the low search-flag byte, which
+            // come before the extra block.
             if (m_IsFastId)
             {
-                data[data.Count - 3] |= 0x80;
+                data[optIndex] |= 0x80;
             }
             if (m_IsTagFocus)
             {
-                data[data.Count - 1] |= 0x10;
+                data[optIndex + 2] |= 0x10;
             }
 
 

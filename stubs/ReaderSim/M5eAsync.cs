@@ -132,7 +132,6 @@ namespace ReaderSim
         /// <summary>
         /// meta(2) opt sflags(2) [CC 33 cmd b b status(2)] [pwd(4) [mask]] [embedded read]. Option
         /// 0x10 announces the status block, 0x80 asks for FastID; search flag 0x10 is TagFocus.
-        /// The link puts those two bits into the block's last bytes when a block is present.
         /// </summary>
         StreamRequest ParseStart(byte[] a, int p, int end)
         {
@@ -147,8 +146,6 @@ namespace ReaderSim
             {
                 Check(a[p] == 0xCC && a[p + 1] == 0x33, InvalidParam);
                 Check(a[p + 2] == 1, InvalidParam);
-                q.FastId |= (a[p + 4] & 0x80) != 0;
-                q.TagFocus |= (a[p + 6] & 0x10) != 0;
                 q.ModuleStatus = a[p + 6] & 0x07;
                 p += 7;
             }

@@ -63,6 +63,12 @@ namespace ReaderSim
             byte[] a = s.TakeArgs(n, op);
             if (a == null)
                 return;
+            lock (st)
+                if (op == 0x03 && st.MuteCount > 0)
+                {
+                    st.MuteCount--;
+                    return;
+                }
 
             byte[] payload;
             ushort status = Answer((byte)op, a, out payload);
@@ -513,7 +519,7 @@ namespace ReaderSim
                 Put16(x, rec.Tag.Pc);
                 x.AddRange(rec.Tag.Epc);
                 Put16(x, rec.Tag.Crc);
-                if (r.Count + x.Count > 249)
+                if (r.Count + x.Count > 255)
                     break;
                 r.AddRange(x);
                 st.BufferRead++;

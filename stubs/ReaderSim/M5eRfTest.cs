@@ -155,14 +155,14 @@ namespace ReaderSim
                         Put32(r, tab.ContainsKey(ad) ? tab[ad] : 0);
                     }
                     break;
-                case 0x1B:      // (index addr(4))…: measure the gross gain into OEM[addr]; index gain(4, low byte first)…
+                case 0x1B:      // (index addr(4))…: measure the gross gain into OEM[addr]; index gain(4)…
                     Check(d.Length > 0 && d.Length % 5 == 0, WrongLength);
                     int gain = st.TestPower / 10 + ReturnLoss(st.TestAntenna, CarrierFrequency());
                     for (int i = 0; i < d.Length; i += 5)
                     {
                         st.Oem[(ushort)U32(d, i + 1)] = gain;
                         r.Add(d[i]);
-                        r.AddRange(BitConverter.GetBytes(gain));
+                        Put32(r, gain);
                     }
                     break;
                 case 0x2C:      // a2 a1 a0 (u32 each): PA bias coefficients; answered with them and the bias now

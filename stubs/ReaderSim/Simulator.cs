@@ -189,6 +189,13 @@ namespace ReaderSim
                 State.DropCount = count;
         }
 
+        /// <summary>The module leaves the next count version requests unanswered, as while it is still starting up.</summary>
+        public void MuteModule(int count)
+        {
+            lock (State)
+                State.MuteCount = count;
+        }
+
         /// <summary>The next module command (with that opcode, or any when opcode is -1) gets this error status.</summary>
         public void FailNext(ushort status, int opcode = -1)
         {

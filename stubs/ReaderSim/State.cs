@@ -64,6 +64,7 @@ namespace ReaderSim
 
         // Fault injection
         internal int DropCount;
+        internal int MuteCount;
         internal List<KeyValuePair<int, ushort>> Fails = new List<KeyValuePair<int, ushort>>();
 
         /// <summary>Model byte of the version reply and number of antenna ports per module name.</summary>

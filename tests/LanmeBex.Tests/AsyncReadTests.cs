@@ -94,6 +94,10 @@ public class AsyncReadTests
         int epcBytes = (t.PC >> 11) * 2;
         Assert.Equal(TagC, Convert.ToHexString(t.EPC, 0, epcBytes));
         Assert.Equal(sim.State.Tags[0].Tid, t.EPC.Skip(epcBytes).ToArray());
+        // With a back-read option the status block follows the search flags; FastID is still asked.
+        r.ParamSet("BackReadOption", new BackReadOption { cmd = 1 });
+        t = Assert.Single(ReadFor(r, 200));
+        Assert.Equal(sim.State.Tags[0].Tid, t.EPC.Skip(epcBytes).ToArray());
         r.Disconnect();
     }
 
@@ -105,6 +109,7 @@ public class AsyncReadTests
         sim.SetGpi(2, true);
         r.AsyncStartReading(MetaAntenna);
         GPIState[] gpi = r.GPIGet();
+        Assert.True(r.GPIGet(2));
         r.GPOSet(3, true);
         Assert.True(sim.GetGpo(3));
         r.AsyncStopReading();

@@ -42,6 +42,7 @@ public class InventoryTests
         AntPower[] powers = (AntPower[])r.ParamGet("AntPowerConf");
         Assert.Equal(new[] { 2000, 2000 }, powers.Select(p => (int)p.ReadPower));
         r.Disconnect();
+        Assert.Equal((int)ModuleLibrary.Reader_ErrCode.err_unknown_rdr_type, Sim.Err(() => Reader.Create(Sim.Address, Region.NA, ReaderType.UpFw_SLR1100)));
     }
 
     [Fact]
@@ -85,6 +86,11 @@ public class InventoryTests
         tags = r.Read(200);
         Assert.Equal(new[] { TagC, TagB }, Epcs(tags));
         Assert.All(tags, t => Assert.Equal(2, t.Antenna));
+        // Five 30-byte EPCs fill one tag-buffer reply with 254 payload bytes.
+        sim.ClearTags();
+        for (int i = 0; i < 5; i++)
+            sim.AddTag(Tag.Parse(new string('E', 58) + i.ToString("X2") + "@2"));
+        Assert.Equal(5, r.Read(200).Length);
         r.Disconnect();
     }
 
@@ -242,6 +248,8 @@ public class InventoryTests
         lock (sim.State)
             sim.State.Antennas[1].Connected = false;
         Assert.Equal(new[] { 1 }, (int[])r.ParamGet("ConnectedAntennas"));
+        r.ParamSet("NXPU8", 1);
+        Assert.Equal(MemBank.TID, ((EmbededCmdData[])r.ParamGet("EmbededCmdOfInventory"))[0].Bank);
         r.Disconnect();
     }
 

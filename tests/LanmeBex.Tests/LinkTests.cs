@@ -105,6 +105,19 @@ public class LinkTests
     }
 
     [Fact]
+    public void AnA7BoardOnASerialPortIsAskedAgainWhenItsModuleDoesNotAnswerAtFirst()
+    {
+        using Line line = TwoTags("com9");
+        lock (line.Sim.State)
+            line.Sim.State.SetBoard("A7");
+        line.Sim.MuteModule(1);
+        using Reader r = Reader.Create("com9", Region.NA, 2);
+        Assert.Equal(Reader.Module_Type.MODOULE_M5E, r.HwDetails.module);
+        r.ParamSet("ReadPlan", new SimpleReadPlan(new[] { 1, 2 }));
+        Assert.Equal(new[] { TagA, TagB }, Epcs(r));
+    }
+
+    [Fact]
     public void AnR902ModuleBehindAnA7BoardCreatesAnA7R902Reader()
     {
         using Line line = TwoTags("com9", "R902_MT100");

@@ -118,13 +118,18 @@ public class R902Tests
     [Fact]
     public void EmbeddedDataAndSingleTagInventoryByInventoryMode()
     {
-        using var sim = Start("R902_MT100");
+        using var sim = Start("R902_MT100", "--user", string.Concat(Enumerable.Range(0, 20).Select(i => i.ToString("X4"))));
         Reader r = Open(ReaderType.MT100_A7);
         r.ParamSet("EmbededCmdOfInventory", new EmbededCmdData(MemBank.TID, 0, 12));
         TagReadData[] tags = r.Read(200);
         Assert.Equal(new[] { TagC, TagA }, Epcs(tags));
         lock (sim.State)
             Assert.All(tags, t => Assert.Equal(SimTag(sim, t.EPCString).Tid, t.EbdData));
+        // User words 16 and 17: tag C has them, tag A's 16-word bank gives no data.
+        r.ParamSet("EmbededCmdOfInventory", new EmbededCmdData(MemBank.USER, 16, 4));
+        tags = r.Read(200);
+        Assert.Equal(new[] { TagC, TagA }, Epcs(tags));
+        Assert.Equal(new byte[] { 0, 16, 0, 17 }, tags.First(t => t.EPCString == TagC).EbdData);
 
         r.ParamSet("EmbededCmdOfInventory", null);
         r.ParamSet("InventoryMode", 1);
@@ -265,6 +270,7 @@ public class R902Tests
         byte[] secret = Enumerable.Range(0, 600).Select(i => (byte)(i * 7)).ToArray();
         RoundTrip("EncryptData", secret);
         RoundTrip("EncryptData", new byte[] { 1, 2, 3 });
+        Assert.Equal(new[] { TagProtocol.GEN2 }, (TagProtocol[])r.ParamGet("SupportedProtocols"));
         r.Disconnect();
     }
 
