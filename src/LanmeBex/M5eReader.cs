@@ -3349,7 +3349,7 @@ namespace LanmeBex
 
                 // The whole file is streamed in order; nothing is skipped as a header on this
                 // path.
-                BinaryReader br3 = new BinaryReader(new StreamReader(filename).BaseStream);
+                using BinaryReader br3 = new BinaryReader(new StreamReader(filename).BaseStream);
 
                 M5eReader.R2000Command.R2000DataCmdReturn retdata = new M5eReader.R2000Command.R2000DataCmdReturn();
 
@@ -3414,22 +3414,19 @@ namespace LanmeBex
                 }
                 catch (Exception fse)
                 {
-                    br3.Close();
                     throw new Exception(fse.Message);
                 }
                 // The file is reopened and read whole, because the check command needs a checksum
                 // over the entire image.
-                br3.Close();
-                br3 = new BinaryReader(new StreamReader(filename).BaseStream);
+                using BinaryReader br4 = new BinaryReader(new StreamReader(filename).BaseStream);
                 byte[] senddt = new byte[f];
-                int retl = br3.Read(senddt, 0, f);
+                int retl = br4.Read(senddt, 0, f);
                 if (retl != f)
                 {
-                    retl += br3.Read(senddt, retl, f - retl);
+                    retl += br4.Read(senddt, retl, f - retl);
                     if(retl != f)
                         throw new Exception("��ȡ�����ļ�ʧ��");
                 }
-                br3.Close();
 
                 M5eReader.R2000Command.R2000CheckFlashSendData checkflash = new M5eReader.R2000Command.R2000CheckFlashSendData(logicaddr, senddt);
                 retdata.GetData(Build_ToOp_Cmds(M5eReader.R2000Command.R2000CmdCode.CheckFlash, checkflash.To_CmdData()));
