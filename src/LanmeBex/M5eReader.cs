@@ -464,7 +464,7 @@ namespace LanmeBex
             ParamAdd("HopAntTime", new Setting(typeof(int), null, true,
                 (val) =>
                 {
-                    return (int)pvtM5e.getRfHopAntTime();
+                    return pvtM5e.getRfHopAntTime();
                 },
                 (val) =>
                 {
@@ -526,7 +526,7 @@ namespace LanmeBex
             ParamAdd("ReadTxPower", new Setting(typeof(int), null, true,
                 (val) =>
                 {
-                    return (int)pvtM5e.getReadTxPower().Cur;
+                    return pvtM5e.getReadTxPower().Cur;
                 },
                 (val) =>
                 {
@@ -538,12 +538,12 @@ namespace LanmeBex
             ParamAdd("RfPowerMax", new Setting(typeof(int), null, false,
                 (val) =>
                 {
-                    return (int)pvtM5e.getReadTxPower().Max;
+                    return pvtM5e.getReadTxPower().Max;
                 }));
             ParamAdd("RfPowerMin", new Setting(typeof(int), null, false,
                 (val) =>
                 {
-                    return (int)pvtM5e.getReadTxPower().Min;
+                    return pvtM5e.getReadTxPower().Min;
                 }));
 
             // When set, ReadTagCount__ and Read__ derive the access password from this object
@@ -579,7 +579,7 @@ namespace LanmeBex
             ParamAdd("WriteTxPower", new Setting(typeof(int), null, true,
                 (val) =>
                 {
-                    return (int)pvtM5e.getWriteTxPower().Cur;
+                    return pvtM5e.getWriteTxPower().Cur;
                 },
                 (val) =>
                 {
@@ -597,7 +597,7 @@ namespace LanmeBex
             ParamAdd("gen2tagEncoding", new Setting(typeof(int), null, true,
             (val) =>
             {
-                return (int)pvtM5e.getGen2Mvalue();
+                return pvtM5e.getGen2Mvalue();
             },
             (val) =>
             {
@@ -1116,7 +1116,7 @@ namespace LanmeBex
                     
                     if (Msp.issupport(this.hwdtls_.module) == false)
                         throw new OpFaidedException(Reader_ErrCode.err_Not_Support_Op);
-                    return (int)Msp.Get_Baudrate();
+                    return Msp.Get_Baudrate();
                 },
                 (val) =>
                 {
@@ -1633,8 +1633,8 @@ namespace LanmeBex
                 },
                 (val) =>
                 {
-                    int ex10 = (int)val;
-                    switch (ex10)
+                    int preset = (int)val;
+                    switch (preset)
                     {
                         case 1:
                             LanmeBex.Gen2.Gen2TagFilter une = new LanmeBex.Gen2.Gen2TagFilter(1, new byte[] { 0x80 },
@@ -1719,16 +1719,16 @@ namespace LanmeBex
         private byte[] getMTbytes()
         {
             byte[] p = new byte[10] {
-               (byte)(byte)'M',
-                            (byte)(byte)'o',
-                            (byte)(byte)'d',
-                            (byte)(byte)'u',
-                            (byte)(byte)'l',
-                            (byte)(byte)'e',
-                            (byte)(byte)'t',
-                            (byte)(byte)'e', 
-                            (byte)(byte)'c',
-                            (byte)(byte)'h'
+               (byte)'M',
+                            (byte)'o',
+                            (byte)'d',
+                            (byte)'u',
+                            (byte)'l',
+                            (byte)'e',
+                            (byte)'t',
+                            (byte)'e', 
+                            (byte)'c',
+                            (byte)'h'
             };
             return p;
         }
@@ -2059,17 +2059,17 @@ namespace LanmeBex
             int bankdatalen = 0;
             int pos = offset;
             TagReadData trdata = new TagReadData();
-            if ((mateflag & 0x01) == 0x01)
+            if ((mateflag & m5eCommands.TAG_METADATA_READCOUNT) == m5eCommands.TAG_METADATA_READCOUNT)
                 trdata.pvtReadCount = buf[pos++];
             else
                 trdata.pvtReadCount = 1;
             
-            if ((mateflag & 0x02) == 0x02)
+            if ((mateflag & m5eCommands.TAG_METADATA_RSSI) == m5eCommands.TAG_METADATA_RSSI)
                 trdata.pvtLqi = (sbyte)buf[pos++];
             else
                 trdata.pvtLqi = 0;
 
-            if ((mateflag & 0x04) == 0x04)
+            if ((mateflag & m5eCommands.TAG_METADATA_ANTENNAID) == m5eCommands.TAG_METADATA_ANTENNAID)
             {
                 // Only the low nibble holds the logical antenna. It is mapped back to its table
                 // id; an antenna not in the table keeps its logical number.
@@ -2088,7 +2088,7 @@ namespace LanmeBex
             else
                 trdata.pvtAntenna = 0;
             
-            if ((mateflag & 0x08) == 0x08)
+            if ((mateflag & m5eCommands.TAG_METADATA_FREQUENCY) == m5eCommands.TAG_METADATA_FREQUENCY)
             {
                 // Big-endian 24-bit value: {0x0D,0xC1,0x38} gives 0x0DC138, which is 901432.
                 trdata.pvtFrequency = (buf[pos] << 16) | (buf[pos + 1] << 8) | buf[pos + 2];
@@ -2097,10 +2097,10 @@ namespace LanmeBex
             else
                 trdata.pvtFrequency = 0;
             
-            if ((mateflag & 0x10) == 0x10)
+            if ((mateflag & m5eCommands.TAG_METADATA_TIMESTAMP) == m5eCommands.TAG_METADATA_TIMESTAMP)
             {
                 // Big-endian 32-bit value.
-                trdata.pvtReadOffset = (int)((buf[pos] << 24) | (buf[pos + 1] << 16) | (buf[pos + 2] << 8) | buf[pos + 3]);
+                trdata.pvtReadOffset = (buf[pos] << 24) | (buf[pos + 1] << 16) | (buf[pos + 2] << 8) | buf[pos + 3];
                 pos += 4;
             }
             else
@@ -2109,7 +2109,7 @@ namespace LanmeBex
             // Stamped with the host's receive time, not a time from the module.
             trdata.pvtBaseTime = DateTime.Now;
             
-            if ((mateflag & 0x20) == 0x20)
+            if ((mateflag & m5eCommands.TAG_METADATA_PHASE) == m5eCommands.TAG_METADATA_PHASE)
             {
                 // For the listed modules the phase is 12 bits, made from the low nibble of the
                 // first byte and the whole second byte. For other modules it is just the second
@@ -2143,14 +2143,14 @@ namespace LanmeBex
                 pos += 2;
             }
             // This field is skipped without being stored.
-            if ((mateflag & 0x40) == 0x40)
+            if ((mateflag & m5eCommands.TAG_METADATA_PROTOCOL) == m5eCommands.TAG_METADATA_PROTOCOL)
                 pos++;
             
 
             // The length field counts bits, so 0x0040 means 8 bytes. A zero length leaves BankData
             // null. A length that runs past the buffer throws the format error, which
             // AsyncParseMsgBuffer turns into a stop of the background read.
-            if ((mateflag & 0x80) == 0x80)
+            if ((mateflag & m5eCommands.TAG_EMBEDED_DATA) == m5eCommands.TAG_EMBEDED_DATA)
             {
                 bankdatalen = (buf[pos] << 8 | buf[pos + 1]) / 8;
                 pos += 2;
@@ -2207,7 +2207,7 @@ namespace LanmeBex
 
             // For the listed modules, the low 12 bits of the CRC field are packed into phase bits
             // 16 and up, so the Phase value carries both numbers.
-            if ((mateflag & 0x20) == 0x20)
+            if ((mateflag & m5eCommands.TAG_METADATA_PHASE) == m5eCommands.TAG_METADATA_PHASE)
             {
                 if (pvtM5e.m5eunitype.module == Module_Type.MODOULE_SIM7100 ||
                     pvtM5e.m5eunitype.module == Module_Type.MODOULE_SIM7200 ||
@@ -2228,7 +2228,7 @@ namespace LanmeBex
                 pvtM5e.m5eunitype.module == Module_Type.MODOULE_SIM5500 ||
                 pvtM5e.m5eunitype.module == Module_Type.MODOULE_SIM5600)
                 {
-                    trdata.pvtPhase = trdata.pvtPhase | (((int)(trdata.pvtCRC & 0x0fff)) << 16);
+                    trdata.pvtPhase = trdata.pvtPhase | ((trdata.pvtCRC & 0x0fff) << 16);
                 }
             }
             if (trdata.Antenna == 0)
@@ -2279,7 +2279,7 @@ namespace LanmeBex
                 if (nextpos == datalen)
                     return;
 
-                if (MsgBuffer[start + nextpos] == (byte)0xFF)
+                if (MsgBuffer[start + nextpos] == M5eConstants.MSG_HEADER)
                 {
                     nextpos++;
                     return;
@@ -2319,7 +2319,7 @@ namespace LanmeBex
 
                 // Garbage before a header is skipped by jumping to the next 0xFF. If there is
                 // none, offset lands at the last byte and the loop stops.
-                if (MsgBuffer[offset + (statpos++)] != (byte)0xFF)
+                if (MsgBuffer[offset + (statpos++)] != M5eConstants.MSG_HEADER)
                 {
                     AsyncFindNextHeader(MsgBuffer, offset + 1, TotDatalen - offset - 1
                         , out tmpdatalen);
@@ -2359,7 +2359,7 @@ namespace LanmeBex
 
                 // A frame with a valid CRC but without 0xAA at position 2 is treated as a format
                 // error, code 0x100.
-                if (MsgBuffer[offset + statpos++] != (byte)0xAA)
+                if (MsgBuffer[offset + statpos++] != M5eConstants.MSG_SUCCESS)
                 {
                     m_AsyncReadError = 0x100;
                     Debug.WriteLine("Asy error stop:!=0xAA");
@@ -2436,7 +2436,7 @@ namespace LanmeBex
                     {
                         // A malformed tag record stops the whole read with the format error
                         // instead of resynchronizing.
-                        trdata = AsyncParseNextTag(MsgBuffer, (int)(offset + 7), mateflag);
+                        trdata = AsyncParseNextTag(MsgBuffer, offset + 7, mateflag);
                     }
                     catch (OpFaidedException)
                     {
@@ -2484,7 +2484,7 @@ namespace LanmeBex
 
             while (m_IsAsyncReading)
             {
-                int nnnt = System.Environment.TickCount;
+                int startTick = System.Environment.TickCount;
                 // Once heartbeats have been seen, the read stops with error 0x900C when the
                 // Seconds part of the time since the last heartbeat exceeds 40.
                 if (IsRecvHeartBeat == true)
@@ -2508,7 +2508,7 @@ namespace LanmeBex
                 {
                     Debug.WriteLine("timeout: statpos " + offset.ToString()
                         + " rt:" + bs.readTimeout.ToString() 
-                        + " ct:" + (System.Environment.TickCount - nnnt).ToString());
+                        + " ct:" + (System.Environment.TickCount - startTick).ToString());
                     continue;
                 }
                 catch (System.IO.IOException)
@@ -2518,7 +2518,7 @@ namespace LanmeBex
                 catch (Exception)
                 {
                     m_IsAsyncReading = false;
-                    m_AsyncReadError = 0x900B;
+                    m_AsyncReadError = (int)Reader_ErrCode.err_IO_com;
                     break;
                 }
                 if (readBytes == 0)
@@ -2566,7 +2566,7 @@ namespace LanmeBex
         internal override void AsyncStopReading__()
         {
             Debug.WriteLine("call AsyncStopReading__ start...." );
-            int nnnt = System.Environment.TickCount;
+            int startTick = System.Environment.TickCount;
             if (m_IsAsyncReading)
             {
                 pvtM5e.AsyncStopReading(false);
@@ -2583,7 +2583,7 @@ namespace LanmeBex
 
             }
             this.m_backreadth = null;
-            Debug.WriteLine("call AsyncStopReading__ end...." + (System.Environment.TickCount - nnnt).ToString());
+            Debug.WriteLine("call AsyncStopReading__ end...." + (System.Environment.TickCount - startTick).ToString());
         }
 
         /// <summary>
@@ -2748,12 +2748,12 @@ namespace LanmeBex
                 List<TagReadData> got = pvtM5e.getTagIDs(sstart, tagCount, needtagopread);
 
                 UInt16 opTimeoutTemp = 0;
-                object dbgvisa = null;
+                object savedTagopAntenna = null;
                 // The caller's TagopAntenna and OpTimeout are saved here, because the per-tag
                 // reads below change them; both are restored after the loop.
                 if (needbboxtagopread)
                 {
-                    dbgvisa = ParamGet__("TagopAntenna");
+                    savedTagopAntenna = ParamGet__("TagopAntenna");
                     opTimeoutTemp = (UInt16)ParamGet__("OpTimeout");
                     // The per-tag timeout is 25 per requested byte, with a floor of 150. So 4
                     // bytes give 150 and 12 bytes give 300.
@@ -2805,7 +2805,7 @@ namespace LanmeBex
                 if (needbboxtagopread)
                 {
                     ParamSet__("OpTimeout", opTimeoutTemp);
-                    ParamSet__("TagopAntenna", dbgvisa);
+                    ParamSet__("TagopAntenna", savedTagopAntenna);
                 }
 
 
@@ -2965,16 +2965,16 @@ namespace LanmeBex
         public byte[] getResp(byte opcode)
         {
             int offset = 0;
-            byte[] tempBytes3 = new byte[1000];
+            byte[] recvBuf = new byte[1000];
 
             // Read '\xFF' (RETURN_HEADER_CODE) + len
-            ByteStream.ReadAll(pvtM5e.m5e, tempBytes3, offset, 5);
+            ByteStream.ReadAll(pvtM5e.m5e, recvBuf, offset, 5);
             // offsetf is the position of the first 0xFF among the first three bytes. The command,
             // the length and the copied frame are all taken relative to it.
             int offsetf = 0;
             for (int ii = 0; ii < 3; ii++)
             {
-                if (tempBytes3[ii] == 0xff)
+                if (recvBuf[ii] == M5eConstants.MSG_HEADER)
                 {
                     offsetf = ii;
                     break;
@@ -2983,13 +2983,13 @@ namespace LanmeBex
 
             // Every failure waits 1.5 s and clears the receive buffer before throwing, so the next
             // command starts on an empty stream.
-            if (!(tempBytes3[offset] == 0xff))
+            if (!(recvBuf[offset] == M5eConstants.MSG_HEADER))
             {
                 Thread.Sleep(1500);
                 pvtM5e.m5e.ClearRecvBuffer();
                 throw new OpFaidedException(Reader_ErrCode.interal_Msg_Format_err);
             }
-            if (!(tempBytes3[2 + offsetf] == opcode))
+            if (!(recvBuf[2 + offsetf] == opcode))
             {
                 Thread.Sleep(1500);
                 pvtM5e.m5e.ClearRecvBuffer();
@@ -2998,33 +2998,33 @@ namespace LanmeBex
             offset += 5;
             // For command 0x02 the length byte counts 4-byte units, so 3 means 14 more bytes. For
             // other commands it counts bytes, and 2 is added for the CRC.
-            if (tempBytes3[2 + offsetf] == 0x02)
-                ByteStream.ReadAll(pvtM5e.m5e, tempBytes3, offset, tempBytes3[1 + offsetf] * 4 + 2);
+            if (recvBuf[2 + offsetf] == 0x02)
+                ByteStream.ReadAll(pvtM5e.m5e, recvBuf, offset, recvBuf[1 + offsetf] * 4 + 2);
             else
-                ByteStream.ReadAll(pvtM5e.m5e, tempBytes3, offset, tempBytes3[1 + offsetf] + 2);
+                ByteStream.ReadAll(pvtM5e.m5e, recvBuf, offset, recvBuf[1 + offsetf] + 2);
             // The returned frame includes the header and the CRC.
-            byte[] tempBytes4 = new byte[7 + tempBytes3[1 + offsetf]];
-            Array.Copy(tempBytes3, offsetf, tempBytes4, 0, tempBytes4.Length);
+            byte[] frame = new byte[7 + recvBuf[1 + offsetf]];
+            Array.Copy(recvBuf, offsetf, frame, 0, frame.Length);
             string tmpp = "Revd: ";
-            for (int ii = 0; ii < tempBytes4.Length; ii++)
-                tmpp += tempBytes4[ii].ToString("X2");
+            for (int ii = 0; ii < frame.Length; ii++)
+                tmpp += frame[ii].ToString("X2");
             Debug.WriteLine(tmpp);
 
-            byte[] tempBytes5 = new byte[2];
+            byte[] calcCrc = new byte[2];
             // Validate CRC
-            byte[] tempBytes6 = new byte[tempBytes4.Length - 2];
+            byte[] frameWithoutCrc = new byte[frame.Length - 2];
             // The CRC is computed over the frame without its own two bytes.
-            Array.Copy(tempBytes4, 0, tempBytes6, 0, tempBytes6.Length);
-            tempBytes5 = M5eReader.R2000Command.calcReturnCRC(tempBytes6);
-            if (!(ByteConv.ToU16(tempBytes4, tempBytes4.Length - 2) == ByteConv.ToU16(tempBytes5, 0)))
+            Array.Copy(frame, 0, frameWithoutCrc, 0, frameWithoutCrc.Length);
+            calcCrc = M5eReader.R2000Command.calcReturnCRC(frameWithoutCrc);
+            if (!(ByteConv.ToU16(frame, frame.Length - 2) == ByteConv.ToU16(calcCrc, 0)))
             {
                 Thread.Sleep(1500);
                 pvtM5e.m5e.ClearRecvBuffer();
                 throw new OpFaidedException(Reader_ErrCode.MSG_CRC_ERROR);
             }
             // Throws on any nonzero status byte, so a returned frame always has status 0.
-            new M5eReader.R2000Command().getError((byte[])tempBytes4);
-            return tempBytes4;
+            new M5eReader.R2000Command().getError(frame);
+            return frame;
         }
 
         /// <summary>
@@ -3043,14 +3043,13 @@ namespace LanmeBex
             // Read response header, message length and command code
             try
             {
-                byte[] ret = getResp(data[2]);
-                return ret;
+                return getResp(data[2]);
             }
             catch (OpFaidedException e)
             {
                 // A reply that fails with error code 0x9019 is answered by resending the frame
                 // once, after a 1.5 s pause and a cleared buffer. A second failure propagates.
-                if (e.ErrCode == 0x9019 && tmpreadrycnt == 0)
+                if (e.ErrCode == (int)Reader_ErrCode.interal_Msg_Format_err && tmpreadrycnt == 0)
                 {
                     tmpreadrycnt++;
                     Thread.Sleep(1500);
@@ -3070,7 +3069,7 @@ namespace LanmeBex
         public byte[] Build_ToOp_Cmds(M5eReader.R2000Command.R2000CmdCode Rcc)
         {
             byte[] tempBytes = new byte[5];
-            tempBytes[0] = 0xff;
+            tempBytes[0] = M5eConstants.MSG_HEADER;
             tempBytes[1] = 0x00;
             tempBytes[2] = (byte)Rcc;
             byte[] tempRetBytes = m5eCommands.calcCRC(tempBytes);
@@ -3104,11 +3103,11 @@ namespace LanmeBex
                             // restored.
                             byte[] cmd = new byte[] { 0xAA, 0x00, 0x45, 0x1D, 0x4A };
                             pvtM5e.m5e.Write(cmd, 0, cmd.Length);
-                            byte[] tempBytes3 = new byte[7];
-                            pvtM5e.m5e.Read(tempBytes3, 0, 7);
+                            byte[] probeReply = new byte[7];
+                            pvtM5e.m5e.Read(probeReply, 0, 7);
                             pvtM5e.m5e.readTimeout = orgTimeout;
 
-                            if (tempBytes3[4] == 0x00)
+                            if (probeReply[4] == 0x00)
                             {
                                 throw e;
                             }
@@ -3150,7 +3149,7 @@ namespace LanmeBex
         public byte[] Build_ToOp_Cmds(M5eReader.R2000Command.R2000CmdCode Rcc, byte[] data)
         {
             byte[] tempBytes = new byte[5 + data.Length];
-            tempBytes[0] = 0xff;
+            tempBytes[0] = M5eConstants.MSG_HEADER;
             // The frame is 5 + data.Length bytes: header, length, code, payload and CRC.
             tempBytes[1] = (byte)data.Length;
             tempBytes[2] = (byte)Rcc;
@@ -3182,11 +3181,11 @@ namespace LanmeBex
                         {
                             byte[] cmd = new byte[] { 0xAA, 0x00, 0x45, 0x1D, 0x4A };
                             pvtM5e.m5e.Write(cmd, 0, cmd.Length);
-                            byte[] tempBytes3 = new byte[7];
-                            pvtM5e.m5e.Read(tempBytes3, 0, 7);
+                            byte[] probeReply = new byte[7];
+                            pvtM5e.m5e.Read(probeReply, 0, 7);
                             pvtM5e.m5e.readTimeout = orgTimeout;
 
-                            if (tempBytes3[4] == 0x00)
+                            if (probeReply[4] == 0x00)
                             {
                                 throw e;
                             }
@@ -3349,7 +3348,7 @@ namespace LanmeBex
 
                 // The whole file is streamed in order; nothing is skipped as a header on this
                 // path.
-                using BinaryReader br3 = new BinaryReader(new StreamReader(filename).BaseStream);
+                using BinaryReader imageReader = new BinaryReader(new StreamReader(filename).BaseStream);
 
                 M5eReader.R2000Command.R2000DataCmdReturn retdata = new M5eReader.R2000Command.R2000DataCmdReturn();
 
@@ -3381,7 +3380,7 @@ namespace LanmeBex
                         int writelen;
                         if (fsz >= 128)
                         {
-                            senddata = br3.ReadBytes(128);
+                            senddata = imageReader.ReadBytes(128);
                             writelen = 128;
                             writeflag = 0x00;
                             if (fsz == 128)
@@ -3391,7 +3390,7 @@ namespace LanmeBex
                         {
                             // A final short chunk must be a multiple of 4 bytes, because the write
                             // command counts 4-byte words.
-                            senddata = br3.ReadBytes(fsz);
+                            senddata = imageReader.ReadBytes(fsz);
                             if (senddata.Length % 4 != 0)
                                 throw new Exception("�����ļ����ȴ���");
                             writelen = fsz;
@@ -3418,12 +3417,12 @@ namespace LanmeBex
                 }
                 // The file is reopened and read whole, because the check command needs a checksum
                 // over the entire image.
-                using BinaryReader br4 = new BinaryReader(new StreamReader(filename).BaseStream);
+                using BinaryReader checkReader = new BinaryReader(new StreamReader(filename).BaseStream);
                 byte[] senddt = new byte[f];
-                int retl = br4.Read(senddt, 0, f);
+                int retl = checkReader.Read(senddt, 0, f);
                 if (retl != f)
                 {
-                    retl += br4.Read(senddt, retl, f - retl);
+                    retl += checkReader.Read(senddt, retl, f - retl);
                     if(retl != f)
                         throw new Exception("��ȡ�����ļ�ʧ��");
                 }
@@ -3466,15 +3465,15 @@ namespace LanmeBex
                 // Bootloader path. The image header holds two fixed 32-bit words that must match,
                 // a major version that must be 2, and the payload size; ByteIO.ReadU32 decides the
                 // byte order.
-                using System.IO.BinaryReader br3 = new System.IO.BinaryReader(new System.IO.StreamReader(filename).BaseStream);
+                using System.IO.BinaryReader imageReader = new System.IO.BinaryReader(new System.IO.StreamReader(filename).BaseStream);
 
-                uint hwVersion = ByteIO.ReadU32(br3);
-                uint magic = ByteIO.ReadU32(br3);
+                uint hwVersion = ByteIO.ReadU32(imageReader);
+                uint magic = ByteIO.ReadU32(imageReader);
 
                 if ((hwVersion != 0x544D2D53) || (magic != 0x5061696B))
                     throw new OpFaidedException(Reader_ErrCode.FAULT_MSG_INVALID_PARAMETER_VALUE);
-                uint majorVersion = ByteIO.ReadU32(br3);
-                uint size = ByteIO.ReadU32(br3);
+                uint majorVersion = ByteIO.ReadU32(imageReader);
+                uint size = ByteIO.ReadU32(imageReader);
 
                 uint total = size;
                 if (majorVersion != 2)
@@ -3500,7 +3499,7 @@ namespace LanmeBex
                 while (size != 0)
                 {
                     byte[] tempdata;
-                    tempdata = br3.ReadBytes(240);
+                    tempdata = imageReader.ReadBytes(240);
                     if (tempdata.Length == 0)
                         throw new OpFaidedException(Reader_ErrCode.FAULT_MSG_INVALID_PARAMETER_VALUE);
 
@@ -3600,40 +3599,40 @@ namespace LanmeBex
             switch (type)
             {
                 case LanmeBex.CustomCmd.CustomCmdType.NXP_ChangeEAS:
-                    LanmeBex.CustomCmd.NXP_ChangeEASPara cener = para as LanmeBex.CustomCmd.NXP_ChangeEASPara;
-                    if (cener == null)
+                    LanmeBex.CustomCmd.NXP_ChangeEASPara changeEasPara = para as LanmeBex.CustomCmd.NXP_ChangeEASPara;
+                    if (changeEasPara == null)
                         throw new OpFaidedException(Reader_ErrCode.Invalid_func_param);
-                    pvtM5e.NXPChangeEAS((UInt16)ParamGet__("OpTimeout"), cener.IsSet, cener.Password, filter);
+                    pvtM5e.NXPChangeEAS((UInt16)ParamGet__("OpTimeout"), changeEasPara.IsSet, changeEasPara.Password, filter);
                     return null;
                 case LanmeBex.CustomCmd.CustomCmdType.NXP_EASAlarm:
-                    LanmeBex.CustomCmd.NXP_EASAlarmPara enear = para as LanmeBex.CustomCmd.NXP_EASAlarmPara;
-                    if (enear == null)
+                    LanmeBex.CustomCmd.NXP_EASAlarmPara easAlarmPara = para as LanmeBex.CustomCmd.NXP_EASAlarmPara;
+                    if (easAlarmPara == null)
                         throw new OpFaidedException(Reader_ErrCode.Invalid_func_param);
-                    byte[] msg = pvtM5e.NXPEASAlarmEx((UInt16)ParamGet__("OpTimeout"), enear.DR, enear.MC, enear.TrExt);
+                    byte[] msg = pvtM5e.NXPEASAlarmEx((UInt16)ParamGet__("OpTimeout"), easAlarmPara.DR, easAlarmPara.MC, easAlarmPara.TrExt);
                     return new LanmeBex.CustomCmd.NXP_EASAlarmResult(msg);
                 case LanmeBex.CustomCmd.CustomCmdType.NXP_SetReadProtect:
-                    LanmeBex.CustomCmd.NXP_SetReadProtectPara tener = para as LanmeBex.CustomCmd.NXP_SetReadProtectPara;
-                    if (tener == null)
+                    LanmeBex.CustomCmd.NXP_SetReadProtectPara setProtectPara = para as LanmeBex.CustomCmd.NXP_SetReadProtectPara;
+                    if (setProtectPara == null)
                         throw new OpFaidedException(Reader_ErrCode.Invalid_func_param);
-                    pvtM5e.NXPSetReadProtect((UInt16)ParamGet__("OpTimeout"), tener.AccessPwd, filter);
+                    pvtM5e.NXPSetReadProtect((UInt16)ParamGet__("OpTimeout"), setProtectPara.AccessPwd, filter);
                     return null;
                 case LanmeBex.CustomCmd.CustomCmdType.NXP_ResetReadProtect:
-                    LanmeBex.CustomCmd.NXP_ResetReadProtectPara esner = para as LanmeBex.CustomCmd.NXP_ResetReadProtectPara;
-                    if (esner == null)
+                    LanmeBex.CustomCmd.NXP_ResetReadProtectPara resetProtectPara = para as LanmeBex.CustomCmd.NXP_ResetReadProtectPara;
+                    if (resetProtectPara == null)
                         throw new OpFaidedException(Reader_ErrCode.Invalid_func_param);
-                    pvtM5e.NXPResetReadProtect((UInt16)ParamGet__("OpTimeout"), esner.AccessPwd, filter);
+                    pvtM5e.NXPResetReadProtect((UInt16)ParamGet__("OpTimeout"), resetProtectPara.AccessPwd, filter);
                     return null;
                 case LanmeBex.CustomCmd.CustomCmdType.ALIEN_Higgs3_BlockReadLock:
-                    LanmeBex.CustomCmd.ALIEN_Higgs3_BlockReadLockPara xener = para as LanmeBex.CustomCmd.ALIEN_Higgs3_BlockReadLockPara;
-                    if (xener == null)
+                    LanmeBex.CustomCmd.ALIEN_Higgs3_BlockReadLockPara readLockPara = para as LanmeBex.CustomCmd.ALIEN_Higgs3_BlockReadLockPara;
+                    if (readLockPara == null)
                         throw new OpFaidedException(Reader_ErrCode.Invalid_func_param);
-                    pvtM5e.ALIEN_Higgs3_BlockReadLock((UInt16)ParamGet__("OpTimeout"), xener.BlkBitMap, xener.AccessPwd, filter);
+                    pvtM5e.ALIEN_Higgs3_BlockReadLock((UInt16)ParamGet__("OpTimeout"), readLockPara.BlkBitMap, readLockPara.AccessPwd, filter);
                     return null;
                 case LanmeBex.CustomCmd.CustomCmdType.ALIEN_Higgs3_BlockPermaLock:
-                    LanmeBex.CustomCmd.ALIEN_Higgs3_BlockPermaLockPara reanr = para as LanmeBex.CustomCmd.ALIEN_Higgs3_BlockPermaLockPara;
-                    if (reanr == null)
+                    LanmeBex.CustomCmd.ALIEN_Higgs3_BlockPermaLockPara permaLockPara = para as LanmeBex.CustomCmd.ALIEN_Higgs3_BlockPermaLockPara;
+                    if (permaLockPara == null)
                         throw new OpFaidedException(Reader_ErrCode.Invalid_func_param);
-                    UInt16 retu = pvtM5e.ALIEN_Higgs3_BlockPermaLock((UInt16)ParamGet__("OpTimeout"), reanr.BlkBitMap, reanr.AccessPwd, reanr.Type);
+                    UInt16 retu = pvtM5e.ALIEN_Higgs3_BlockPermaLock((UInt16)ParamGet__("OpTimeout"), permaLockPara.BlkBitMap, permaLockPara.AccessPwd, permaLockPara.Type);
                     return new LanmeBex.CustomCmd.ALIEN_Higgs3_BlockPermaLockResult(retu);
 
                 // The command byte gets 0x80 for a write and 0x40 for a permanent change. The
@@ -3655,13 +3654,13 @@ namespace LanmeBex
                         qth |= 0x8000;
                     UInt16 retqt = pvtM5e.IMPINJ_M4_QtCmd((UInt16)ParamGet__("OpTimeout"), impinj.pwd_, cmdtype, qth, filter);
 
-                    LanmeBex.CustomCmd.IMPINJ_M4_QtPara.IMPINJ_Qt_Mem_Type qttt = LanmeBex.CustomCmd.IMPINJ_M4_QtPara.IMPINJ_Qt_Mem_Type.IMPINJ_Qt_Mem_Public;
+                    LanmeBex.CustomCmd.IMPINJ_M4_QtPara.IMPINJ_Qt_Mem_Type memType = LanmeBex.CustomCmd.IMPINJ_M4_QtPara.IMPINJ_Qt_Mem_Type.IMPINJ_Qt_Mem_Public;
 
                     // The reply is decoded with the same bits: bit 14 clear means private, and bit
                     // 15 clear means far field. A reply of 0x4000 reads as public memory and far
                     // field.
                     if (((retqt >> 14) & 0x01) == 0)
-                        qttt = LanmeBex.CustomCmd.IMPINJ_M4_QtPara.IMPINJ_Qt_Mem_Type.IMPINJ_Qt_Mem_Private;
+                        memType = LanmeBex.CustomCmd.IMPINJ_M4_QtPara.IMPINJ_Qt_Mem_Type.IMPINJ_Qt_Mem_Private;
 
                     LanmeBex.CustomCmd.IMPINJ_M4_QtPara.IMPINJ_Qt_Range_Type qtr = LanmeBex.CustomCmd.IMPINJ_M4_QtPara.IMPINJ_Qt_Range_Type.IMPINJ_Qt_Range_NearField;
 
@@ -3669,7 +3668,7 @@ namespace LanmeBex
                         qtr = LanmeBex.CustomCmd.IMPINJ_M4_QtPara.IMPINJ_Qt_Range_Type.IMPINJ_Qt_Range_FarField;
 
 
-                    return new LanmeBex.CustomCmd.IMPINJ_M4_QtResult(qttt, qtr);
+                    return new LanmeBex.CustomCmd.IMPINJ_M4_QtResult(memType, qtr);
 
                 default: throw new OpFaidedException(Reader_ErrCode.err_Not_Support_Op);
             }
@@ -3686,40 +3685,40 @@ namespace LanmeBex
             switch (type)
             {
                 case LanmeBex.CustomCmd.CustomCmdType.NXP_ChangeEAS:
-                    LanmeBex.CustomCmd.NXP_ChangeEASPara cener = para as LanmeBex.CustomCmd.NXP_ChangeEASPara;
-                    if (cener == null)
+                    LanmeBex.CustomCmd.NXP_ChangeEASPara changeEasPara = para as LanmeBex.CustomCmd.NXP_ChangeEASPara;
+                    if (changeEasPara == null)
                         throw new OpFaidedException(Reader_ErrCode.Invalid_func_param);
-                    pvtM5e.NXPChangeEAS((UInt16)ParamGet__("OpTimeout"), cener.IsSet, cener.Password);
+                    pvtM5e.NXPChangeEAS((UInt16)ParamGet__("OpTimeout"), changeEasPara.IsSet, changeEasPara.Password);
                     return null;
                 case LanmeBex.CustomCmd.CustomCmdType.NXP_EASAlarm:
-                    LanmeBex.CustomCmd.NXP_EASAlarmPara enear = para as LanmeBex.CustomCmd.NXP_EASAlarmPara;
-                    if (enear == null)
+                    LanmeBex.CustomCmd.NXP_EASAlarmPara easAlarmPara = para as LanmeBex.CustomCmd.NXP_EASAlarmPara;
+                    if (easAlarmPara == null)
                         throw new OpFaidedException(Reader_ErrCode.Invalid_func_param);
-                    byte[] msg = pvtM5e.NXPEASAlarm((UInt16)ParamGet__("OpTimeout"), enear.DR, enear.MC, enear.TrExt);
+                    byte[] msg = pvtM5e.NXPEASAlarm((UInt16)ParamGet__("OpTimeout"), easAlarmPara.DR, easAlarmPara.MC, easAlarmPara.TrExt);
                     return new LanmeBex.CustomCmd.NXP_EASAlarmResult(msg);
                 case LanmeBex.CustomCmd.CustomCmdType.NXP_SetReadProtect:
-                    LanmeBex.CustomCmd.NXP_SetReadProtectPara tener = para as LanmeBex.CustomCmd.NXP_SetReadProtectPara;
-                    if (tener == null)
+                    LanmeBex.CustomCmd.NXP_SetReadProtectPara setProtectPara = para as LanmeBex.CustomCmd.NXP_SetReadProtectPara;
+                    if (setProtectPara == null)
                         throw new OpFaidedException(Reader_ErrCode.Invalid_func_param);
-                    pvtM5e.NXPSetReadProtect((UInt16)ParamGet__("OpTimeout"), tener.AccessPwd);
+                    pvtM5e.NXPSetReadProtect((UInt16)ParamGet__("OpTimeout"), setProtectPara.AccessPwd);
                     return null;
                 case LanmeBex.CustomCmd.CustomCmdType.NXP_ResetReadProtect:
-                    LanmeBex.CustomCmd.NXP_ResetReadProtectPara esner = para as LanmeBex.CustomCmd.NXP_ResetReadProtectPara;
-                    if (esner == null)
+                    LanmeBex.CustomCmd.NXP_ResetReadProtectPara resetProtectPara = para as LanmeBex.CustomCmd.NXP_ResetReadProtectPara;
+                    if (resetProtectPara == null)
                         throw new OpFaidedException(Reader_ErrCode.Invalid_func_param);
-                    pvtM5e.NXPResetReadProtect((UInt16)ParamGet__("OpTimeout"), esner.AccessPwd);
+                    pvtM5e.NXPResetReadProtect((UInt16)ParamGet__("OpTimeout"), resetProtectPara.AccessPwd);
                     return null;
                 case LanmeBex.CustomCmd.CustomCmdType.ALIEN_Higgs3_BlockReadLock:
-                    LanmeBex.CustomCmd.ALIEN_Higgs3_BlockReadLockPara xener = para as LanmeBex.CustomCmd.ALIEN_Higgs3_BlockReadLockPara;
-                    if (xener == null)
+                    LanmeBex.CustomCmd.ALIEN_Higgs3_BlockReadLockPara readLockPara = para as LanmeBex.CustomCmd.ALIEN_Higgs3_BlockReadLockPara;
+                    if (readLockPara == null)
                         throw new OpFaidedException(Reader_ErrCode.Invalid_func_param);
-                    pvtM5e.ALIEN_Higgs3_BlockReadLock((UInt16)ParamGet__("OpTimeout"), xener.BlkBitMap, xener.AccessPwd);
+                    pvtM5e.ALIEN_Higgs3_BlockReadLock((UInt16)ParamGet__("OpTimeout"), readLockPara.BlkBitMap, readLockPara.AccessPwd);
                     return null;
                 case LanmeBex.CustomCmd.CustomCmdType.ALIEN_Higgs3_BlockPermaLock:
-                    LanmeBex.CustomCmd.ALIEN_Higgs3_BlockPermaLockPara reanr = para as LanmeBex.CustomCmd.ALIEN_Higgs3_BlockPermaLockPara;
-                    if (reanr == null)
+                    LanmeBex.CustomCmd.ALIEN_Higgs3_BlockPermaLockPara permaLockPara = para as LanmeBex.CustomCmd.ALIEN_Higgs3_BlockPermaLockPara;
+                    if (permaLockPara == null)
                         throw new OpFaidedException(Reader_ErrCode.Invalid_func_param);
-                    UInt16 retu = pvtM5e.ALIEN_Higgs3_BlockPermaLock((UInt16)ParamGet__("OpTimeout"), reanr.BlkBitMap, reanr.AccessPwd, reanr.Type);
+                    UInt16 retu = pvtM5e.ALIEN_Higgs3_BlockPermaLock((UInt16)ParamGet__("OpTimeout"), permaLockPara.BlkBitMap, permaLockPara.AccessPwd, permaLockPara.Type);
                     return new LanmeBex.CustomCmd.ALIEN_Higgs3_BlockPermaLockResult(retu);
                 default: throw new OpFaidedException(Reader_ErrCode.err_Not_Support_Op);
             }
@@ -3826,8 +3825,8 @@ namespace LanmeBex
             int iremains = wordCount % aWordCountEach;
             if (iremains != 0)
             {
-                ushort[] fef = ReadTagMemWords_(target, bank, wordAddress + i * aWordCountEach, iremains);
-                Array.Copy(fef, 0, res, i * aWordCountEach, iremains);
+                ushort[] tailWords = ReadTagMemWords_(target, bank, wordAddress + i * aWordCountEach, iremains);
+                Array.Copy(tailWords, 0, res, i * aWordCountEach, iremains);
             }
             return res;
         }
@@ -4084,21 +4083,21 @@ namespace LanmeBex
                 pvtM5e.startBootloader();
                 pvtM5e.EraseFlash(3, 0x79138766);
                 List<byte> sendbytes = new List<byte>();
-                int tmp1 = 0;
-                int tmp2;
+                int written = 0;
+                int chunkLen;
                 int dlen = data.Length;
                 do
                 {
                     sendbytes.Clear();
 
-                    tmp2 = dlen > 200 ? 200 : dlen;
+                    chunkLen = dlen > 200 ? 200 : dlen;
 
-                    for (int i = tmp1; i < tmp1 + tmp2; i++)
+                    for (int i = written; i < written + chunkLen; i++)
                     {
                         sendbytes.Add(data[i]);
                     }
-                    tmp1 += tmp2;
-                    dlen = dlen - tmp2;
+                    written += chunkLen;
+                    dlen = dlen - chunkLen;
 
                     pvtM5e.WriteFlashSector(3, (UInt32)address, sendbytes.ToArray(), 0x76346700);
                     address += 200;
@@ -4206,38 +4205,38 @@ namespace LanmeBex
                     return new byte[0];
                 pvtM5e.startBootloader();
                 byte[] retbytes = null;
-                int readlen1 = readlen;
-                int tmp2 = 0;
-                while (readlen1 > 0)
+                int remaining = readlen;
+                int copied = 0;
+                while (remaining > 0)
                 {
-                    readlen = readlen1 > 200 ? (byte)200 : (byte)readlen1;
+                    readlen = remaining > 200 ? (byte)200 : (byte)remaining;
                     byte[] revdbytes = pvtM5e.ReadFlashSector(3, (UInt32)address, readlen);
                     // On the first block, bytes 8 and 9 must be zero, the length comes from bytes
                     // 0 and 1, and byte 2 must be 0x01.
-                    if (tmp2 == 0 && address == 0x00)
+                    if (copied == 0 && address == 0x00)
                     {
                         if (revdbytes[8] + revdbytes[9] != 0)
                             throw new OpFaidedException(Reader_ErrCode.INVALID_READER_PARAMETER);
-                        readlen1 = ByteConv.ToU16(revdbytes, 0);
-                        if (readlen1 > 2048 || revdbytes[2] != 0x01)
+                        remaining = ByteConv.ToU16(revdbytes, 0);
+                        if (remaining > 2048 || revdbytes[2] != 0x01)
                         {
                             return new byte[0];
                         }
-                        retbytes = new byte[readlen1];
+                        retbytes = new byte[remaining];
                     }
                     // Full blocks are copied whole, and the last block only up to the total
                     // length: 450 bytes are copied as 200, 200 and 50.
-                    readlen1 = readlen1 - 200;
-                    if (readlen1 > 0)
+                    remaining = remaining - 200;
+                    if (remaining > 0)
                     {
-                        Array.Copy(revdbytes, 0, retbytes, tmp2, 200);
-                        tmp2 += 200;
+                        Array.Copy(revdbytes, 0, retbytes, copied, 200);
+                        copied += 200;
                         address += 200;
                     }
                     else
                     {
-                        Array.Copy(revdbytes, 0, retbytes, tmp2, 200 + readlen1);
-                        tmp2 += 200 + readlen1;
+                        Array.Copy(revdbytes, 0, retbytes, copied, 200 + remaining);
+                        copied += 200 + remaining;
                     }
                 }
                 return retbytes;
@@ -4247,7 +4246,7 @@ namespace LanmeBex
             {
                 byte[] retbytes = null;
 
-                int readlen1 = readlen;
+                int remaining = readlen;
 
                 List<byte> flashbank = new List<byte>();
 
@@ -4257,7 +4256,7 @@ namespace LanmeBex
                 {
                     for (int i = 0; i < 0x04; i++)
                     {
-                        flashbank.Add((byte)(0xA0 + i));
+                        flashbank.Add((byte)((int)Reader.FlashBank.EM_Usr_0 + i));
                     }
                 }
                 else
@@ -4266,7 +4265,7 @@ namespace LanmeBex
                 }
                 int retcnt = 0;
                 int orgTimeout = pvtM5e.m5e.readTimeout;
-                while (readlen1 > 0)
+                while (remaining > 0)
                 {
                     List<byte> readcmd = new List<byte>();
                     readcmd.AddRange(readFlash);
@@ -4284,28 +4283,28 @@ namespace LanmeBex
                     // and byte 13 must be 0x01.
                     if (retcnt == 0 && address == 0x00)
                     {
-                        readlen1 = ByteConv.ToU16(returnbytes, 11);
-                        if (readlen1 > 2048 || returnbytes[13] != 0x01)
+                        remaining = ByteConv.ToU16(returnbytes, 11);
+                        if (remaining > 2048 || returnbytes[13] != 0x01)
                         {
                             pvtM5e.m5e.readTimeout = orgTimeout;
                             return new byte[0];
                         }
-                        retbytes = new byte[readlen1];
+                        retbytes = new byte[remaining];
                     }
-                    readlen1 = readlen1 - 200;
+                    remaining = remaining - 200;
                     if (address != 0x00)
                         Array.Copy(returnbytes, 11, retbytes, retcnt, 200);
                     else
                     {
-                        if (readlen1 > 0)
+                        if (remaining > 0)
                         {
                             Array.Copy(returnbytes, 11, retbytes, retcnt, 200);
                             retcnt += 200;
                         }
                         else
                         {
-                            Array.Copy(returnbytes, 11, retbytes, retcnt, 200 + readlen1);
-                            retcnt += 200 + readlen1;
+                            Array.Copy(returnbytes, 11, retbytes, retcnt, 200 + remaining);
+                            retcnt += 200 + remaining;
                         }
                     }
                 }
@@ -4692,7 +4691,7 @@ namespace LanmeBex
             public static byte[] Get_Build_ToOp_Cmds(R2000CmdCode Rcc)
             {
                 byte[] tempBytes = new byte[5];
-                tempBytes[0] = 0xff;
+                tempBytes[0] = headerCode;
                 tempBytes[1] = 0x00;
                 tempBytes[2] = (byte)Rcc;
                 byte[] tempRetBytes = m5eCommands.calcCRC(tempBytes);
@@ -4703,7 +4702,7 @@ namespace LanmeBex
             public static byte[] Get_Build_ToOp_Cmds(R2000CmdCode Rcc, byte[] data)
             {
                 byte[] tempBytes = new byte[5 + data.Length];
-                tempBytes[0] = 0xff;
+                tempBytes[0] = headerCode;
                 tempBytes[1] = (byte)data.Length;
                 tempBytes[2] = (byte)Rcc;
                 for (int i = 0; i < data.Length; i++)
@@ -4815,7 +4814,7 @@ namespace LanmeBex
                 byte m = 0;
                 Byte cnt = 0;
                 cnt = 0x80;
-                byte temp2 = 0;
+                byte topBit = 0;
                 bool[] NewDataCheck = new bool[16];
 
                 for (int i = 0; i < 8; i++)
@@ -4837,8 +4836,8 @@ namespace LanmeBex
                         arr[j] = NewDataCheck[j];
                     }
                     // Shift CRC to get next bit
-                    temp2 = System.BitConverter.GetBytes(arr.Get(0))[0];
-                    // The left shift drops bit 15; it was captured in temp2 beforehand.
+                    topBit = System.BitConverter.GetBytes(arr.Get(0))[0];
+                    // The left shift drops bit 15; it was captured in topBit beforehand.
                     beginner = (UInt16)(beginner << 1);
 
                     m = (byte)(ch & cnt);
@@ -4846,7 +4845,7 @@ namespace LanmeBex
                     {
                         beginner++;
                     }
-                    if (temp2 != 0)
+                    if (topBit != 0)
                     {
                         // Bit masked CRC with CCITT Polynomial
                         beginner = (UInt16)(beginner ^ 0x1021);//16,12,5,0
