@@ -14,7 +14,7 @@ namespace LanmeBex
     {
         private R902CommandLib.R902Filter r902filter = null;
         private R902CommandLib.WriteWayE wwe = R902CommandLib.WriteWayE.WordWrite;
-        private int flag = 0xf;
+        private int metadataFlags = 0xf;
         private string path_;
         private ReaderType type_;
         private ModuleLibrary.r902Command r902cmd;
@@ -466,7 +466,7 @@ namespace LanmeBex
                         {
                             TagReadData[] trd = null;
                             R902CommandLib.R902TagsInvenInfo tagInven;
-                            R902CommandLib.R902FetTags SendDatas = new R902CommandLib.R902FetTags(flag);
+                            R902CommandLib.R902FetTags SendDatas = new R902CommandLib.R902FetTags(metadataFlags);
                             //抓取标签指令，组数据包，通过天线及协议，填充参数数据将读取到的数据放入reData
                             if(type_ == ReaderType.MT100_A7_FOURANTS || type_ == ReaderType.MT100_A7_TWOANTS)
                             {
@@ -527,8 +527,8 @@ namespace LanmeBex
             //组数据包，执行READ
             R902CommandLib.R902DataCmdReturn reData = new R902CommandLib.R902DataCmdReturn();
 
-            R902CommandLib.R902MetadataFlag flag_;
-            flag_ = new R902CommandLib.R902MetadataFlag(this.flag);
+            R902CommandLib.R902MetadataFlag metadataFlag;
+            metadataFlag = new R902CommandLib.R902MetadataFlag(this.metadataFlags);
 
 
             List<TagReadData> reads = new List<TagReadData>();//存放读取到的标签数据
@@ -538,7 +538,7 @@ namespace LanmeBex
                 try
                 {
                     SwitchAnt(UseAnts[i], type_);
-                    R902CommandLib.R902InventorySendData inventorySendData = new R902CommandLib.R902InventorySendData(milliseconds, r902filter, flag_, 0, R902CommandLib.InventoryWay.Single);
+                    R902CommandLib.R902InventorySendData inventorySendData = new R902CommandLib.R902InventorySendData(milliseconds, r902filter, metadataFlag, 0, R902CommandLib.InventoryWay.Single);
                     reData.GetData(r902cmd.Build_ToOp_Cmds(R902CommandLib.R902CmdCodeE.SingleTagInventry, inventorySendData.To_CmdData()));
                     R902CommandLib.R902SingleTagInvenInfo p;
                     if (type_ == ReaderType.MT100_A7_FOURANTS || type_ == ReaderType.MT100_A7_TWOANTS)
@@ -846,16 +846,16 @@ namespace LanmeBex
             R902CommandLib.R902OpSendData op = new R902CommandLib.R902OpSendData(opTmOut, bank, wordAddress, wordCount, filter, null, passWord.PassWord);
             R902CommandLib.R902DataCmdReturn reData = new R902CommandLib.R902DataCmdReturn();
             OpFaidedException lastException = null;
-            int end = Environment.TickCount;
-            while (Environment.TickCount < end + opTmOut)
+            int start = Environment.TickCount;
+            while (Environment.TickCount < start + opTmOut)
             {
                 try
                 {
                     reData.GetData(r902cmd.Build_ToOp_Cmds(R902CommandLib.R902CmdCodeE.ReadTagMem, op.To_CmdData()));
                 }
-                catch (OpFaidedException e77)
+                catch (OpFaidedException ex)
                 {
-                    lastException = e77;
+                    lastException = ex;
                     continue;
                 }
                 break;
@@ -869,7 +869,7 @@ namespace LanmeBex
             }
 
             R902CommandLib.R902ReadMemOpRevData readrd = new R902CommandLib.R902ReadMemOpRevData(reData.Data);
-            return (ushort[])readrd.To_UReadData();
+            return readrd.To_UReadData();
         }
 
         internal override R2000_calibration.Tagtemperture_DATA ReadTagTemperture__(TagFilter target, LanmeBex.Gen2.MemBank bank, int wordAddress, int wordCount, int alltime, int timeselwait, int timereadwait, ushort metaflag = 0x0000)
@@ -892,16 +892,16 @@ namespace LanmeBex
             R902CommandLib.R902OpSendData op = new R902CommandLib.R902OpSendData(opTmOut, epc.EPCBytes, filter, null, passWord.PassWord, wwe);
             R902CommandLib.R902DataCmdReturn reData = new R902CommandLib.R902DataCmdReturn();
             OpFaidedException lastException = null;
-            int end = Environment.TickCount;
-            while (Environment.TickCount < end + opTmOut)
+            int start = Environment.TickCount;
+            while (Environment.TickCount < start + opTmOut)
             {
                 try
                 {
                     reData.GetData(r902cmd.Build_ToOp_Cmds(R902CommandLib.R902CmdCodeE.WriteEPC, op.To_CmdData()));
                 }
-                catch (OpFaidedException e77)
+                catch (OpFaidedException ex)
                 {
-                    lastException = e77;
+                    lastException = ex;
                     continue;
                 }
                 break;
@@ -959,17 +959,17 @@ namespace LanmeBex
             R902CommandLib.R902DataCmdReturn reData = new R902CommandLib.R902DataCmdReturn();
             R902CommandLib.R902OpSendData op = new R902CommandLib.R902OpSendData(opTmOut, bank, address, ubuf, filter, null, passWord.PassWord, wwe);
 
-            int end = Environment.TickCount;
+            int start = Environment.TickCount;
             OpFaidedException lastException = null;
-            while (Environment.TickCount < end + opTmOut)
+            while (Environment.TickCount < start + opTmOut)
             {
                 try
                 {
                     reData.GetData(r902cmd.Build_ToOp_Cmds(R902CommandLib.R902CmdCodeE.WriteTagMem, op.To_CmdData())); 
                 }
-                catch (OpFaidedException e77)
+                catch (OpFaidedException ex)
                 {
-                    lastException = e77;
+                    lastException = ex;
                     continue;
                 }
                 break;
@@ -1002,7 +1002,7 @@ namespace LanmeBex
                 //全读，地址从160开始              
                 for (byte i = 0; i < 4; i++)
                 {
-                    blocks.Add((byte)(160 + i));
+                    blocks.Add((byte)((int)FlashBank.GP_USER0 + i));
                 }
 
             }
@@ -1065,7 +1065,7 @@ namespace LanmeBex
                 switch ((FlashBank)address)
                 {
                     case FlashBank.RECOVERY_BANK:
-                        blocks.Add(160);
+                        blocks.Add((byte)FlashBank.GP_USER0);
                         break;
                     case FlashBank.OPERATIONALDATA_BANK_0:
                     case FlashBank.OPERATIONALDATA_BANK_1:
@@ -1074,27 +1074,27 @@ namespace LanmeBex
                         blocks.Add((byte)address);
                         break;
                     default:
-                        blocks.Add(160);
+                        blocks.Add((byte)FlashBank.GP_USER0);
                         break;
                 }
             }
             else if (data.Length <= 400 && data.Length > 200)
             {
-                blocks.Add(160);
-                blocks.Add(161);
+                blocks.Add((byte)FlashBank.GP_USER0);
+                blocks.Add((byte)FlashBank.GP_USER1);
             }
             else if (data.Length <= 600 && data.Length > 400)
             {
-                blocks.Add(160);
-                blocks.Add(161);
-                blocks.Add(162);
+                blocks.Add((byte)FlashBank.GP_USER0);
+                blocks.Add((byte)FlashBank.GP_USER1);
+                blocks.Add((byte)FlashBank.GP_USER2);
             }
             else if (data.Length <= 800 && data.Length > 600)
             {
-                blocks.Add(160);
-                blocks.Add(161);
-                blocks.Add(162);
-                blocks.Add(163);
+                blocks.Add((byte)FlashBank.GP_USER0);
+                blocks.Add((byte)FlashBank.GP_USER1);
+                blocks.Add((byte)FlashBank.GP_USER2);
+                blocks.Add((byte)FlashBank.GP_USER3);
             }
             int offset = 0;
             while (blocks.Count > 0)
