@@ -269,21 +269,21 @@ namespace LanmeBex
 
                 System.Collections.BitArray bits = new System.Collections.BitArray(datas);
 
-                for (int thcp = 0; thcp < bits.Count; thcp++)
+                for (int j = 0; j < bits.Count; j++)
                 {
-                    reversedata[thcp] = bits[thcp];
+                    reversedata[j] = bits[j];
                 }
 
                 Array.Reverse(reversedata, 0, 8);
                 Array.Reverse(reversedata, 8, 8);
 
-                for (int thcp = 0; thcp < bits.Count; thcp++)
+                for (int j = 0; j < bits.Count; j++)
                 {
-                    bits[thcp] = reversedata[thcp];
+                    bits[j] = reversedata[j];
                 }
 
 
-                shiftbit = (byte)BitConverter.GetBytes(bits.Get(0))[0];
+                shiftbit = BitConverter.GetBytes(bits.Get(0))[0];
 
                 beginner <<= 1;
 
@@ -300,10 +300,10 @@ namespace LanmeBex
         }
         private byte[] calcReturnCRC(byte[] command)
         {
-            UInt16 beginner = (UInt16)calcCRC8(0xffff, command[1]);
+            UInt16 beginner = calcCRC8(0xffff, command[1]);
 
-            beginner = (UInt16)calcCRC8(beginner, command[2]);
-            beginner = (UInt16)calcCRC8(beginner, command[3]);
+            beginner = calcCRC8(beginner, command[2]);
+            beginner = calcCRC8(beginner, command[3]);
 
             byte[] re = new byte[2];
 
@@ -311,7 +311,7 @@ namespace LanmeBex
 
             for (int i = 0; i < totalsize + 2; i++) 
             {
-                beginner = (UInt16)calcCRC8(beginner, command[4 + i]);
+                beginner = calcCRC8(beginner, command[4 + i]);
             }
 
             re = BitConverter.GetBytes(beginner);
@@ -321,12 +321,12 @@ namespace LanmeBex
             return re;
         }
 
-        private byte[] calcReturnCRC2(byte[] command)
+        private byte[] calcCRC(byte[] command)
         {
-            UInt16 beginner = (UInt16)calcCRC8(0xffff, command[1]);
+            UInt16 beginner = calcCRC8(0xffff, command[1]);
 
-            beginner = (UInt16)calcCRC8(beginner, command[2]);
-            beginner = (UInt16)calcCRC8(beginner, command[3]);
+            beginner = calcCRC8(beginner, command[2]);
+            beginner = calcCRC8(beginner, command[3]);
 
             byte[] re = new byte[2];
 
@@ -334,7 +334,7 @@ namespace LanmeBex
 
             for (int i = 0; i < totalsize; i++)
             {
-                beginner = (UInt16)calcCRC8(beginner, command[4 + i]);
+                beginner = calcCRC8(beginner, command[4 + i]);
             }
 
             re = BitConverter.GetBytes(beginner);
@@ -414,7 +414,7 @@ namespace LanmeBex
 
                     data2s.AddRange(data);
 
-                    byte[] tocrc = calcReturnCRC2(data2s.ToArray());
+                    byte[] tocrc = calcCRC(data2s.ToArray());
 
                     data2s.AddRange(tocrc);
 
@@ -431,9 +431,7 @@ namespace LanmeBex
 
                     System.Diagnostics.Debug.WriteLine(revs);
 
-                    byte[] torecv = getResp();
-
-                    return torecv;
+                    return getResp();
                 }
 
 
@@ -465,7 +463,7 @@ namespace LanmeBex
 
                     data2s.AddRange(data);
 
-                    byte[] tocrc = calcReturnCRC2(data2s.ToArray());
+                    byte[] tocrc = calcCRC(data2s.ToArray());
 
                     data2s.AddRange(tocrc);
 
@@ -482,9 +480,7 @@ namespace LanmeBex
 
                     System.Diagnostics.Debug.WriteLine(revs);
 
-                    byte[] torecv = getResp();
-
-                    return torecv;
+                    return getResp();
                 }
 
 
@@ -520,10 +516,10 @@ namespace LanmeBex
         public string cmdGetSoftVersion_fw()
         {
 
-            byte[] torecv = { (byte)'V', (byte)'E', (byte)'R' };
+            byte[] vercmd = { (byte)'V', (byte)'E', (byte)'R' };
             byte[] version_fw = new byte[4];
 
-            bstream.Write(torecv, 0, torecv.Length);
+            bstream.Write(vercmd, 0, vercmd.Length);
 
             ModuleLibrary.ByteStream.ReadAll(bstream, version_fw, 0, 4);
 
@@ -848,10 +844,10 @@ namespace LanmeBex
         {
             if (bstream.SourType == StreamType.bySerial) 
             {
-                byte[] torecv = { (byte)'V', (byte)'E', (byte)'R' };
+                byte[] vercmd = { (byte)'V', (byte)'E', (byte)'R' };
                 byte[] version_fw = new byte[4];
 
-                bstream.Write(torecv, 0, torecv.Length);
+                bstream.Write(vercmd, 0, vercmd.Length);
                 bstream.readTimeout = 400;
                 try
                 {
@@ -1349,7 +1345,7 @@ namespace LanmeBex
                     }
                 }
 
-                int Readercount = (int)fwiFlashSector;
+                int remaining = (int)fwiFlashSector;
                 UInt32 writeloc = 0x0010A000;
                 UInt32 checkoffset = writeloc;
 
@@ -1380,20 +1376,20 @@ namespace LanmeBex
                 }
 
                 int count = 0;
-                while (Readercount > 0)
+                while (remaining > 0)
                 {
                     byte[] buff = null;
                     int wlen;
                     byte issend;
 
-                    if (Readercount >= 128)
+                    if (remaining >= 128)
                     {
                         issend = 0;
                         buff = binFile.ReadBytes(128);
 
                         wlen = 128;
 
-                        if (Readercount == 128)
+                        if (remaining == 128)
                             issend = 0xff;
 
                         fileposition += 128;
@@ -1402,7 +1398,7 @@ namespace LanmeBex
                     }
                     else
                     {
-                        buff = binFile.ReadBytes(Readercount);
+                        buff = binFile.ReadBytes(remaining);
 
                         if (buff.Length % 4 != 0)
                             throw new Exception("升级文件长度错误");
@@ -1410,11 +1406,11 @@ namespace LanmeBex
 
 
 
-                        wlen = Readercount;
+                        wlen = remaining;
 
                         issend = 0xff;
 
-                        fileposition += Readercount;
+                        fileposition += remaining;
 
                         count++;
                     }
@@ -1427,7 +1423,7 @@ namespace LanmeBex
 
                     ReplayData(dataret, M5eReader.R2000Command.R2000CmdCode.WriteFlash, sda.To_CmdData());
 
-                    Readercount -= wlen;
+                    remaining -= wlen;
                     writeloc += (uint)wlen;
 
                     if (uiupdate != null)
@@ -1484,21 +1480,21 @@ namespace LanmeBex
             }
             else 
             {
-                uint uhead = ByteIO.ReadU32(binFile);
-                uint uhead2 = ByteIO.ReadU32(binFile);
+                uint hwVersion = ByteIO.ReadU32(binFile);
+                uint magic = ByteIO.ReadU32(binFile);
 
                 fileposition += 8;
 
-                if (!(uhead == 0x544D2D53 && uhead2 == 0x5061696B))
+                if (!(hwVersion == 0x544D2D53 && magic == 0x5061696B))
                     throw new OpFaidedException(Reader_ErrCode.FAULT_MSG_INVALID_PARAMETER_VALUE);
 
-                uint upaddr = ByteIO.ReadU32(binFile);
+                uint majorVersion = ByteIO.ReadU32(binFile);
 
                 uint upasize = ByteIO.ReadU32(binFile);
 
                 fileposition += 8;
 
-                if (!(upaddr == 2))
+                if (!(majorVersion == 2))
                     throw new OpFaidedException(Reader_ErrCode.FAULT_MSG_INVALID_PARAMETER_VALUE);
 
                 System.Diagnostics.Debug.WriteLine("before cmdRelayM5eEraseFlash");
@@ -1660,20 +1656,20 @@ namespace LanmeBex
 
             if (relen > 0)
             {
-                byte[] rlen = new byte[relen];
+                byte[] relayresp = new byte[relen];
 
-                Array.Copy(recvbuffer, 6, rlen, 0, relen);
+                Array.Copy(recvbuffer, 6, relayresp, 0, relen);
 
                 try
                 {
-                    new M5eReader.R2000Command().getError(rlen);
+                    new M5eReader.R2000Command().getError(relayresp);
                 }
                 catch (ModuleLibrary.ModuleException e)
                 {
                     throw e;
                 }
 
-                rdcr.GetData(rlen);
+                rdcr.GetData(relayresp);
             }
 
             return relen;

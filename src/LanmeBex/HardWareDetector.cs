@@ -158,51 +158,51 @@ namespace LanmeBex
                         r_d.board = Reader.MaindBoard_Type.MAINBOARD_ARM9_V2;
                     else if (response[4] == 'Y')
                         r_d.board = Reader.MaindBoard_Type.MAINBOARD_ARM9_WIFI_V2;
-                    if (response[5] == 1)
+                    if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_M5E)
                         r_d.module = Reader.Module_Type.MODOULE_M5E;
-                    else if (response[5] == 3)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_M5E_C)
                         r_d.module = Reader.Module_Type.MODOULE_M5E_C;
-                    else if (response[5] == 2)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_M5E_PRC)
                         r_d.module = Reader.Module_Type.MODOULE_M5E_PRC;
-                    else if (response[5] == 4)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_M6E)
                         r_d.module = Reader.Module_Type.MODOULE_M6E;
-                    else if (response[5] == 5)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_M6E_PRC)
                         r_d.module = Reader.Module_Type.MODOULE_M6E_PRC;
-                    else if (response[5] == 6)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_R902_M1S)
                         r_d.module = Reader.Module_Type.MODOULE_R902_MT100;
-                    else if (response[5] == 7)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_R902_M2S)
                         r_d.module = Reader.Module_Type.MODOULE_R902_MT200;
-                    else if (response[5] == 8)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SLR1100)
                         r_d.module = Reader.Module_Type.MODOULE_SLR1100;
-                    else if (response[5] == 9)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_M6E_MICRO)
                         r_d.module = Reader.Module_Type.MODOULE_M6E_MICRO;
-                    else if (response[5] == 10)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SLR1200)
                         r_d.module = Reader.Module_Type.MODOULE_SLR1200;
-                    else if (response[5] == 11)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SLR3000)
                         r_d.module = Reader.Module_Type.MODOULE_SLR3000;
-                    else if (response[5] == 12)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SLR3100)
                         r_d.module = Reader.Module_Type.MODOULE_SLR3100;
-                    else if (response[5] == 13)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SLR3200)
                         r_d.module = Reader.Module_Type.MODOULE_SLR3200;
-                    else if (response[5] == 14)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SLR5100)
                         r_d.module = Reader.Module_Type.MODOULE_SLR5100;
-                    else if (response[5] == 15)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SLR5200)
                         r_d.module = Reader.Module_Type.MODOULE_SLR5200;
-                    else if (response[5] == 16)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SLR5300)
                         r_d.module = Reader.Module_Type.MODOULE_SLR5300;
-                    else if (response[5] == 17)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SIM3200)
                         r_d.module = Reader.Module_Type.MODOULE_SIM3200;
-                    else if (response[5] == 18)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SIM5200)
                         r_d.module = Reader.Module_Type.MODOULE_SIM5200;
-                    else if (response[5] == 19)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SIM7200)
                         r_d.module = Reader.Module_Type.MODOULE_SIM7200;
-                    else if (response[5] == 20)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SIM3100)
                         r_d.module = Reader.Module_Type.MODOULE_SIM3100;
-                    else if (response[5] == 21)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SIM5100)
                         r_d.module = Reader.Module_Type.MODOULE_SIM5100;
-                    else if (response[5] == 22)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SIM7100)
                         r_d.module = Reader.Module_Type.MODOULE_SIM7100;
-                    else if (response[5] == 0xB1)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SFM2100)
                         r_d.module = Reader.Module_Type.MODOULE_SFM2100;
                     bs.Close();
 
@@ -277,9 +277,9 @@ namespace LanmeBex
                         ByteStream.ReadAll(bs, response, 0, 7);
                         byte[] openfw = new byte[] { 0xAA, 0x00, 0x44, 0x1D, 0x4B };
                         bs.Write(openfw, 0, openfw.Length);
-                        byte[] dd1 = new byte[10];
-                        ByteStream.ReadAll(bs, dd1, 0, dd1.Length); 
-                        if (dd1[4] == 0x52 && dd1[5] == 0x01 )
+                        byte[] openfwresp = new byte[10];
+                        ByteStream.ReadAll(bs, openfwresp, 0, openfwresp.Length); 
+                        if (openfwresp[4] == 0x52 && openfwresp[5] == 0x01 )
                         {
                             r_d.module = Reader.Module_Type.MODOULE_R2000;
                         }
@@ -315,7 +315,7 @@ namespace LanmeBex
                 }
                 byte[] response_junge_crc = m5eCommands.calcReturnCRC(response);
                 if (response_junge_crc[0] == response[5 + fram_len] && response_junge_crc[1] == response[6 + fram_len]
-                && response[0] == 0xff && response[1] != 0x00 && response[2] == 0x03 && response[3] == 0x00
+                && response[0] == M5eConstants.MSG_HEADER && response[1] != 0x00 && response[2] == 0x03 && response[3] == 0x00
                 && response[4] == 0x00)
                 {
                     switch (response[9])
@@ -348,7 +348,7 @@ namespace LanmeBex
                         case MODEL_SLR1200:
                             r_d.module = Reader.Module_Type.MODOULE_SLR1200;
                             break;
-                        case (byte)0xB1:
+                        case MODEL_SFM2100:
                             r_d.module = Reader.Module_Type.MODOULE_SFM2100;
                             break;
                         case MODEL_SLR3100:
@@ -528,13 +528,13 @@ namespace LanmeBex
 
 
                 //取数据
-                byte[] cmd = new byte[2];
+                byte[] crc = new byte[2];
                 byte[] data = new byte[dlen + 5];
 
                 //进行校验
                 Array.Copy(MsgBuffer, curmsglen, data, 0, dlen + 5);
-                cmd = ModuleLibrary.m5eCommands.calcReturnCRC(data);
-                if (cmd[0] != MsgBuffer[curmsglen + dlen + 5] || cmd[1] != MsgBuffer[curmsglen + dlen + 6])
+                crc = ModuleLibrary.m5eCommands.calcReturnCRC(data);
+                if (crc[0] != MsgBuffer[curmsglen + dlen + 5] || crc[1] != MsgBuffer[curmsglen + dlen + 6])
                 {
                     AsyncFindNextHeader(MsgBuffer, curmsglen + 1, (TotDatalen - curmsglen - 1), out  nextpos);
 
@@ -576,14 +576,14 @@ namespace LanmeBex
             byte[] temp = new byte[1000];
 
 
-            byte[] response = new byte[] { M5eConstants.MSG_HEADER, 0x0e, M5eConstants.MSG_SUCCESS, 0x4d, 0x6f, 0x64, 0x75, 0x6c, 0x65, 0x74, 0x65, 0x63, 0x68, M5eConstants.MSG_SUCCESS, 0x49, 0xf3, 0xbb, 0x03, 0x91 };
+            byte[] stopcmd = new byte[] { M5eConstants.MSG_HEADER, 0x0e, M5eConstants.MSG_SUCCESS, 0x4d, 0x6f, 0x64, 0x75, 0x6c, 0x65, 0x74, 0x65, 0x63, 0x68, M5eConstants.MSG_SUCCESS, 0x49, 0xf3, 0xbb, 0x03, 0x91 };
 
    
             bs.readTimeout = 300;
 
             bs.PhySpeed = 115200;
             System.Diagnostics.Debug.WriteLine("start stop reading :" + Environment.TickCount.ToString() + " FF0EAA4D6F64756C6574656368AA49F3BB0391");
-            bs.Write(response, 0, response.Length);
+            bs.Write(stopcmd, 0, stopcmd.Length);
             int reallen = 0;
             int start = 0;
             while (true)
@@ -600,10 +600,8 @@ namespace LanmeBex
                     System.Diagnostics.Debug.WriteLine("port timeout " + Environment.TickCount.ToString());
                     return;
                 }
-                int aa;
                 int HandledMsglen;
-                aa = AsyncParseMsgBuffer(temp, start + reallen, out  HandledMsglen);
-                if (aa == 1)
+                if (AsyncParseMsgBuffer(temp, start + reallen, out  HandledMsglen) == 1)
                 {
                     return;
                 }
@@ -704,63 +702,63 @@ namespace LanmeBex
                         r_d.board = Reader.MaindBoard_Type.MAINBOARD_ARM9_V2;
                     else if (response[4] == 'Y')
                         r_d.board = Reader.MaindBoard_Type.MAINBOARD_ARM9_WIFI_V2;
-                    if (response[5] == 1)
+                    if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_M5E)
                         r_d.module = Reader.Module_Type.MODOULE_M5E;
-                    else if (response[5] == 3)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_M5E_C)
                         r_d.module = Reader.Module_Type.MODOULE_M5E_C;
-                    else if (response[5] == 2)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_M5E_PRC)
                         r_d.module = Reader.Module_Type.MODOULE_M5E_PRC;
-                    else if (response[5] == 4)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_M6E)
                         r_d.module = Reader.Module_Type.MODOULE_M6E;
-                    else if (response[5] == 5)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_M6E_PRC)
                         r_d.module = Reader.Module_Type.MODOULE_M6E_PRC;
-                    else if (response[5] == 6)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_R902_M1S)
                         r_d.module = Reader.Module_Type.MODOULE_R902_MT100;
-                    else if (response[5] == 7)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_R902_M2S)
                         r_d.module = Reader.Module_Type.MODOULE_R902_MT200;
-                    else if (response[5] == 8)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SLR1100)
                         r_d.module = Reader.Module_Type.MODOULE_SLR1100;
-                    else if (response[5] == 9)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_M6E_MICRO)
                         r_d.module = Reader.Module_Type.MODOULE_M6E_MICRO;
-                    else if (response[5] == 10)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SLR1200)
                         r_d.module = Reader.Module_Type.MODOULE_SLR1200;
-                    else if (response[5] == 11)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SLR3000)
                         r_d.module = Reader.Module_Type.MODOULE_SLR3000;
-                    else if (response[5] == 12)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SLR3100)
                         r_d.module = Reader.Module_Type.MODOULE_SLR3100;
-                    else if (response[5] == 13)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SLR3200)
                         r_d.module = Reader.Module_Type.MODOULE_SLR3200;
-                    else if (response[5] == 14)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SLR5100)
                         r_d.module = Reader.Module_Type.MODOULE_SLR5100;
-                    else if (response[5] == 15)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SLR5200)
                         r_d.module = Reader.Module_Type.MODOULE_SLR5200;
-                    else if (response[5] == 16)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SLR5300)
                         r_d.module = Reader.Module_Type.MODOULE_SLR5300;
-                    else if (response[5] == 17)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SIM3200)
                         r_d.module = Reader.Module_Type.MODOULE_SIM3200;
-                    else if (response[5] == 18)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SIM5200)
                         r_d.module = Reader.Module_Type.MODOULE_SIM5200;
-                    else if (response[5] == 19)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SIM7200)
                         r_d.module = Reader.Module_Type.MODOULE_SIM7200;
-                    else if (response[5] == 20)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SIM3100)
                         r_d.module = Reader.Module_Type.MODOULE_SIM3100;
-                    else if (response[5] == 21)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SIM5100)
                         r_d.module = Reader.Module_Type.MODOULE_SIM5100;
-                    else if (response[5] == 22)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SIM7100)
                         r_d.module = Reader.Module_Type.MODOULE_SIM7100;
-                    else if (response[5] == 23)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SIM3300)
                         r_d.module = Reader.Module_Type.MODOULE_SIM3300;
-                    else if (response[5] == 24)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SIM5300)
                         r_d.module = Reader.Module_Type.MODOULE_SIM5300;
-                    else if (response[5] == 25)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SIM7300)
                         r_d.module = Reader.Module_Type.MODOULE_SIM7300;
-                    else if (response[5] == 26)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SIM3400)
                         r_d.module = Reader.Module_Type.MODOULE_SIM3400;
-                    else if (response[5] == 27)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SIM5400)
                         r_d.module = Reader.Module_Type.MODOULE_SIM5400;
-                    else if (response[5] == 28)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SIM7400)
                         r_d.module = Reader.Module_Type.MODOULE_SIM7400;
-                    else if (response[5] == (byte)0xB1)
+                    else if (response[5] == (int)SLRfidEgType_Code.RFIDMOD_TYPE_SFM2100)
                         r_d.module = Reader.Module_Type.MODOULE_SFM2100;
                     bs.Close();
 
@@ -840,9 +838,9 @@ namespace LanmeBex
                             ByteStream.ReadAll(bs, response, 0, 7);
                             byte[] openfw = new byte[] { 0xAA, 0x00, 0x44, 0x1D, 0x4B };
                             bs.Write(openfw, 0, openfw.Length);
-                            byte[] dd1 = new byte[10];
-                            ByteStream.ReadAll(bs, dd1, 0, dd1.Length); 
-                            if (dd1[4] == 0x52 && dd1[5] == 0x01 )
+                            byte[] openfwresp = new byte[10];
+                            ByteStream.ReadAll(bs, openfwresp, 0, openfwresp.Length); 
+                            if (openfwresp[4] == 0x52 && openfwresp[5] == 0x01 )
                             {
                                 r_d.module = Reader.Module_Type.MODOULE_R2000;
                             }
@@ -877,7 +875,7 @@ namespace LanmeBex
                     }
                     byte[] response_junge_crc = m5eCommands.calcReturnCRC(response);
                     if (response_junge_crc[0] == response[5 + fram_len] && response_junge_crc[1] == response[6 + fram_len]
-                       && response[0] == 0xff && response[1] !=0x00 && response[2] == 0x03 && response[3] == 0x00 
+                       && response[0] == M5eConstants.MSG_HEADER && response[1] !=0x00 && response[2] == 0x03 && response[3] == 0x00 
                        && response[4] == 0x00)
                     {
                         switch (response[9])
@@ -910,7 +908,7 @@ namespace LanmeBex
                             case MODEL_SLR1200:
                                 r_d.module = Reader.Module_Type.MODOULE_SLR1200;
                                 break;
-                            case (byte)0xB1:
+                            case MODEL_SFM2100:
                                 r_d.module = Reader.Module_Type.MODOULE_SFM2100;
                                 break;
                             case MODEL_SLR3100:

@@ -66,7 +66,7 @@ namespace LanmeBex
 
         private const byte AA = 0xAA;
 
-        private const byte bb = 0xbb;
+        private const byte Subendcode = 0xbb;
 
         private byte[] cmdname = null;
 
@@ -117,27 +117,27 @@ namespace LanmeBex
         ////CRC
         public static ushort calcCRC8(ushort beginner, byte ch)
         {
-            byte[] s_CRC8TABLE2 = null;
+            byte[] crcbytes = null;
 
             byte re = (byte)0x80;
             byte temp = 0x00;
-            bool[] s_CRC452 = new bool[16];
+            bool[] reversedbits = new bool[16];
             for (int i = 0; i < 8; i++)
             {
-                s_CRC8TABLE2 = System.BitConverter.GetBytes(beginner);
-                System.Array.Reverse(s_CRC8TABLE2);
-                System.Collections.BitArray bs = new System.Collections.BitArray(s_CRC8TABLE2);
+                crcbytes = System.BitConverter.GetBytes(beginner);
+                System.Array.Reverse(crcbytes);
+                System.Collections.BitArray bs = new System.Collections.BitArray(crcbytes);
                 for (int j = 0; j < bs.Count; j++)
                 {
-                    s_CRC452[j] = bs[j];
+                    reversedbits[j] = bs[j];
                 }
 
-                Array.Reverse(s_CRC452, 0, 8);
-                Array.Reverse(s_CRC452, 8, 8);
+                Array.Reverse(reversedbits, 0, 8);
+                Array.Reverse(reversedbits, 8, 8);
 
                 for (int p = 0; p < bs.Count; p++)
                 {
-                    bs[p] = s_CRC452[p];
+                    bs[p] = reversedbits[p];
                 }
 
                 byte tempB = System.BitConverter.GetBytes(bs.Get(0))[0];
@@ -204,7 +204,7 @@ namespace LanmeBex
                 }
             }
             lb.Add((byte)(checksumold & 0xFF));//CheckSum
-            lb.Add(bb);//End
+            lb.Add(Subendcode);//End
             lb.Add(0);//CRC16预留位置
             lb.Add(0);
             byte[] crc16 = calcCRC(lb.ToArray());//CRC
@@ -344,16 +344,16 @@ namespace LanmeBex
                     //  set to 1 to denote that the FrequencyKHz parameter is present at the end of the RadioTagResponse
                     if ((lt & 0x08) != 0)
                     {
-                        pvtFrequency = (int)(revddata[p++] << 16);
-                        pvtFrequency |= (int)(revddata[p++] << 8);
+                        pvtFrequency = revddata[p++] << 16;
+                        pvtFrequency |= revddata[p++] << 8;
                         pvtFrequency |= (int)revddata[p++];
                     }
                     //  set to 1 to denote that the TimeStampMS parameter is present at the end of the Response PDU
                     if ((lt & 0x10) != 0)
                     {
-                        pvtTsmp = (int)(revddata[p++] << 24);
-                        pvtTsmp |= (int)(revddata[p++] << 16);
-                        pvtTsmp |= (int)(revddata[p++] << 8);
+                        pvtTsmp = revddata[p++] << 24;
+                        pvtTsmp |= revddata[p++] << 16;
+                        pvtTsmp |= revddata[p++] << 8;
                         pvtTsmp |= (int)revddata[p++];
                     }
                     //  set to 1 to denote that the Phase parameter is present at the end of the RadioTagResponse
@@ -437,49 +437,49 @@ namespace LanmeBex
             }
             public byte[] ToByteData()
             {
-                byte LockActionTT_TT = 0x00;
+                byte flags = 0x00;
                 if (metaflag != 0)
-                    LockActionTT_TT = 0x10;
+                    flags = 0x10;
                 byte[] taget = null;
                 if (target != null)
                 {
                     switch ((MemBank)target.FilterBank)
                     {
                         case MemBank.TID:
-                            LockActionTT_TT |= 0x02;
+                            flags |= 0x02;
                             break;
                         case MemBank.USER:
-                            LockActionTT_TT |= 0x03;
+                            flags |= 0x03;
                             break;
                         case MemBank.EPC:
-                            LockActionTT_TT |= 0x04;
+                            flags |= 0x04;
                             break;
                         default:
                             throw new OpFaidedException(Reader_ErrCode.FAULT_MSG_INVALID_PARAMETER_VALUE);
                     }
                     if (target.IsInvert)
                     {
-                        LockActionTT_TT |= 0x08;
+                        flags |= 0x08;
                     }
                     if (target.FilterLength > 0xff)
                     {
-                        LockActionTT_TT |= 0x20;
+                        flags |= 0x20;
                     }
-                    List<byte> selomes = new List<byte>();
+                    List<byte> selbytes = new List<byte>();
                     //add Eposts 
-                    selomes.AddRange(ByteConv.EncodeU32((UInt32)target.FilterAddress));
+                    selbytes.AddRange(ByteConv.EncodeU32((UInt32)target.FilterAddress));
                     if (target.FilterLength > 0xff)
                     {
-                        selomes.Add((byte)((target.FilterLength & 0xff00) >> 8));
-                        selomes.Add((byte)(target.FilterLength & 0xff));
+                        selbytes.Add((byte)((target.FilterLength & 0xff00) >> 8));
+                        selbytes.Add((byte)(target.FilterLength & 0xff));
                     }
                     else
-                        selomes.Add((byte)target.FilterLength);
+                        selbytes.Add((byte)target.FilterLength);
                     if (0 < target.FilterLength)
                     {
-                        selomes.AddRange(Truncate(target.FilterData, ByteConv.BytesPerBits(target.FilterLength)));
+                        selbytes.AddRange(Truncate(target.FilterData, ByteConv.BytesPerBits(target.FilterLength)));
                     }
-                    taget = selomes.ToArray();
+                    taget = selbytes.ToArray();
                 }
                 List<byte> llg = new List<byte>();
 
@@ -488,15 +488,15 @@ namespace LanmeBex
                 llg.AddRange(ByteConv.EncodeU16((ushort)timereadwait));//TimeReadWait+ 2
 
                 if (target != null)
-                    llg.Add(LockActionTT_TT);//Flags + 1
+                    llg.Add(flags);//Flags + 1
                 else
                 {
                     if (this.accessPassword == 0)
                     {
-                        llg.Add((byte)(LockActionTT_TT | 0x00));
+                        llg.Add((byte)(flags | 0x00));
                     }
                     else
-                        llg.Add((byte)(LockActionTT_TT | 0x05));
+                        llg.Add((byte)(flags | 0x05));
                 }
 
                 if (metaflag != 0)
@@ -629,16 +629,16 @@ namespace LanmeBex
                         //  set to 1 to denote that the FrequencyKHz parameter is present at the end of the RadioTagResponse
                         if ((lt & 0x08) != 0)
                         {
-                            pvtFrequency = (int)(revddata[p++] << 16);
-                            pvtFrequency |= (int)(revddata[p++] << 8);
+                            pvtFrequency = revddata[p++] << 16;
+                            pvtFrequency |= revddata[p++] << 8;
                             pvtFrequency |= (int)revddata[p++];
                         }
                         //  set to 1 to denote that the TimeStampMS parameter is present at the end of the Response PDU
                         if ((lt & 0x10) != 0)
                         {
-                            pvtTsmp = (int)(revddata[p++] << 24);
-                            pvtTsmp |= (int)(revddata[p++] << 16);
-                            pvtTsmp |= (int)(revddata[p++] << 8);
+                            pvtTsmp = revddata[p++] << 24;
+                            pvtTsmp |= revddata[p++] << 16;
+                            pvtTsmp |= revddata[p++] << 8;
                             pvtTsmp |= (int)revddata[p++];
                         }
                         //  set to 1 to denote that the Phase parameter is present at the end of the RadioTagResponse
@@ -714,61 +714,61 @@ namespace LanmeBex
             }
             public byte[] ToByteData()
             {
-                byte LockActionTT_TT = 0x00;
+                byte flags = 0x00;
                 if (metaflag != 0)
-                    LockActionTT_TT = 0x10;
+                    flags = 0x10;
                 if (iscltime)
-                    LockActionTT_TT |= 0x80;
+                    flags |= 0x80;
                 byte[] taget = null;
                 if (target != null)
                 {
                     switch ((MemBank)target.FilterBank)
                     {
                         case MemBank.TID:
-                            LockActionTT_TT |= 0x02;
+                            flags |= 0x02;
                             break;
                         case MemBank.USER:
-                            LockActionTT_TT |= 0x03;
+                            flags |= 0x03;
                             break;
                         case MemBank.EPC:
-                            LockActionTT_TT |= 0x04;
+                            flags |= 0x04;
                             break;
                         default:
                             throw new OpFaidedException(Reader_ErrCode.FAULT_MSG_INVALID_PARAMETER_VALUE);
                     }
                     if (target.IsInvert)
                     {
-                        LockActionTT_TT |= 0x08;
+                        flags |= 0x08;
                     }
                     if (target.FilterLength > 0xff)
                     {
-                        LockActionTT_TT |= 0x20;
+                        flags |= 0x20;
                     }
-                    List<byte> selomes = new List<byte>();
+                    List<byte> selbytes = new List<byte>();
                     //add Eposts 
-                    selomes.AddRange(ByteConv.EncodeU32((UInt32)target.FilterAddress));
+                    selbytes.AddRange(ByteConv.EncodeU32((UInt32)target.FilterAddress));
                     if (target.FilterLength > 0xff)
                     {
-                        selomes.Add((byte)((target.FilterLength & 0xff00) >> 8));
-                        selomes.Add((byte)(target.FilterLength & 0xff));
+                        selbytes.Add((byte)((target.FilterLength & 0xff00) >> 8));
+                        selbytes.Add((byte)(target.FilterLength & 0xff));
                     }
                     else
-                        selomes.Add((byte)target.FilterLength);
+                        selbytes.Add((byte)target.FilterLength);
                     if (0 < target.FilterLength)
                     {
-                        selomes.AddRange(Truncate(target.FilterData, ByteConv.BytesPerBits(target.FilterLength)));
+                        selbytes.AddRange(Truncate(target.FilterData, ByteConv.BytesPerBits(target.FilterLength)));
                     }
-                    taget = selomes.ToArray();
+                    taget = selbytes.ToArray();
                 }
                 List<byte> llg = new List<byte>();
                 if (m_IsMultiSelectors) timeout |= 0xFF;
                 llg.AddRange(ByteConv.EncodeU16((ushort)this.timeout));//TimeOut + 2
-                if (m_IsMultiSelectors) LockActionTT_TT |= 0x07;
+                if (m_IsMultiSelectors) flags |= 0x07;
                 if (target != null)
-                    llg.Add(LockActionTT_TT);//Flags + 1
+                    llg.Add(flags);//Flags + 1
                 else
                 {
-                    llg.Add((byte)(LockActionTT_TT | 0x00));//Flags
+                    llg.Add((byte)(flags | 0x00));//Flags
                 }
 
                 if (metaflag != 0)
@@ -832,10 +832,10 @@ namespace LanmeBex
                     Array.Copy(data, temploation, datapp, 0, 4);
                     temploation += 4;
                     Array.Reverse(datapp);
-                    Adpair practoin;
-                    practoin.addr = BitConverter.ToUInt16(datall, 0);
-                    practoin.val = BitConverter.ToInt32(datapp, 0);
-                    La.Add(practoin);
+                    Adpair pa;
+                    pa.addr = BitConverter.ToUInt16(datall, 0);
+                    pa.val = BitConverter.ToInt32(datapp, 0);
+                    La.Add(pa);
                 }
             }
 
@@ -984,7 +984,7 @@ namespace LanmeBex
                 regb = (ThingMagic.Reader.Region)(bytedata[3]);
                 for (int i = 5; i < bytedata.Length; i += 4)
                 {
-                    lifre.Add((int)((bytedata[i] << 16) | (bytedata[i + 1] << 8) | bytedata[i + 2]));
+                    lifre.Add((bytedata[i] << 16) | (bytedata[i + 1] << 8) | bytedata[i + 2]);
                     lires.Add(bytedata[i + 3]);
                     llbt.Add((sbyte)bytedata[i + 3]);
                 }
