@@ -219,7 +219,7 @@ namespace LanmeBex
                     lr.Add(data[offset++]);
                     return lr;
                 case dataCmdCodeE.DEFBAUDRATE:
-                    UInt32 baudrates =(UInt32)((UInt32)data[offset] << 24 | (UInt32)data[offset + 1] << 16 | (UInt32)data[offset + 2] << 8 |(UInt32)data[offset + 3]);
+                    UInt32 baudrates =(UInt32)data[offset] << 24 | (UInt32)data[offset + 1] << 16 | (UInt32)data[offset + 2] << 8 |(UInt32)data[offset + 3];
                     return baudrates;
                 case dataCmdCodeE.READERCOF:
                     if (data[offset] == 0x5a)
@@ -303,10 +303,10 @@ namespace LanmeBex
                                 return Target.A;
 
                             case Param_Protocol.Gen2_M:
-                                return (int)2;
+                                return 2;
 
                             case Param_Protocol.Gen2_Q:
-                                return (int)-1;
+                                return -1;
 
                             default:
                                 break;
@@ -338,7 +338,7 @@ namespace LanmeBex
                             case Param_Protocol.Gen2_Q:
                                 if (data[offset + 2] == 0x00)
                                 {
-                                    return (int)(-1);
+                                    return -1;
                                 }
                                 return (int)(data[offset + 3]);
 
@@ -415,8 +415,7 @@ namespace LanmeBex
                     }
                     return mt;
                 case dataCmdCodeE.SETTINGMODE:
-                    Param_ConfigMode tor = (Param_ConfigMode)(data[offset]);
-                    return tor;
+                    return (Param_ConfigMode)(data[offset]);
                 case dataCmdCodeE.SWREBOOT:
                     return null;
                 case dataCmdCodeE.SORTHWER:
@@ -545,8 +544,8 @@ namespace LanmeBex
                             } 
                         }
                         offset += 2;
-                        var mdata2 = new IntegratedReader.MetadataFlag((data[offset++] << 8) | data[offset++]);
-                        retval.Add("TAGOP_META", mdata2);
+                        var meta = new IntegratedReader.MetadataFlag((data[offset++] << 8) | data[offset++]);
+                        retval.Add("TAGOP_META", meta);
                     }
                     else if (data[offset] == 0x28)
                     {
@@ -612,7 +611,7 @@ namespace LanmeBex
                 case dataCmdCodeE.LEDBUZZER:
                     return data[offset];
                 case dataCmdCodeE.INTERVAL:
-                    return (int)(data[offset] << 8 | data[offset + 1]);
+                    return data[offset] << 8 | data[offset + 1];
                 case dataCmdCodeE.GETSTATE:
                     List<byte> outlist = new List<byte>();
                     for (int index = 0; index < 9; index++)
@@ -621,7 +620,7 @@ namespace LanmeBex
                     }
                     return outlist;
                 default:
-                    return (Int32)(data[offset] << 24 | data[15] << 16 | data[16] << 8 | data[17]);
+                    return data[offset] << 24 | data[15] << 16 | data[16] << 8 | data[17];
             }
         }
         #region Low Level Setting
@@ -704,9 +703,9 @@ namespace LanmeBex
                             break;
                         case dataCmdCodeE.CHECKFW:
                             if (val.Count < 3) throw new Exception("value length error");
-                            byte[] checksla_cr6 = BitConverter.GetBytes((Int32)val[0]);
-                            Array.Reverse(checksla_cr6);
-                            lstb.AddRange(checksla_cr6);
+                            byte[] checkaddr = BitConverter.GetBytes((Int32)val[0]);
+                            Array.Reverse(checkaddr);
+                            lstb.AddRange(checkaddr);
 
 
                             byte[] checkslen = BitConverter.GetBytes((Int32)val[1]);
@@ -786,9 +785,9 @@ namespace LanmeBex
                             break;
                         case dataCmdCodeE.DEFBAUDRATE:
                             lstb.Add(0x01);
-                            byte[] fre1 = BitConverter.GetBytes((Int32)val[0]);
-                            Array.Reverse(fre1);
-                            lstb.AddRange(fre1);
+                            byte[] baudbytes = BitConverter.GetBytes((Int32)val[0]);
+                            Array.Reverse(baudbytes);
+                            lstb.AddRange(baudbytes);
                             break;
                         case dataCmdCodeE.WORKMODE:
                             lstb.Add(0x01);
@@ -948,7 +947,7 @@ namespace LanmeBex
                             lstb.Add(0x01);
                             List<byte> tagopaddarray = new List<byte>();
                             tagopaddarray.Add(0x00);
-                            int tagopMode = (int)(int)dval["TAGOP_MODE"];
+                            int tagopMode = (int)dval["TAGOP_MODE"];
                             if (tagopMode == 0 || tagopMode == 1)
                             {
                                 tagopaddarray.Add(0x21);
@@ -959,7 +958,7 @@ namespace LanmeBex
                                 if (dval["TAGOP_FILTER"] != null)
                                 {
                                     Gen2TagFilter filter1 = (Gen2TagFilter)dval["TAGOP_FILTER"];
-                                    if (filter1.FilterBank == 1)
+                                    if (filter1.FilterBank == (int)MemBank.EPC)
                                     {
                                         if (filter1.FilterAddress == 32)
                                             type |= (byte)filter1.FilterBank;
@@ -981,7 +980,7 @@ namespace LanmeBex
                                 {
                                     Gen2TagFilter filter1 = (Gen2TagFilter)dval["TAGOP_FILTER"];
 
-                                    if (filter1.FilterBank != 1 || filter1.FilterAddress != 32)
+                                    if (filter1.FilterBank != (int)MemBank.EPC || filter1.FilterAddress != 32)
                                     {
                                         byte[] add = BitConverter.GetBytes(filter1.FilterAddress);
                                         Array.Reverse(add);
@@ -999,7 +998,7 @@ namespace LanmeBex
                                 if (dval["TAGOP_FILTER"] != null)
                                 {
                                     Gen2TagFilter filter1 = (Gen2TagFilter)dval["TAGOP_FILTER"];
-                                    if (filter1.FilterBank == 1)
+                                    if (filter1.FilterBank == (int)MemBank.EPC)
                                     {
                                         if (filter1.FilterAddress == 32)
                                             type |= (byte)filter1.FilterBank;
@@ -1034,7 +1033,7 @@ namespace LanmeBex
                                 if (dval["TAGOP_FILTER"] != null)
                                 {
                                     Gen2TagFilter filter2 = (Gen2TagFilter)dval["TAGOP_FILTER"];
-                                    if (filter2.FilterBank != 1 || filter2.FilterAddress != 32)
+                                    if (filter2.FilterBank != (int)MemBank.EPC || filter2.FilterAddress != 32)
                                     {
                                         byte[] add = BitConverter.GetBytes(filter2.FilterAddress);
                                         Array.Reverse(add);
@@ -1063,7 +1062,7 @@ namespace LanmeBex
                                 if (dval["TAGOP_FILTER"] != null)
                                 {
                                     Gen2TagFilter filter1 = (Gen2TagFilter)dval["TAGOP_FILTER"];
-                                    if (filter1.FilterBank == 1)
+                                    if (filter1.FilterBank == (int)MemBank.EPC)
                                     {
                                         if (filter1.FilterAddress == 32)
                                             type |= (byte)filter1.FilterBank;
@@ -1104,7 +1103,7 @@ namespace LanmeBex
                                 if (dval["TAGOP_FILTER"] != null)
                                 {
                                     Gen2TagFilter filter2 = (Gen2TagFilter)dval["TAGOP_FILTER"];
-                                    if (filter2.FilterBank != 1 || filter2.FilterAddress != 32)
+                                    if (filter2.FilterBank != (int)MemBank.EPC || filter2.FilterAddress != 32)
                                     {
                                         byte[] add = BitConverter.GetBytes(filter2.FilterAddress);
                                         Array.Reverse(add);
@@ -1123,26 +1122,25 @@ namespace LanmeBex
                             if (val.Count < 2) throw new Exception("value length error");
                             byte cfg = (byte)(int)val[0];
                             lstb.Add(cfg);
-                            byte[] asd = BitConverter.GetBytes((Int16)(int)val[1]);
-                            Array.Reverse(asd);
-                            lstb.AddRange(asd);
+                            byte[] wiegandval = BitConverter.GetBytes((Int16)(int)val[1]);
+                            Array.Reverse(wiegandval);
+                            lstb.AddRange(wiegandval);
                             break;
                         case dataCmdCodeE.WRITEFLAH:
                             lstb.Add(0x01);
                             if (val.Count < 4) throw new Exception("value length error");
-                            byte regis = (byte)val[0];
-                            lstb.Add(regis);
-                            byte[] flala = BitConverter.GetBytes((Int32)val[1]);
-                            Array.Reverse(flala);
-                            lstb.AddRange(flala);
+                            byte lastflag = (byte)val[0];
+                            lstb.Add(lastflag);
+                            byte[] flashaddr = BitConverter.GetBytes((Int32)val[1]);
+                            Array.Reverse(flashaddr);
+                            lstb.AddRange(flashaddr);
                             byte leng = (byte)val[2];
                             lstb.Add(leng);
                             lstb.AddRange((byte[])val[3]);
                             break;
                         case dataCmdCodeE.LEDBUZZER:
                             lstb.Add(0x01);
-                            byte sdasa = (byte)(int)val[0];
-                            lstb.Add(sdasa);
+                            lstb.Add((byte)(int)val[0]);
                             break;
                         case dataCmdCodeE.REBOOT:
                             lstb.Add(0x01);
@@ -1246,7 +1244,7 @@ namespace LanmeBex
             byte[] temp;
             byte tempbyte;
             byte mask = 0;
-            mask = MAXEMBDATALEN;
+            mask = 0x80;
             byte check = 0;
             bool[] bitlist = new bool[16];
             for (int i = 0; i < 8; i++)
@@ -1318,7 +1316,7 @@ namespace LanmeBex
             list.Add((byte)((int)Rcc & 0X00ff));
             list.Add((byte)udc);
             list.Add(GetSubcrc(list.ToArray()));
-            list.Add(0XBB);
+            list.Add(Subendcode);
             retlist.AddRange(list);
             return retlist.ToArray();
         }
@@ -1332,7 +1330,7 @@ namespace LanmeBex
             list.Add((byte)udc);
             list.AddRange(data);
             list.Add(GetSubcrc(list.ToArray()));
-            list.Add(0XBB);
+            list.Add(Subendcode);
             retlist.AddRange(list);
             return retlist.ToArray();
         }

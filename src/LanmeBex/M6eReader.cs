@@ -539,17 +539,17 @@ namespace LanmeBex
                 {
                     try
                     {
-                        ThingMagic.Gen2.TagEncoding mynottype = ThingMagic.Gen2.TagEncoding.M2;
+                        ThingMagic.Gen2.TagEncoding enctype = ThingMagic.Gen2.TagEncoding.M2;
                         int curMC = (int)val;
                         switch (curMC)
                         {
-                            case 0: mynottype = ThingMagic.Gen2.TagEncoding.FM0; break;
-                            case 1: mynottype = ThingMagic.Gen2.TagEncoding.M2; break;
-                            case 2: mynottype = ThingMagic.Gen2.TagEncoding.M4; break;
-                            case 3: mynottype = ThingMagic.Gen2.TagEncoding.M8; break;
+                            case 0: enctype = ThingMagic.Gen2.TagEncoding.FM0; break;
+                            case 1: enctype = ThingMagic.Gen2.TagEncoding.M2; break;
+                            case 2: enctype = ThingMagic.Gen2.TagEncoding.M4; break;
+                            case 3: enctype = ThingMagic.Gen2.TagEncoding.M8; break;
                             default: throw new OpFaidedException(Reader_ErrCode.Invalid_protocol_param);                          
                         }
-                        m6e.ParamSet("/reader/gen2/tagEncoding", mynottype);
+                        m6e.ParamSet("/reader/gen2/tagEncoding", enctype);
                     }
                     catch (ReaderException exp)
                     {
@@ -1648,20 +1648,20 @@ namespace LanmeBex
         {
             SerialReader sr = m6e as SerialReader;
 
-            byte readonly_ = 0;
+            byte readLock = 0;
             sr.PrepForTagop();
 
             ThingMagic.Gen2.Select select = null;
 
             if (mask == null)
-                readonly_ = 0;
+                readLock = 0;
             else
-                readonly_ = 1;
+                readLock = 1;
             if(target != null)
                 select = new ThingMagic.Gen2.Select(target.IsInvert,(ThingMagic.Gen2.Bank) target.FilterBank,(uint)target.FilterAddress,(ushort)target.FilterLength,target.FilterData);
             
             return sr.CmdGEN2BlockPermaLock((UInt16)ParamGet__("OpTimeout"), 
-                readonly_, 
+                readLock, 
                 ThingMagic.Gen2.Bank.USER, 
                 (uint)startblk,
                  (byte)blkrange, mask, 
@@ -1810,29 +1810,29 @@ namespace LanmeBex
         {
             if (pin < 1 || pin >4)
                 throw new OpFaidedException(Reader_ErrCode.INVALID_READER_PARAMETER);
-            ThingMagic.GpioPin[] pinrbytes = null;
+            ThingMagic.GpioPin[] gpiPins = null;
                         
             try
             {
-                pinrbytes = m6e.GpiGet();
+                gpiPins = m6e.GpiGet();
             }
             catch (ReaderException exp)
             {
                 TMep2MTep(exp);
             }
-            return pinrbytes[pin-1].High;
+            return gpiPins[pin-1].High;
         }
         //--------------------------------------------------------------------
         internal override void GPOSet__(int pin, bool state)
         {
             if (pin < 1 || pin > 4)
                 throw new OpFaidedException(Reader_ErrCode.INVALID_READER_PARAMETER);
-            ThingMagic.GpioPin[] winbytes = new ThingMagic.GpioPin[1];
-            winbytes[0] = new ThingMagic.GpioPin(pin, state);
+            ThingMagic.GpioPin[] gpoPins = new ThingMagic.GpioPin[1];
+            gpoPins[0] = new ThingMagic.GpioPin(pin, state);
 
             try
             {
-                m6e.GpoSet(winbytes);
+                m6e.GpoSet(gpoPins);
             }
             catch (ReaderException exp)
             {
