@@ -13,26 +13,26 @@ namespace LanmeBex
     {
         private static Dictionary<string, PARAMLS> GetKeys()
         {
-            Dictionary<string, PARAMLS> mys = new Dictionary<string, PARAMLS>();
-            mys.Add("Gen2Session", PARAMLS.Gen2Session);
-            mys.Add("Gen2Target", PARAMLS.Gen2Target);
-            mys.Add("Gen2Qvalue", PARAMLS.Gen2Qvalue);
-            mys.Add("Region", PARAMLS.RegionE);
-            mys.Add("gen2tagEncoding", PARAMLS.gen2tagEncoding);
-            mys.Add("CheckAntConnection", PARAMLS.CheckAntConnection);
-            mys.Add("AntPowerConf", PARAMLS.AntPowerConf);
-            mys.Add("IsTagDataUniqueByEmddata", PARAMLS.IsTagDataUniqueByEmddata);
-            mys.Add("IsTagDataUniqueByAnt", PARAMLS.IsTagDataUniqueByAnt);
-            mys.Add("IsTagdataRecordHighestRssi", PARAMLS.IsTagdataRecordHighestRssi);
-            mys.Add("FrequencyHopTable", PARAMLS.FrequencyHopTable);
-            mys.Add("PowerMode", PARAMLS.PowerMode);
-            mys.Add("MaxEPCLength", PARAMLS.MaxEPCLength);
-            mys.Add("Gen2WriteMode", PARAMLS.Gen2WriteMode);
-            mys.Add("Gen2Tari", PARAMLS.Gen2Tari);
-            mys.Add("gen2BLF", PARAMLS.gen2BLF);
-            mys.Add("IsFastReadMode", PARAMLS.IsFastReadMode);
-            mys.Add("Iso180006bBLF", PARAMLS.Iso180006bBLF);
-            return mys;
+            Dictionary<string, PARAMLS> keys = new Dictionary<string, PARAMLS>();
+            keys.Add("Gen2Session", PARAMLS.Gen2Session);
+            keys.Add("Gen2Target", PARAMLS.Gen2Target);
+            keys.Add("Gen2Qvalue", PARAMLS.Gen2Qvalue);
+            keys.Add("Region", PARAMLS.RegionE);
+            keys.Add("gen2tagEncoding", PARAMLS.gen2tagEncoding);
+            keys.Add("CheckAntConnection", PARAMLS.CheckAntConnection);
+            keys.Add("AntPowerConf", PARAMLS.AntPowerConf);
+            keys.Add("IsTagDataUniqueByEmddata", PARAMLS.IsTagDataUniqueByEmddata);
+            keys.Add("IsTagDataUniqueByAnt", PARAMLS.IsTagDataUniqueByAnt);
+            keys.Add("IsTagdataRecordHighestRssi", PARAMLS.IsTagdataRecordHighestRssi);
+            keys.Add("FrequencyHopTable", PARAMLS.FrequencyHopTable);
+            keys.Add("PowerMode", PARAMLS.PowerMode);
+            keys.Add("MaxEPCLength", PARAMLS.MaxEPCLength);
+            keys.Add("Gen2WriteMode", PARAMLS.Gen2WriteMode);
+            keys.Add("Gen2Tari", PARAMLS.Gen2Tari);
+            keys.Add("gen2BLF", PARAMLS.gen2BLF);
+            keys.Add("IsFastReadMode", PARAMLS.IsFastReadMode);
+            keys.Add("Iso180006bBLF", PARAMLS.Iso180006bBLF);
+            return keys;
         }
         private static byte[] ParamTobytes(Reader rd, PARAMLS ps)
         {
@@ -41,7 +41,7 @@ namespace LanmeBex
             {
                 case PARAMLS.ALL:
                     Dictionary<string, PARAMLS> keys = GetKeys();
-                    subdata.Add((byte)100);
+                    subdata.Add((byte)PARAMLS.ALL);
                     string[] names = (string[])(rd.ParamGet("ParamList"));
                     //跳过第一个参数 
                     for (int i = 1; i < names.Length; i++)
@@ -50,7 +50,7 @@ namespace LanmeBex
                     }
                     break;
                 case PARAMLS.AntPowerConf:
-                    subdata.Add((byte)4);
+                    subdata.Add((byte)PARAMLS.AntPowerConf);
                     AntPower[] powers = (AntPower[])rd.ParamGet("AntPowerConf");
                     subdata.Add((byte)powers.Length);
                     for (int i = 0; i < powers.Length; i++)
@@ -61,95 +61,95 @@ namespace LanmeBex
                     }
                     break;
                 case PARAMLS.CheckAntConnection:
-                    subdata.Add((byte)12);
+                    subdata.Add((byte)PARAMLS.CheckAntConnection);
                     bool check = (bool)rd.ParamGet("CheckAntConnection");
                     subdata.Add((byte)(check ? 0x01 : 0x00));
                     break;
                 case PARAMLS.FrequencyHopTable:
-                    subdata.Add((byte)16);
+                    subdata.Add((byte)PARAMLS.FrequencyHopTable);
                     uint[] freqs = (uint[])rd.ParamGet("FrequencyHopTable");
                     subdata.Add((byte)freqs.Length);
                     for (int i = 0; i < freqs.Length; i++) subdata.AddRange(ByteConv.EncodeU32(freqs[i]));
                     break;
                 case PARAMLS.gen2BLF:
-                    subdata.Add((byte)17);
+                    subdata.Add((byte)PARAMLS.gen2BLF);
                     int linkRate = (int)rd.ParamGet("gen2BLF");
                     subdata.AddRange(ByteConv.EncodeU32((uint)linkRate));
                     Debug.WriteLine("save PARAMLS.gen2BLF");
                     break;
                 case PARAMLS.Gen2Qvalue:
-                    subdata.Add((byte)1);
+                    subdata.Add((byte)PARAMLS.Gen2Qvalue);
                     int q = (int)rd.ParamGet("Gen2Qvalue");
                     subdata.Add((byte)q);
                     break;
                 case PARAMLS.Gen2Session:
-                    subdata.Add((byte)0);
+                    subdata.Add((byte)PARAMLS.Gen2Session);
                     Session session = (Session)rd.ParamGet("Gen2Session");
                     subdata.Add((byte)session);
                     break;
                 case PARAMLS.gen2tagEncoding:
-                    subdata.Add((byte)2);
+                    subdata.Add((byte)PARAMLS.gen2tagEncoding);
                     int encode = (int)rd.ParamGet("gen2tagEncoding");
                     subdata.AddRange(ByteConv.EncodeU32((uint)encode));
                     Debug.WriteLine("save PARAMLS.gen2tagEncoding");
                     break;
                 case PARAMLS.Gen2Target:
-                    subdata.Add((byte)19);
+                    subdata.Add((byte)PARAMLS.Gen2Target);
                     Target ta = (Target)rd.ParamGet("Gen2Target");
                     subdata.Add((byte)ta);
                     break;
                 case PARAMLS.Gen2Tari:
-                    subdata.Add((byte)29);
+                    subdata.Add((byte)PARAMLS.Gen2Tari);
                     Tari tari = (Tari)rd.ParamGet("Gen2Tari");
                     subdata.Add((byte)tari);
                     break;
                 case PARAMLS.Gen2WriteMode:
-                    subdata.Add((byte)18);
+                    subdata.Add((byte)PARAMLS.Gen2WriteMode);
                     WriteMode wm = (WriteMode)rd.ParamGet("Gen2WriteMode");
                     subdata.Add((byte)wm);
                     break;
                 case PARAMLS.IsFastReadMode:
-                    subdata.Add((byte)34);
-                    bool check3 = (bool)rd.ParamGet("IsFastReadMode");
-                    subdata.Add((byte)(check3 ? 0x01 : 0x00));
+                    subdata.Add((byte)PARAMLS.IsFastReadMode);
+                    bool fastread = (bool)rd.ParamGet("IsFastReadMode");
+                    subdata.Add((byte)(fastread ? 0x01 : 0x00));
                     break;
                 case PARAMLS.Iso180006bBLF:
-                    subdata.Add((byte)28);
+                    subdata.Add((byte)PARAMLS.Iso180006bBLF);
                     int isoLinkRate = (int)rd.ParamGet("Iso180006bBLF");
                     subdata.AddRange(ByteConv.EncodeU32((uint)isoLinkRate));
                     break;
                 case PARAMLS.IsTagdataRecordHighestRssi:
-                    subdata.Add((byte)22);
-                    bool check4 = (bool)rd.ParamGet("IsTagdataRecordHighestRssi");
-                    subdata.Add((byte)(check4 ? 0x01 : 0x00));
+                    subdata.Add((byte)PARAMLS.IsTagdataRecordHighestRssi);
+                    bool highestrssi = (bool)rd.ParamGet("IsTagdataRecordHighestRssi");
+                    subdata.Add((byte)(highestrssi ? 0x01 : 0x00));
                     break;
                 case PARAMLS.IsTagDataUniqueByAnt:
-                    subdata.Add((byte)20);
-                    bool check5 = (bool)rd.ParamGet("IsTagDataUniqueByAnt");
-                    subdata.Add((byte)(check5 ? 0x01 : 0x00));
+                    subdata.Add((byte)PARAMLS.IsTagDataUniqueByAnt);
+                    bool uniquebyant = (bool)rd.ParamGet("IsTagDataUniqueByAnt");
+                    subdata.Add((byte)(uniquebyant ? 0x01 : 0x00));
                     break;
                 case PARAMLS.IsTagDataUniqueByEmddata:
-                    subdata.Add((byte)21);
-                    bool check6 = (bool)rd.ParamGet("IsTagDataUniqueByEmddata");
-                    subdata.Add((byte)(check6 ? 0x01 : 0x00));
+                    subdata.Add((byte)PARAMLS.IsTagDataUniqueByEmddata);
+                    bool uniquebyemd = (bool)rd.ParamGet("IsTagDataUniqueByEmddata");
+                    subdata.Add((byte)(uniquebyemd ? 0x01 : 0x00));
                     break;
                 case PARAMLS.MaxEPCLength:
-                    subdata.Add((byte)3);
+                    subdata.Add((byte)PARAMLS.MaxEPCLength);
                     int maxEPC = (int)rd.ParamGet("MaxEPCLength");
                     subdata.AddRange(ByteConv.EncodeU32((uint)maxEPC));
                     break;
                 case PARAMLS.PowerMode:
-                    subdata.Add((byte)33);
+                    subdata.Add((byte)PARAMLS.PowerMode);
                     byte powerMode = (byte)rd.ParamGet("PowerMode");
                     subdata.Add(powerMode);
                     break;
                 case PARAMLS.RegionE:
-                    subdata.Add((byte)15);
+                    subdata.Add((byte)PARAMLS.RegionE);
                     Region region = (Region)rd.ParamGet("Region");
                     subdata.Add((byte)region);
                     break;
                 case PARAMLS.TransportTimeout:
-                    subdata.Add((byte)30);
+                    subdata.Add((byte)PARAMLS.TransportTimeout);
                     int ms = (int)rd.ParamGet("TransportTimeout");
                     subdata.AddRange(ByteConv.EncodeU32((uint)ms));
                     break;
@@ -240,8 +240,8 @@ namespace LanmeBex
             if (data[2] == 0) return;
             byte[] sr = new byte[data.Length - 2];
             Array.Copy(data, 0, sr, 0, sr.Length);
-            ushort pY=calcCRC_params2(sr);
-            if (ByteConv.ToU16(data, data.Length - 2) != pY)
+            ushort crc=calcCRC_params2(sr);
+            if (ByteConv.ToU16(data, data.Length - 2) != crc)
                 return;
 
             List<string> paramlists = new List<string>();
@@ -322,7 +322,7 @@ namespace LanmeBex
                     break;
                 case PARAMLS.gen2BLF:
                     p = p + 1;
-                    int linkrate = (int)(data[p] << 24 | data[p + 1] << 16 | data[p + 2] << 8 | data[p + 3]);
+                    int linkrate = data[p] << 24 | data[p + 1] << 16 | data[p + 2] << 8 | data[p + 3];
                     p = p + 4;
                     if (lstr.Contains("gen2BLF"))
                         rd.ParamSet("gen2BLF", linkrate);
@@ -381,31 +381,31 @@ namespace LanmeBex
                     break;
                 case PARAMLS.Iso180006bBLF:
                     p = p + 1;
-                    int isolinkRate = (int)(data[p] << 24 | data[p + 1] << 16 | data[p + 2] << 8 | data[p + 3]);
+                    int isolinkRate = data[p] << 24 | data[p + 1] << 16 | data[p + 2] << 8 | data[p + 3];
                     p = p + 4;
                     if (lstr.Contains("Iso180006bBLF"))
                         rd.ParamSet("Iso180006bBLF", isolinkRate);
                     break;
                 case PARAMLS.IsTagdataRecordHighestRssi:
-                    bool check4 = (data[++p] == 0x01);
+                    bool highestrssi = (data[++p] == 0x01);
                     p = p + 1;
                     if (lstr.Contains("IsTagdataRecordHighestRssi"))
-                        rd.ParamSet("IsTagdataRecordHighestRssi", check4);
+                        rd.ParamSet("IsTagdataRecordHighestRssi", highestrssi);
                     break;
                 case PARAMLS.IsTagDataUniqueByAnt:
-                    bool check5 = (data[++p] == 0x01);
+                    bool uniquebyant = (data[++p] == 0x01);
                     p = p + 1;
                     if (lstr.Contains("IsTagDataUniqueByAnt"))
-                        rd.ParamSet("IsTagDataUniqueByAnt", check5);
+                        rd.ParamSet("IsTagDataUniqueByAnt", uniquebyant);
                     break;
                 case PARAMLS.IsTagDataUniqueByEmddata:
-                    bool check6 = (data[++p] == 0x01);
+                    bool uniquebyemd = (data[++p] == 0x01);
                     p = p + 1;
                     if (lstr.Contains("IsTagDataUniqueByEmddata"))
-                        rd.ParamSet("IsTagDataUniqueByEmddata", check6);
+                        rd.ParamSet("IsTagDataUniqueByEmddata", uniquebyemd);
                     break;
                 case PARAMLS.MaxEPCLength:
-                    int maxEPCLen = (int)(data[++p] << 24 | data[p + 1] << 16 | data[p + 2] << 8 | data[p + 3]);
+                    int maxEPCLen = data[++p] << 24 | data[p + 1] << 16 | data[p + 2] << 8 | data[p + 3];
                     p = p + 4;
                     if (lstr.Contains("MaxEPCLength"))
                         rd.ParamSet("MaxEPCLength", maxEPCLen);
@@ -423,7 +423,7 @@ namespace LanmeBex
                         rd.ParamSet("Region", region);
                     break;
                 case PARAMLS.TransportTimeout:
-                    int TransportTimeOut = (int)(data[++p] << 24 | data[p + 1] << 16 | data[p + 2] << 8 | data[p + 3]);
+                    int TransportTimeOut = data[++p] << 24 | data[p + 1] << 16 | data[p + 2] << 8 | data[p + 3];
                     p = p + 4;
                     if (lstr.Contains("TransportTimeout"))
                         rd.ParamSet("TransportTimeout", TransportTimeOut);

@@ -192,8 +192,8 @@ namespace LanmeBex
             {
                 UInt16 flags = 0;
                 if (this.IsAntState) flags |= (UInt16)(0x1 << 0);
-                if (this.IsAntVSWR) flags |= (UInt16)(UInt16)(0x1 << 1);
-                if (this.IsModuleTemperature) flags |= (UInt16)(UInt16)(0x1 << 2);
+                if (this.IsAntVSWR) flags |= (UInt16)(0x1 << 1);
+                if (this.IsModuleTemperature) flags |= (UInt16)(0x1 << 2);
                 return flags;
             }
             #endregion

@@ -1605,13 +1605,13 @@ namespace LanmeBex
             int head = 0;
             for (int k = 0; k < 3; k++)
             {
-                if (buf[k] == 0xFF)
+                if (buf[k] == M5eConstants.MSG_HEADER)
                 {
                     head = k;
                     break;
                 }
             }
-            if (buf[head] != 0xFF)
+            if (buf[head] != M5eConstants.MSG_HEADER)
             {
                 Thread.Sleep(1500);
                 bs.ClearRecvBuffer();
@@ -2061,13 +2061,13 @@ namespace LanmeBex
             cmd.AddRange(payload);
             try
             {
-                Byte[] x = new byte[6];
+                Byte[] reply = new byte[6];
                 using TcpClient client = new TcpClient(uriString, 8080);
-                NetworkStream n = client.GetStream();
-                n.ReadTimeout = 2000;
-                n.Write(cmd.ToArray(),0,cmd.Count);
-                n.Read(x,0,6);
-                n.Close(); client.Close();
+                NetworkStream stream = client.GetStream();
+                stream.ReadTimeout = 2000;
+                stream.Write(cmd.ToArray(),0,cmd.Count);
+                stream.Read(reply,0,6);
+                stream.Close(); client.Close();
             }
             catch (Exception exp)
             {
@@ -2892,18 +2892,18 @@ namespace LanmeBex
         {
             ARM7BootLoaderCommands bc = new ARM7BootLoaderCommands(rdraddr);
             string[] names = btfile.Split(new[] { '\\', '/' });
-            string islandpath = "";
+            string dirpath = "";
             for (int i = 0; i < names.Length - 1; i++)
             {
-                islandpath += names[i] + "/";
+                dirpath += names[i] + "/";
             }
-            bc.FirmwareLoad(islandpath + "m5e_cbt_1.0.0.0.maf", uiupdate, true,29000);//修改数据包为29000
+            bc.FirmwareLoad(dirpath + "m5e_cbt_1.0.0.0.maf", uiupdate, true,29000);//修改数据包为29000
             Thread.Sleep(2500);
             bc.Close();
             bc.FirmwareLoad(btfile, uiupdate, false,29000);//修改数据包为29000
             Thread.Sleep(2000);
             bc.Close();
-            bc.FirmwareLoad(islandpath + "m5e_wbt_1.0.0.0.maf", uiupdate, true,29000);//修改数据包为29000
+            bc.FirmwareLoad(dirpath + "m5e_wbt_1.0.0.0.maf", uiupdate, true,29000);//修改数据包为29000
             bc.Close();
             Thread.Sleep(10000);
         }

@@ -48,8 +48,7 @@ namespace LanmeBex
 
         public static byte[] IPtoBytes(String ip)
         {
-            uint i = IPtoUint(ip);
-            return ByteConv.EncodeU32(i);
+            return ByteConv.EncodeU32(IPtoUint(ip));
         }
 
         private static uint IPtoUint(String ip)
@@ -115,9 +114,7 @@ namespace LanmeBex
 
         public static ReaderIPInfo Create(String ip, String subnet, String gateway)
         {
-            ReaderIPInfo o = new ReaderIPInfo(ip, subnet, gateway);
-
-            return o;
+            return new ReaderIPInfo(ip, subnet, gateway);
         }
 
         public static ReaderIPInfo Create(byte[] ip, byte[] subnet, byte[] gateway,byte[] mac)

@@ -292,7 +292,7 @@ namespace LanmeBex.Gen2
 
         public int FilterBank
         {
-            get { return 1; }
+            get { return (int)MemBank.EPC; }
         }
 
         public int FilterAddress
