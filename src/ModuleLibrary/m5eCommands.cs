@@ -426,19 +426,19 @@ namespace ModuleLibrary
             // Any first byte other than 0xFF means the stream is out of step. Up to 254 more bytes
             // are drained for the debug log, then after a 1.5 s pause the module is flushed and
             // the call fails.
-            if (0xff != Bufferhard[0])
+            if (M5eConstants.MSG_HEADER != Bufferhard[0])
             {
                 Debug.WriteLine("MSG_CRC_ERROR in 0xff:"+Bufferhard[0].ToString("X2"));
                 // 处理残留数据
                 try
                 {
                     int readed = ByteStream.ReadAll(this.m5e, Bufferhard, pp, 254);
-                    string sdd = "";
+                    string leftoverHex = "";
                     for (int i = pp; i < readed + pp; i++)
                     {
-                        sdd += Bufferhard[i].ToString("X2");
+                        leftoverHex += Bufferhard[i].ToString("X2");
                     }
-                    Debug.WriteLine(sdd);
+                    Debug.WriteLine(leftoverHex);
                 }
                 catch
                 {
@@ -463,7 +463,7 @@ namespace ModuleLibrary
                 FlushDummyData2Mod();
                 throw new OpFaidedException(Reader_ErrCode.err_IO_By_Accident, "no data read one step");
             }
-            Byte buflen = Bufferhard[1];
+            Byte buflen = Bufferhard[LENGTH_RESPONSE_OFFSET];
             // Total frame size is the payload plus seven fixed bytes: header, length, opcode, two
             // status and two CRC. A 4-byte payload gives an 11-byte frame.
             int totalModeResponseLength = buflen + 1 + 1 + 1 + 2 + 2;
@@ -501,9 +501,9 @@ namespace ModuleLibrary
 
             // The reply must echo the opcode that was sent. A mismatch means this is a reply to
             // some other command, so the stream is flushed before throwing.
-            if (Bufferhard[2] != respOpCode)
+            if (Bufferhard[OPCODE_RESPONSE_OFFSET] != respOpCode)
             {
-                Debug.WriteLine("sssssssssssssss55555:rev " + Bufferhard[2].ToString("X2") + " not send" + respOpCode.ToString("X2"));
+                Debug.WriteLine("sssssssssssssss55555:rev " + Bufferhard[OPCODE_RESPONSE_OFFSET].ToString("X2") + " not send" + respOpCode.ToString("X2"));
                 //响应命令不匹配地情况下 清除该命令的数据
                 FlushDummyData2Mod();
                 throw new OpFaidedException(Reader_ErrCode.err_IO_By_Accident, "opcode failed");
@@ -511,10 +511,10 @@ namespace ModuleLibrary
 
             if (serialcommprinter != null)
             {
-                // Reply dumps use Bufferhard[1] + 7, the same frame size as
+                // Reply dumps use Bufferhard[LENGTH_RESPONSE_OFFSET] + 7, the same frame size as
                 // totalModeResponseLength.
                 string nret = System.DateTime.Now.ToString() + "--reader to host:";
-                for (int x = 0; x < Bufferhard[1] + 7; x++)
+                for (int x = 0; x < Bufferhard[LENGTH_RESPONSE_OFFSET] + 7; x++)
                 {
                     nret += Bufferhard[x].ToString("X2");
                     nret += " ";
@@ -525,7 +525,7 @@ namespace ModuleLibrary
             if (Reader.ProtocolPrinter != null)
             {
                 string nret = System.DateTime.Now.ToString() + "--reader to host:";
-                for (int x = 0; x < Bufferhard[1] + 7; x++)
+                for (int x = 0; x < Bufferhard[LENGTH_RESPONSE_OFFSET] + 7; x++)
                 {
                     nret += Bufferhard[x].ToString("X2");
                     nret += " ";
@@ -535,21 +535,19 @@ namespace ModuleLibrary
             }
 
 
-            string sssss = "";
+            string replyHex = "";
             Debug.WriteLine("reader to host");
-            for (int i = 0; i < Bufferhard[1] + 7; i++)
+            for (int i = 0; i < Bufferhard[LENGTH_RESPONSE_OFFSET] + 7; i++)
             {
-                sssss += Bufferhard[i].ToString("X2");
-                sssss += " ";
+                replyHex += Bufferhard[i].ToString("X2");
+                replyHex += " ";
             }
 
-            Debug.WriteLine(sssss);
+            Debug.WriteLine(replyHex);
             // Check that module returned Ok
-            UInt16 res = 0;
             // The status word at offsets 3–4 goes to getError, which returns only for RESPONSE_OK
             // and throws for every other value.
-            res = ByteConv.ToU16(Bufferhard, STATUS_RESPONSE_OFFSET);
-            this.getError(res);
+            this.getError(ByteConv.ToU16(Bufferhard, STATUS_RESPONSE_OFFSET));
 
             // Copy 'this.m5e message response' into a byte array & return
             activeresp = new byte[totalModeResponseLength];
@@ -1114,7 +1112,7 @@ namespace ModuleLibrary
         {
             byte[] data = new byte[2];
             data[0] = (byte)0x99;
-            data[1] = (byte)usermode;
+            data[1] = usermode;
 
             byte[] response = SendM5eCommand(data);
         }
@@ -1123,7 +1121,7 @@ namespace ModuleLibrary
         {
             byte[] data = new byte[2];
             data[0] = (byte)0x98;
-            data[1] = (byte)powermode;
+            data[1] = powermode;
 
             byte[] response = SendM5eCommand(data);
         }
@@ -1169,10 +1167,10 @@ namespace ModuleLibrary
             cmd.AddRange(ByteConv.EncodeU32(address));
             cmd.Add(sector);
             cmd.Add(readlen);
-            byte[] cmrrd = SendM5eCommand(cmd.ToArray(), CMD_WRITEFLASHSECTOR_TIMEOUT);
-            byte[] rrdzz = new byte[cmrrd[1]];
-            Array.Copy(cmrrd, 5, rrdzz, 0, cmrrd[1]);
-            return rrdzz;
+            byte[] response = SendM5eCommand(cmd.ToArray(), CMD_WRITEFLASHSECTOR_TIMEOUT);
+            byte[] sectorData = new byte[response[LENGTH_RESPONSE_OFFSET]];
+            Array.Copy(response, ARGS_RESPONSE_OFFSET, sectorData, 0, response[LENGTH_RESPONSE_OFFSET]);
+            return sectorData;
         }
 
 
@@ -1185,7 +1183,7 @@ namespace ModuleLibrary
         {
             byte[] err = new byte[1] { (byte)0x00 };
             byte[] data = new byte[3];
-            data[0] = (byte)ReaderConfig.CmdCode_readTagIdSingle;
+            data[0] = ReaderConfig.CmdCode_readTagIdSingle;
             ByteConv.FromU16(data, 1, timeout);
             try
             {
@@ -1454,20 +1452,20 @@ namespace ModuleLibrary
             data.Add(AsyncGetSubcrc(data, 11, data.Count - 11));              // SubCrc
             data.Add((byte)0xBB);
 
-            byte[] hh = SendM5eCommand(data.ToArray(), 30000);
+            byte[] response = SendM5eCommand(data.ToArray(), 30000);
             Dictionary<int, int> vswrs = new Dictionary<int, int>();
 
             int ante = 17;
             // Entries are counted from the frame size less the seven framing bytes and a 17-byte
             // lead-in. For example, a 32-byte frame gives (32 − 24) / 4 = 2 entries.
-            int nH = (hh.Length - 7 - ante) / 4;
-            for (int i = 0; i < nH; i++)
+            int entryCount = (response.Length - 7 - ante) / 4;
+            for (int i = 0; i < entryCount; i++)
             {
                 // ante moves by 3 after the key and by 1 after the value, so each pass moves 4
                 // bytes. Repeated keys make Dictionary.Add throw.
-                int key = hh[ante+5] << 16|hh[ante+5 + 1] << 8|hh[ante+5 + 2];
+                int key = response[ante+5] << 16|response[ante+5 + 1] << 8|response[ante+5 + 2];
                 ante += 3;
-                vswrs.Add(key, hh[5 + (ante++)] );
+                vswrs.Add(key, response[5 + (ante++)] );
             }
             return vswrs;
         }
@@ -1497,14 +1495,14 @@ namespace ModuleLibrary
 
             // write this.m5e command
             m5e.Write(response, 0, data.Count + 4);
-            string ndd_send = "host to reader :"+isrecv.ToString()+" ";
+            string sendHex = "host to reader :"+isrecv.ToString()+" ";
             for (int i = 0; i < response.Length; i++)
             {
-                ndd_send += response[i].ToString("X2");
-                ndd_send += " ";
+                sendHex += response[i].ToString("X2");
+                sendHex += " ";
             }
 
-            Debug.WriteLine(ndd_send);
+            Debug.WriteLine(sendHex);
 
             // When asked, waits 1.5 s for the module to finish, then reads and discards up to 255
             // leftover bytes. Read errors are ignored.
@@ -1663,12 +1661,12 @@ namespace ModuleLibrary
                 // Payload bytes 1–2 echo the flags. When tag focus is on, or bit 0x10 is clear,
                 // the count is the single byte at 3. Otherwise it is a 32-bit big-endian count at
                 // bytes 3–6.
-                Byte isTagFocus_1 = bff[1];
-                Byte isTagFocus_2 = bff[2];
-                UInt16 backT = (ushort)((isTagFocus_1 << 8) | isTagFocus_2);
+                Byte flagsHigh = bff[1];
+                Byte flagsLow = bff[2];
+                UInt16 echoedFlags = (ushort)((flagsHigh << 8) | flagsLow);
 
                 if (m_IsTagFocus) return bff[3];
-                if ((backT & 0x10) == 0x10)
+                if ((echoedFlags & 0x10) == 0x10)
                     return (bff[3] << 24) | (bff[4] << 16) | (bff[5] << 8) | bff[6];
                 else
                     return bff[3];
@@ -1818,10 +1816,10 @@ namespace ModuleLibrary
             data.AddRange(ByteConv.EncodeU16(timeout));
             if (flt != null)
             {
-                SingulationBytes ss = MakeSingulationBytes(flt);
-                data.Add(ss.Option);
+                SingulationBytes sing = MakeSingulationBytes(flt);
+                data.Add(sing.Option);
                 data.AddRange(ByteConv.EncodeU32(acspwd));
-                data.AddRange(ss.Mask);
+                data.AddRange(sing.Mask);
             }
             else
             {
@@ -1956,7 +1954,7 @@ namespace ModuleLibrary
             ushort USER_BASE_META_FLAG_FINAL = 0;
             USER_BASE_META_FLAG_FINAL = TAG_METADATA_ALL_v1_1;
 
-            ByteConv.FromU16(data, 1, (ushort)USER_BASE_META_FLAG_FINAL);
+            ByteConv.FromU16(data, 1, USER_BASE_META_FLAG_FINAL);
             byte[] response = SendM5eCommand(data);
             int maxTagsInBuffer = response[8];
             int readOffset = 9;
@@ -2157,8 +2155,7 @@ namespace ModuleLibrary
 
             UInt16 numReadsStoredLSB = ByteConv.ToU16(response, 5);
             UInt16 lastReadCount = ByteConv.ToU16(response, 7);
-            int r = lastReadCount - numReadsStoredLSB;
-            return r;
+            return lastReadCount - numReadsStoredLSB;
         }
         #endregion
 
@@ -2400,11 +2397,11 @@ namespace ModuleLibrary
                 data.AddRange(sing.Mask);
             data.Add(bcont);
             data.AddRange(ByteConv.EncodeU16(payload));
-            byte[] response2 = SendM5eCommand(data.ToArray(), tm);
+            byte[] response = SendM5eCommand(data.ToArray(), tm);
 
-            byte[] cc = new byte[2];
-            Array.Copy(response2, response2.Length - 4, cc, 0, 2);
-            return (ushort)((cc[0] << 8) + cc[1]);
+            byte[] result = new byte[2];
+            Array.Copy(response, response.Length - 4, result, 0, 2);
+            return (ushort)((result[0] << 8) + result[1]);
         }
         #endregion
 
@@ -2436,9 +2433,9 @@ namespace ModuleLibrary
             data.Add((byte)0x01);
             if (type == 1)
                 data.AddRange(ByteConv.EncodeU16(bitmap));
-            byte[] response2 = SendM5eCommand(data.ToArray(), tm);
+            byte[] response = SendM5eCommand(data.ToArray(), tm);
             if (type == 0)
-                return (ushort)((response2[7] << 8) + response2[8]);
+                return (ushort)((response[7] << 8) + response[8]);
             else
                 return 0;
         }
@@ -2787,7 +2784,7 @@ namespace ModuleLibrary
             byte[] data = new byte[] { 0x61, 0x01 };
             byte[] response = SendM5eCommand(data);
             AntennaConfiguration ants = new AntennaConfiguration();
-            int offset = 5;
+            int offset = ARGS_RESPONSE_OFFSET;
             ants.pvtTxAntenna = response[offset++];
             ants.pvtRxAntenna = response[offset++];
             int cnt = response[LENGTH_RESPONSE_OFFSET] - 2;
@@ -2830,11 +2827,11 @@ namespace ModuleLibrary
             List<AntPower> ret = new List<AntPower>();
             for (int i = 0; i < (response.Length - 8) / 5; i++)
             {
-                AntPower aa= new AntPower();
-                aa.AntId = response[6 + i * 5];
-                aa.ReadPower = (ushort)(response[6 + i * 5 + 1]<<8|response[6 + i * 5 + 2]);
-                aa.WritePower = (ushort)(response[6 + i * 5 + 3] << 8| response[6 + i * 5 + 4]);
-                ret.Add(aa);
+                AntPower antPower= new AntPower();
+                antPower.AntId = response[6 + i * 5];
+                antPower.ReadPower = (ushort)(response[6 + i * 5 + 1]<<8|response[6 + i * 5 + 2]);
+                antPower.WritePower = (ushort)(response[6 + i * 5 + 3] << 8| response[6 + i * 5 + 4]);
+                ret.Add(antPower);
             }
             return ret.ToArray();
         }
@@ -2929,15 +2926,15 @@ namespace ModuleLibrary
             byte[] err = new byte[1] { (byte)0x00 };
             byte[] data = new byte[1];
             data[0] = (byte)0x65;
-            byte[] aa = getDataFromM5eResponse(SendM5eCommand(data));
-            List<UInt32> bb = new List<uint>();
+            byte[] payload = getDataFromM5eResponse(SendM5eCommand(data));
+            List<UInt32> frequencies = new List<uint>();
             UInt32 tmp = 0;
-            for (int i = 0; i < (aa.Length / 4); i++)
+            for (int i = 0; i < (payload.Length / 4); i++)
             {
-                tmp = ((UInt32)(aa[i * 4]) << 24) | ((UInt32)(aa[i * 4 + 1]) << 16) | ((UInt32)(aa[i * 4 + 2]) << 8) | aa[i * 4 + 3];
-                bb.Add(tmp);
+                tmp = ((UInt32)(payload[i * 4]) << 24) | ((UInt32)(payload[i * 4 + 1]) << 16) | ((UInt32)(payload[i * 4 + 2]) << 8) | payload[i * 4 + 3];
+                frequencies.Add(tmp);
             }
-            return bb.ToArray();
+            return frequencies.ToArray();
         }
         /// <summary>
         /// Opcode 0x66. Returns the raw payload.
@@ -3104,7 +3101,7 @@ namespace ModuleLibrary
             byte[] data = new byte[vaule != 0 ? 2 : 1];
             data[0] = (byte)0x72;
             if (vaule != 0)
-                data[1] = (byte)vaule;
+                data[1] = vaule;
             return getDataFromM5eResponse(SendM5eCommand(data));
         }
 
@@ -3472,7 +3469,7 @@ namespace ModuleLibrary
         internal static byte[] buildM5eMessage(byte[] data)
         {
             byte[] commandBytes = new byte[2 + data.Length + 2];
-            commandBytes[0] = (byte)0xFF;
+            commandBytes[0] = M5eConstants.MSG_HEADER;
             commandBytes[LENGTH_RESPONSE_OFFSET] = (byte)(data.Length - 1);
             Array.Copy(data, 0, commandBytes, 2, data.Length);
 
@@ -3490,7 +3487,7 @@ namespace ModuleLibrary
         private byte[] getDataFromM5eResponse(byte[] response)
         {
             byte[] data = new byte[(int)response[LENGTH_RESPONSE_OFFSET]];
-            Array.Copy(response, 5, data, 0, (int)response[LENGTH_RESPONSE_OFFSET]);
+            Array.Copy(response, ARGS_RESPONSE_OFFSET, data, 0, (int)response[LENGTH_RESPONSE_OFFSET]);
             return data;
         }
 
@@ -3611,18 +3608,18 @@ namespace ModuleLibrary
 
         /// <summary>
         /// Writes a fixed five-byte frame with opcode 0x03, the opcode getVersion uses, and reads
-        /// its reply. First comes a 5-byte header, then the payload length from gdd[1] plus 2 CRC
+        /// its reply. First comes a 5-byte header, then the payload length from reply[1] plus 2 CRC
         /// bytes. A read timeout here throws from inside SendM5eCommand's error path.
         /// </summary>
         internal void testModlive()
         {
-            byte[] gdd = new byte[50];
-            byte[] tt = new byte[5] {0xff,00,03,0x1d,0x0c};
+            byte[] reply = new byte[50];
+            byte[] versionRequest = new byte[5] {0xff,00,03,0x1d,0x0c};
              System.Diagnostics.Debug.WriteLine("sssssssssssssss44444");
-            m5e.Write(tt, 0, tt.Length);
+            m5e.Write(versionRequest, 0, versionRequest.Length);
             this.m5e.readTimeout = SIMPLE_CMD_FIX_TIMEOUT+ this.TransportTimeout;
-            ByteStream.ReadAll(this.m5e, gdd, 0, 5);
-            ByteStream.ReadAll(this.m5e, gdd, 5, gdd[1] + 2);
+            ByteStream.ReadAll(this.m5e, reply, 0, 5);
+            ByteStream.ReadAll(this.m5e, reply, 5, reply[1] + 2);
         }
 
         /// <summary>
@@ -3632,44 +3629,44 @@ namespace ModuleLibrary
         /// </summary>
         internal static ushort calcCRC8(UInt16 beginner, byte ch)
         {
-            byte[] qq;
+            byte[] crcBytes;
            
             byte IsFirtBitOfBeginnerOne;
-            byte msk_13 = 0;
-            byte ff = 0;
-            ff =0x80;
+            byte dataBit = 0;
+            byte dataBitMask = 0;
+            dataBitMask =0x80;
             bool[] tmpbuffer = new bool[16];
             for (int i = 0; i < 8; i++)
             {
                 // BitArray numbers bits from the least significant bit of its first byte. Putting
                 // the bytes high-first and then reversing each group of 8 leaves index 0 as bit 15
                 // of beginner.
-                qq = BitConverter.GetBytes(beginner);
-                Array.Reverse(qq);
-                System.Collections.BitArray ss = new System.Collections.BitArray(qq);
-                for (int x = 0; x < ss.Count; x++)
+                crcBytes = BitConverter.GetBytes(beginner);
+                Array.Reverse(crcBytes);
+                System.Collections.BitArray crcBits = new System.Collections.BitArray(crcBytes);
+                for (int x = 0; x < crcBits.Count; x++)
                 {
-                    tmpbuffer[x] = ss[x];
+                    tmpbuffer[x] = crcBits[x];
                 }
                 Array.Reverse(tmpbuffer, 0, 8);
                 Array.Reverse(tmpbuffer, 8, 8);
-                for (int x = 0; x < ss.Count; x++)
+                for (int x = 0; x < crcBits.Count; x++)
                 {
-                    ss[x] = tmpbuffer[x];
+                    crcBits[x] = tmpbuffer[x];
                 }
 
-                IsFirtBitOfBeginnerOne = BitConverter.GetBytes(ss.Get(0))[0];
+                IsFirtBitOfBeginnerOne = BitConverter.GetBytes(crcBits.Get(0))[0];
                 beginner <<= 1;
-                // ff picks the data bit for this round, starting at 0x80. When the bit is set, a 1
+                // dataBitMask picks the data bit for this round, starting at 0x80. When the bit is set, a 1
                 // is added into the low bit after the shift.
-                msk_13 = (byte)(ch & ff);
-                if (msk_13 !=0)
+                dataBit = (byte)(ch & dataBitMask);
+                if (dataBit !=0)
                     beginner++;
                 // The XOR depends on the bit that was shifted out, which is why it was taken
                 // before the shift.
                 if (IsFirtBitOfBeginnerOne != 0)
                     beginner ^= 0x1021;
-                ff >>= 1;
+                dataBitMask >>= 1;
             }
  
             return beginner;
