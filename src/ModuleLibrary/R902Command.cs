@@ -220,9 +220,9 @@ namespace ModuleLibrary
                 for (int i = 0; i < ants.Length; i++)
                 {
                     if (ants[i] <= 8)
-                        data[1] = (byte)((int)data[1] | (1 << (ants[i] - 1)));
+                        data[1] = (byte)(data[1] | (1 << (ants[i] - 1)));
                     else if (ants[i] > 8 && ants[i] <= 16)
-                        data[0] = (byte)((int)data[0] | (1 << (ants[i] - 9)));
+                        data[0] = (byte)(data[0] | (1 << (ants[i] - 9)));
                     else
                         break; 
                 }
@@ -747,8 +747,7 @@ namespace ModuleLibrary
 
             public EmbededCmdData To_LanmeBex_Type()
             {
-                EmbededCmdData data = new EmbededCmdData(bank, startaddr, (byte)lenth);
-                return data;
+                return new EmbededCmdData(bank, startaddr, (byte)lenth);
             }
 
             R902OpSendData.OpType r902op=R902OpSendData.OpType.ReadBank;
@@ -763,7 +762,7 @@ namespace ModuleLibrary
                 sd[2]=(byte)EmbCommandDataLen;
 
                 if (r902op == R902OpSendData.OpType.ReadBank)
-                    sd[3]=40;
+                    sd[3]=(byte)R902CmdCodeE.ReadTagMem;
                 Array.Copy(r902password.PassWord, 0,sd, 4, 4);
                 sd[8]=(byte)bank;
                 sd[9]=(byte)((startaddr&0xFF000000)>>24);
@@ -850,13 +849,12 @@ namespace ModuleLibrary
                         mb = MemBank.EPC;
                         break;
                 }
-                Gen2TagFilter mtgf=
+                return
                     new Gen2TagFilter(  selectdatalength
                                      , selectdata
                                      , mb
                                      , startaddr
                                      , false);
-                return mtgf;
             }
 
             public FilterBankE FBank
@@ -1009,8 +1007,7 @@ namespace ModuleLibrary
                     int setflgh = 0x1;
                     for (int j = 1; j < i; j++)
                         setflgh <<= 1;
-                    bool b = (gpis & setflgh) == 0 ? false : true;
-                    return b;
+                    return (gpis & setflgh) == 0 ? false : true;
                 }
             }
 
@@ -2159,12 +2156,11 @@ namespace ModuleLibrary
             
             try
             {
-                byte[] read = getResp(data[2]);
-                return read;
+                return getResp(data[2]);
             }
             catch (OpFaidedException exp)
             {
-                if (exp.ErrCode == 0x9019 && conctrl == 0)
+                if (exp.ErrCode == (int)Reader_ErrCode.interal_Msg_Format_err && conctrl == 0)
                 {
                     conctrl++;
                     Thread.Sleep(1500);
@@ -2191,7 +2187,7 @@ namespace ModuleLibrary
 
             for (int i = 0; i < 3; i++)
             {
-                if (CmdBuf[i] == 0xAA)
+                if (CmdBuf[i] == HeaderCode)
                 {
                     realdataoffset = i;
                     break;
@@ -2200,7 +2196,7 @@ namespace ModuleLibrary
 
             }
 
-            if (CmdBuf[realdataoffset] != 0xAA)
+            if (CmdBuf[realdataoffset] != HeaderCode)
             {
                 Thread.Sleep(1500);
                 bstream.ClearRecvBuffer();
@@ -2213,7 +2209,7 @@ namespace ModuleLibrary
                 throw new OpFaidedException(Reader_ErrCode.opcode_err);
             }
             offset += 4;
-            if (CmdBuf[2 + realdataoffset] == 2)
+            if (CmdBuf[2 + realdataoffset] == (byte)R902CmdCodeE.ReadFlash)
                 ByteStream.ReadAll(bstream, CmdBuf, offset, CmdBuf[1+realdataoffset]*4+2+realdataoffset);
             else
                  ByteStream.ReadAll(bstream, CmdBuf, offset, CmdBuf[1+realdataoffset]+2+realdataoffset);
@@ -2251,7 +2247,7 @@ namespace ModuleLibrary
 
             for (int i = 0; i < 3; i++)
             {
-                if (CmdBuf[i] == 0xAA)
+                if (CmdBuf[i] == HeaderCode)
                 {
                     realdataoffset = i;
                     break;
@@ -2260,7 +2256,7 @@ namespace ModuleLibrary
 
             }
 
-            if (CmdBuf[realdataoffset] != 0xAA)
+            if (CmdBuf[realdataoffset] != HeaderCode)
             {
                 Thread.Sleep(1500);
                 bstream.ClearRecvBuffer();
@@ -2337,7 +2333,7 @@ namespace ModuleLibrary
             int opcode = data[2];
             if (status == 0)
                 return;
-            if (opcode == 2)
+            if (opcode == (int)R902CmdCodeE.ReadFlash)
             {
                 switch ((RFLASH_StatusE)status)
                 {
@@ -2350,7 +2346,7 @@ namespace ModuleLibrary
                         throw new OpFaidedException(Reader_ErrCode.OPFAILED_BUTUNDINE);
                 }
             }
-            else if (opcode == 1)
+            else if (opcode == (int)R902CmdCodeE.WriteFlash)
             {
                 switch ((WFLASH_StatusE)status)
                 {
