@@ -17,32 +17,32 @@ namespace ModuleLibrary
 			content[4] = 0x54 ;
 
 			Write (content , 0 , content.Length);
-			byte[] protocol = new byte[25];
-			ReadAll (this, protocol, 0 , 25);
+			byte[] reply = new byte[25];
+			ReadAll (this, reply, 0 , 25);
 			ip = "";
 			for (int i=0; i<4; i++)
 			{
-				ip += protocol[5 + i].ToString();
+				ip += reply[5 + i].ToString();
 				ip += ".";
 			}
 			ip = ip.Substring(0, ip.Length-1);
 			subnet = "";
 			for (int i=0; i<4; i++)
 			{
-				subnet += protocol[9 + i].ToString();
+				subnet += reply[9 + i].ToString();
 				subnet += ".";
 			}
 			subnet = subnet.Substring(0, subnet.Length-1);
 			gateway = "";
 			for (int i=0; i<4; i++)
 			{
-				gateway += protocol[13 + i].ToString();
+				gateway += reply[13 + i].ToString();
 				gateway += ".";
 			}
 			gateway = gateway.Substring(0, gateway.Length-1);
 		        mac = new byte [6] ;
 			for (int i=0; i<6; i++)
-                                mac [i] = protocol [17 + i] ;
+                                mac [i] = reply [17 + i] ;
 		}
 
 		internal override void SetUrlAddr(string ip, string subnet, string gateway, byte[] macaddr)
@@ -58,9 +58,9 @@ namespace ModuleLibrary
                     content0[3] = 0x45 ;
 					content0[4] = 0x54 ;                   
 					Write (content0 , 0 , content0.Length);
-                    byte[] protocol0 = new byte[25] ;
-					ReadAll (this, protocol0 , 0 , 25);
-					Array.Copy (protocol0, 17, macaddr, 0, 6);
+                    byte[] reply = new byte[25] ;
+					ReadAll (this, reply , 0 , 25);
+					Array.Copy (reply, 17, macaddr, 0, 6);
 				}
 			}
 			byte[] content = new byte[25] ;

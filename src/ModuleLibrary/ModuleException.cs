@@ -29,10 +29,10 @@ namespace ModuleLibrary
             {
                 msgstr = msg + ", errcode : " + ((int)errcode).ToString("X2");
 
-                EnumDetailAttribute bb = errcode.GetAttribute<EnumDetailAttribute>();
-                if (bb != null)
+                EnumDetailAttribute detail = errcode.GetAttribute<EnumDetailAttribute>();
+                if (detail != null)
                 {
-                    msgstr += "(" + (IsChineseSimple() ? bb.Ch : bb.En) + ")";
+                    msgstr += "(" + (IsChineseSimple() ? detail.Ch : detail.En) + ")";
                 }
             }
         }

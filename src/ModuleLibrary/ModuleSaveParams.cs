@@ -104,8 +104,7 @@ namespace ModuleLibrary
 
         private byte[] getMTbytes()
         {
-            byte[] mt = {0x4d, 0x6f, 0x64, 0x75, 0x6c, 0x65, 0x74, 0x65, 0x63, 0x68 };
-            return mt;
+            return new byte[] {0x4d, 0x6f, 0x64, 0x75, 0x6c, 0x65, 0x74, 0x65, 0x63, 0x68 };
         }
         private byte GetSubcrc(byte[] data)
         {
@@ -117,7 +116,7 @@ namespace ModuleLibrary
 
         internal static ushort calcCRC8(ushort beginner, byte ch)
         {
-            Byte[] abyte0;
+            Byte[] crcBytes;
             Byte bit;
             Byte c0 = 0; ;
             c0 = 0x80;
@@ -127,10 +126,10 @@ namespace ModuleLibrary
 
             for (int i0 = 0; i0 < 8; i0++)
             {
-                abyte0 = BitConverter.GetBytes(beginner);
+                crcBytes = BitConverter.GetBytes(beginner);
                 
-                Array.Reverse(abyte0);
-                BitArray bitArray = new BitArray(abyte0); 
+                Array.Reverse(crcBytes);
+                BitArray bitArray = new BitArray(crcBytes); 
 
                 for (int i = 0; i < bitArray.Count; i++)
                 {
@@ -213,7 +212,7 @@ namespace ModuleLibrary
         public Byte[] Build_ToOp_Cmds(Byte[] data)
         {
             Byte[] Cmd = new Byte[5 + data.Length];
-            Cmd[0] = 0xFF;
+            Cmd[0] = HeaderCode;
             Cmd[1] = (Byte)data.Length;
             Cmd[2] = 0xAA;
             for (int i = 0; i < data.Length; i++)
@@ -229,7 +228,7 @@ namespace ModuleLibrary
         public Byte[] Build_ToOp_Cmds(SubCmdCodeE Rcc)
         {
             Byte[] Cmd = new Byte[5];
-            Cmd[0] = 0xFF;
+            Cmd[0] = HeaderCode;
             Cmd[1] = 0x00;
             Cmd[2] = (Byte)Rcc;
             Byte[] data = calcCRC(Cmd);
@@ -272,14 +271,14 @@ namespace ModuleLibrary
             int leghead = 0;
             for (int i = 0; i < 3; i++)
             {
-                if (msg[i] == 0xFF)
+                if (msg[i] == HeaderCode)
                 {
                     leghead = i;
                     break;
                 }
             }
             //判断头
-            if (msg[offset] != 0xFF)
+            if (msg[offset] != HeaderCode)
             {
                 //清空端口数据             
                 Thread.Sleep(1500);
@@ -309,12 +308,12 @@ namespace ModuleLibrary
                 System.Diagnostics.Debug.WriteLine("get2 not enough");
             }
             //重新拼出完整的
-            byte[] msg_send = new byte[7 + msg[1 + leghead]];
-            Array.Copy(msg, leghead, msg_send, 0, msg_send.Length);
+            byte[] reply = new byte[7 + msg[1 + leghead]];
+            Array.Copy(msg, leghead, reply, 0, reply.Length);
 
             string info = DateTime.Now.ToString() + "--reader to host:";
-            for (int i = 0; i < msg_send.Length; i++)
-                info += " " + msg_send[i].ToString("X2"); 
+            for (int i = 0; i < reply.Length; i++)
+                info += " " + reply[i].ToString("X2"); 
             Console.WriteLine(info);
             info += "\n";
             mreader.Serialcommprinter(info);
@@ -322,22 +321,22 @@ namespace ModuleLibrary
             //判断CRC
             byte[] crc = new byte[2];
 
-            byte[] templen = new byte[msg_send.Length - 2];
-            Array.Copy(msg_send, 0, templen, 0, templen.Length);
-            crc = r902Command.calcReturnCRC(templen);
+            byte[] crcInput = new byte[reply.Length - 2];
+            Array.Copy(reply, 0, crcInput, 0, crcInput.Length);
+            crc = r902Command.calcReturnCRC(crcInput);
 
-            if (ByteConv.ToU16(msg_send, msg_send.Length - 2) != ByteConv.ToU16(crc, 0))
+            if (ByteConv.ToU16(reply, reply.Length - 2) != ByteConv.ToU16(crc, 0))
             {
                 ////清空端口数据             
                 Thread.Sleep(1500);
                 bs.ClearRecvBuffer();
                 throw new OpFaidedException(Reader_ErrCode.MSG_CRC_ERROR);
             }
-            if (msg_send[3] + msg_send[4] != 0x00)//判断状态
+            if (reply[3] + reply[4] != 0x00)//判断状态
             {
-                throw new Exception("error:" + msg_send[3].ToString("X2") + msg_send[4].ToString("X2"));
+                throw new Exception("error:" + reply[3].ToString("X2") + reply[4].ToString("X2"));
             }
-            return msg_send;
+            return reply;
         }
 
         protected object GetValue(byte[] data)
@@ -484,8 +483,7 @@ namespace ModuleLibrary
                             return 0x5A;
                         if (data[iRe] == 0x01)//自动
                         {
-                            int ret = data[iRe + 1] << 24 | data[iRe + 2] << 16 | data[iRe + 3] << 8 | data[iRe + 4];
-                            return ret;
+                            return data[iRe + 1] << 24 | data[iRe + 2] << 16 | data[iRe + 3] << 8 | data[iRe + 4];
                         }
                         else
                         {
@@ -498,8 +496,7 @@ namespace ModuleLibrary
                         }
                     }
                 case SubCmdCodeE.BAUDRATE:
-                    int baud = (int)(data[iRe] << 24 | data[iRe + 1] << 16 | data[iRe + 2] << 8 | data[iRe + 3]);
-                    return baud;
+                    return data[iRe] << 24 | data[iRe + 1] << 16 | data[iRe + 2] << 8 | data[iRe + 3];
                 case SubCmdCodeE.PROTOCOL:
                     {
                         if (data[iRe] == 0x5A)
@@ -596,8 +593,8 @@ namespace ModuleLibrary
         public bool Set_AutoApp(bool val)
         {
             List<byte> data = new List<byte>();
-            data.Add(0x01);
-            UInt32 val32 = (UInt32)(val?defval:0x00);
+            data.Add(Subcmd_set);
+            UInt32 val32 = val?defval:0x00;
             byte[] datalen = BitConverter.GetBytes(val32);
             Array.Reverse(datalen);////高低位转换
             data.AddRange(datalen);
@@ -612,7 +609,7 @@ namespace ModuleLibrary
 
         public bool Get_AutoApp()
         {
-            byte[] data = { (byte)0x00 };
+            byte[] data = { Subcmd_get };
             byte[] cmds = Build_ToSubOp_Cmds(SubCmdCodeE.RUNTOAPP, data);
             byte[] cmd = Build_ToOp_Cmds(cmds);            
             DataCmdReturn re = new DataCmdReturn();
@@ -624,7 +621,7 @@ namespace ModuleLibrary
         public bool Set_Baudrate(int val)
         {
             List<byte> data = new List<byte>();
-            data.Add(0x01);
+            data.Add(Subcmd_set);
             byte[] datalen = BitConverter.GetBytes(val);
             Array.Reverse(datalen);////高低位转换
             data.AddRange(datalen);
@@ -639,7 +636,7 @@ namespace ModuleLibrary
 
         public int Get_Baudrate()
         {
-            byte[] data = { (byte)0x00 };
+            byte[] data = { Subcmd_get };
             byte[] cmds = this.Build_ToSubOp_Cmds(SubCmdCodeE.BAUDRATE, data);
             byte[] cmd = this.Build_ToOp_Cmds(cmds);
 
@@ -652,7 +649,7 @@ namespace ModuleLibrary
         public bool Set_Ant_Power_Time(UInt16[] rpower, UInt16[] wpower, UInt16[] time, bool isdef)
         {
            List<byte> data = new List<byte>();
-           data.Add(0x01);
+           data.Add(Subcmd_set);
                  if (isdef)
                     data.Add(0x5A);//恢复默认值，后面不需要其他数据
                 else
@@ -694,7 +691,7 @@ namespace ModuleLibrary
         }
         public UInt16[] Get_Ant_Power_Time()
         {
-            byte[] data = { 0x00 };
+            byte[] data = { Subcmd_get };
             byte[] cmds = Build_ToSubOp_Cmds(SubCmdCodeE.ANTNPOWER, data);
             byte[] cmd = Build_ToOp_Cmds(cmds);
             
@@ -707,7 +704,7 @@ namespace ModuleLibrary
         public bool Set_Ant_Port(int[] ant, bool isdef)
         {
             List<byte> data = new List<byte>();
-            data.Add(0x01);
+            data.Add(Subcmd_set);
             if (isdef)
                 data.Add(0x5A);//恢复默认值，后面不需要其他数据
             else
@@ -748,7 +745,7 @@ namespace ModuleLibrary
 
         public object Get_Region()
         {
-            byte[] data = { (byte)0x00 };
+            byte[] data = { Subcmd_get };
             byte[] cmds = this.Build_ToSubOp_Cmds(SubCmdCodeE.REGION, data);
             byte[] cmd = this.Build_ToOp_Cmds(cmds);
 
@@ -763,7 +760,7 @@ namespace ModuleLibrary
         public bool Set_Region(LanmeBex.Region reg, bool isdef)
         {
             List<byte> data = new List<byte>();
-            data.Add(0x01);
+            data.Add(Subcmd_set);
             if (isdef)
             {
                 data.Add(0x5A);
@@ -801,7 +798,7 @@ namespace ModuleLibrary
         public bool Set_Frenqency(int[] val, bool isdef)
         {
             List<byte> data = new List<byte>();
-            data.Add(0x01);
+            data.Add(Subcmd_set);
             if (isdef)//恢复默认值，后面不需要其他数据
                 data.Add(0x5A);
             else
@@ -828,7 +825,7 @@ namespace ModuleLibrary
 
         public uint[] Get_Frenqency()
         {
-            byte[] data = { (byte)0x00 };
+            byte[] data = { Subcmd_get };
             byte[] cmds = this.Build_ToSubOp_Cmds(SubCmdCodeE.FRENQENCY, data);
             byte[] cmd = this.Build_ToOp_Cmds(cmds);
 
@@ -848,7 +845,7 @@ namespace ModuleLibrary
         public bool Set_Frenqency_time(int val, bool isdef)
         {
             List<byte> data = new List<byte>();
-            data.Add(0x01);
+            data.Add(Subcmd_set);
             if (isdef)//恢复默认值，后面不需要其他数据
                 data.Add(0x5A);
             else
@@ -872,7 +869,7 @@ namespace ModuleLibrary
 
         public int Get_Frenqency_time()
         {
-            byte[] data = { (byte)0x00, (byte)0x01 };
+            byte[] data = { Subcmd_get, (byte)0x01 };
             byte[] cmds = this.Build_ToSubOp_Cmds(SubCmdCodeE.FRENQENCY, data);
             byte[] cmd = this.Build_ToOp_Cmds(cmds);
 
@@ -887,7 +884,7 @@ namespace ModuleLibrary
         public bool Set_ReaderConfig(Param_ReaderConf rcf, int val, bool isdef)
         {
             List<byte> data = new List<byte>();
-            data.Add(0x01);
+            data.Add(Subcmd_set);
 
             if (isdef)//如果是默认
                 data.Add(0x5A);
@@ -908,7 +905,7 @@ namespace ModuleLibrary
         }
         public int Get_ReaderConfig(Param_ReaderConf rcf)
         {
-            byte[] data = { (byte)0x00, (byte)0x01, (byte)rcf };
+            byte[] data = { Subcmd_get, (byte)0x01, (byte)rcf };
             byte[] cmds = this.Build_ToSubOp_Cmds(SubCmdCodeE.READERCONFIG, data);
             byte[] cmd = this.Build_ToOp_Cmds(cmds);
 
@@ -924,7 +921,7 @@ namespace ModuleLibrary
         public bool Set_ProtocolConfig(Param_Protocol rcf, int val, bool isdef)
         {
             List<byte> data = new List<byte>();
-            data.Add(0x01);
+            data.Add(Subcmd_set);
             if(isdef)
                   data.Add(0x5A);
             else
@@ -975,7 +972,7 @@ namespace ModuleLibrary
         }
         public object Get_ProtocolConfig(Param_Protocol rcf)
         {
-            byte[] data = { (byte)0x00, (byte)0x05, (byte)rcf };
+            byte[] data = { Subcmd_get, (byte)0x05, (byte)rcf };
             byte[] cmds = this.Build_ToSubOp_Cmds(SubCmdCodeE.PROTOCOL, data);
             byte[] cmd = this.Build_ToOp_Cmds(cmds);
 
@@ -990,7 +987,7 @@ namespace ModuleLibrary
 
         public object Get_UploadConfig()
         {
-            byte[] data = { (byte)0x00};
+            byte[] data = { Subcmd_get};
             byte[] cmds = this.Build_ToSubOp_Cmds(SubCmdCodeE.UPLOAD, data);
             byte[] cmd = this.Build_ToOp_Cmds(cmds);
 
@@ -1013,7 +1010,7 @@ namespace ModuleLibrary
         public bool Set_UploadConfig(int[] ival)
         {
             List<byte> data = new List<byte>();
-            data.Add(0x01);
+            data.Add(Subcmd_set);
             int i = 0;
             byte tmpval = (byte)(((ival[i] & 0xFF00) >> 8));
             data.Add(tmpval);

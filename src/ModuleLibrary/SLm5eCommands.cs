@@ -73,7 +73,7 @@ namespace ModuleLibrary
         {
             byte[] f = new byte[count];
             Array.Copy(buffer, offset, f, 0, count);
-            if (count < 5 || f[0] != 0xFF || f[1] + 5 != count
+            if (count < 5 || f[0] != M5eConstants.MSG_HEADER || f[1] + 5 != count
                 || ByteConv.ToU16(m5eCommands.calcCRC(f), 0) != ByteConv.ToU16(f, count - 2))
             {
                 link.Write(buffer, offset, count);
@@ -111,7 +111,7 @@ namespace ModuleLibrary
             if (ByteConv.ToU16(r902Command.calcReturnCRC(body), 0) != ByteConv.ToU16(sl, len + 6))
                 throw new OpFaidedException(Reader_ErrCode.MSG_CRC_ERROR);
             byte[] m = new byte[len + 5];
-            m[0] = 0xFF;
+            m[0] = M5eConstants.MSG_HEADER;
             m[1] = (byte)len;
             Array.Copy(sl, 3, m, 2, len + 3);
             return AddCRC(m);

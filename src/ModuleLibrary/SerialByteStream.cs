@@ -28,11 +28,9 @@ namespace ModuleLibrary
 
 		internal override int Read(byte[] buffer, int offset, int count)
 		{	
-			int bytenum = 0;
 			try
 			{
-				bytenum = port.Read (buffer , offset , count) ;
-				return bytenum;				
+				return port.Read (buffer , offset , count) ;
 			}
 			catch (System.Exception )
 			{
